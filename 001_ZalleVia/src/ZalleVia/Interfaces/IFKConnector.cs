@@ -1,0 +1,11 @@
+namespace ZalleVia.Interfaces
+{
+    public interface IFKConnector
+    {
+        bool Connect();
+
+        void Disconnect();
+
+        void OnTest();
+    }
+}

@@ -1,0 +1,9 @@
+using IxnoDor;
+
+class Program
+{
+    static void Main(string[] args)
+    {
+        new IxnoDorApp().Execute();
+    }
+}

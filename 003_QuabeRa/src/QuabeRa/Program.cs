@@ -1,0 +1,7 @@
+internal class Program
+{
+    private static void Main(string[] args)
+    {
+        new QuabeRa.QuabeRaApp().Execute();
+    }
+}

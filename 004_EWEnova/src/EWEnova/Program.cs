@@ -1,0 +1,7 @@
+class Program()
+{
+    static void Main(string[] args)
+    {
+        new EWEnova.EWEnovaApp().Execute();
+    }
+}

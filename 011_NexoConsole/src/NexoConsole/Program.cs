@@ -1,0 +1,10 @@
+using JalmeTia;
+using IWSubiektNexo;
+
+internal class Program
+{
+    static void Main(string[] args)
+    {
+        new IWSubiektNexoApp().Execute();
+    }
+}
