@@ -516,7 +516,7 @@ namespace ZalleVia.Entities
         
         public override int TableId => 127;
 
-        public override string SelectSQL(params (string n, object v)[] p) => $@"
+        public override string SelectSQL(params (string, object)[] p) => $@"
 SELECT 
 ID,
 IDKSEFKONF,

@@ -1,5 +1,5 @@
 using ZalleVia;
-using ZalleVia.Consts;
+using static ZalleVia.Consts;
 using ZalleVia.Interfaces;
 using System.Collections.Concurrent;
 using System.Data;

@@ -1,4 +1,4 @@
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 

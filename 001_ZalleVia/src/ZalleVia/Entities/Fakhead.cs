@@ -355,7 +355,7 @@ namespace ZalleVia.Entities
 
         public override int TableId { get => 4; }
 
-        public override string SelectSQL(params (string key, object value)[] p) => $@"
+        public override string SelectSQL(params (string, object)[] p) => $@"
 SELECT
 ID,
 NUMER,

@@ -89,7 +89,7 @@ namespace ZalleVia.Entities
 
         public override int TableId { get => 1000; }
 
-        public override string SelectSQL(params (string key, object value)[] p) => $@"
+        public override string SelectSQL(params (string, object)[] p) => $@"
 SELECT 
 IDIMPEKSP ID, 
 IDTABELI, 

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel.DataAnnotations;
-using ZalleVia.Database.Connections;
 
 
 namespace ZalleVia.Entities
@@ -91,7 +90,7 @@ namespace ZalleVia.Entities
 
         public override int TableId => 57;
 
-        public override string SelectSQL(params(string columnName, object value)[] p) => $@"
+        public override string SelectSQL(params (string, object)[] p) => $@"
 SELECT
 ID, 
 NAZWA, 

@@ -32,6 +32,9 @@ namespace ZalleVia.Entities
 
         public override string GeneratorName => "KONTRAHENT_ID";
 
+        private T GetValue<T>([System.Runtime.CompilerServices.CallerMemberName] string name = "") => base.GetValue<T>(name);
+        private void SetValue(object value, [System.Runtime.CompilerServices.CallerMemberName] string name = "") => base.SetValue(name, value);
+
         [Column("SKROTNAZWY")]
         [Required]
         [MaxLength(30)]
@@ -372,7 +375,7 @@ namespace ZalleVia.Entities
 
         public override int TableId => 25;
 
-        public override string SelectSQL(params (string paramName, object paramValue)[] p) => $@"
+        public override string SelectSQL(params (string, object)[] p) => $@"
 SELECT 
 ID,
 SKROTNAZWY,

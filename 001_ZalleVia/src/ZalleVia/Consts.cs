@@ -1,0 +1,77 @@
+namespace ZalleVia;
+
+public static class Consts
+{
+    public static class Tables
+    {
+        private static readonly Dictionary<int, string> Nazwy = new()
+        {
+            { 3, "FAKDETAIL" }, { 4, "FAKHEAD" }, { 24, "KONTAKTY" }, { 25, "KONTRAHENT" }, { 26, "KORESPONDENCJA" },
+            { 42, "TOWARY" }, { 52, "ZAMHEAD" }, { 57, "ZASOBY" }, { 81, "EKSPKONF" }, { 82, "EKSPHEAD" }, { 83, "EKSPDETAIL" },
+            { 126, "KSEFKONF" }, { 127, "KSEF" }, { 1000, "KONFIMPORT" },
+        };
+
+        public static string GetTableName(int tableId) => Nazwy.TryGetValue(tableId, out var n) ? n : "";
+    }
+
+    public static class FieldValues
+    {
+        public static class IDFORMYPLATNOSCI
+        {
+            private static readonly string[] Nazwy = ["", "GOTÓWKA", "CZEK", "PRZELEW", "KREDYT", "INNE", "KARTA", "KOMPENSATA", "PRZEDPŁATA"];
+
+            public static string NAME(int id) => id >= 0 && id < Nazwy.Length ? Nazwy[id] : "";
+
+            public static int GET(string name, int def)
+            {
+                var i = Array.FindIndex(Nazwy, n => n.Length > 0 && n.Equals(name?.Trim(), StringComparison.OrdinalIgnoreCase));
+                return i > 0 ? i : def;
+            }
+        }
+
+        public static class IDTRANSPORTU
+        {
+            private static readonly string[] Nazwy = ["Odbiór własny", "Nasz transport", "Kurier - dostawcy", "Inny", "Kurier - odbiorcy"];
+
+            public static string NAME(int id) => id >= 0 && id < Nazwy.Length ? Nazwy[id] : "";
+        }
+
+        public static class POLADODATKOWE
+        {
+            public static class LOKALIZACJA
+            {
+                // lokalizacja pola dodatkowego -> tabela (0 kontrahenci, 1 kontakty, 2 towary, 3 zamówienia, 4 faktury)
+                private static readonly int[] Tabele = [25, 24, 42, 52, 4];
+
+                public static int TableId(int lokalizacja) => lokalizacja >= 0 && lokalizacja < Tabele.Length ? Tabele[lokalizacja] : -1;
+            }
+        }
+    }
+
+    public static class CmdLineArgs
+    {
+        public const string HELP = "help";
+        public const string POMOC = "pomoc";
+        public const string DBHOST = "dbhost";
+        public const string DBPATH = "dbpath";
+        public const string DBFILE = "dbfile";
+        public const string INIPATH = "inipath";
+        public const string NOCLOSE = "noclose";
+        public const string LOGLEVEL = "loglevel";
+        public const string TEST = "test";
+        public const string PRETEST = "pretest";
+        public const string ZWZADANIA_ID = "zwzadania_id";
+        public const string KSEFKONF_ID = "ksefkonf_id";
+        public const string KONFIMPORT_ID = "konfimport_id";
+        public const string BZMOFF = "bzmoff";
+        public const string EKSPKONF_ID = "ekspkonf_id";
+    }
+
+    public static class MilaFenIni
+    {
+        public const string NAME = "MilaFen.ini";
+        public const string SQLHOST = "SQLHOST";
+        public const string SQLPATH = "SQLPATH";
+        public const string SQLDATABASE = "SQLDATABASE";
+    }
+}
