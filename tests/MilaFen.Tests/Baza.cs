@@ -21,3 +21,33 @@ static class Baza
         return db;
     }
 }
+
+/// <summary>
+/// Uruchamia zbudowany program (część repozytorium) z przełącznikami, tak jak robi to CRM
+/// </summary>
+static class Program
+{
+    public static readonly string Root = FindRoot();
+
+    static string FindRoot()
+    {
+        var d = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(d, "MilaFen.slnx")))
+            d = Path.GetDirectoryName(d)!;
+        return d;
+    }
+
+    public static (int ExitCode, string Output) Uruchom(string czesc, string nazwa, params string[] args)
+    {
+        var konfiguracja = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Combine(Root, czesc, "bin", konfiguracja, "net10.0", nazwa + ".dll"));
+        foreach (var a in args)
+            psi.ArgumentList.Add(a);
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode, output + err.Result);
+    }
+}
