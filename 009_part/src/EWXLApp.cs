@@ -101,7 +101,7 @@ namespace EWXL
             return false;            
         }
 
-        public override int EksportujKontrahenta(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod)
+        public override int EksportujKontrahenta(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod, IDictionary<(int, int), (int, string)> impeksp)
         {
             exxid = -1;
             exxkod = "";
@@ -112,7 +112,7 @@ namespace EWXL
             if (IstniejeKontrahent(k, out exxid, out exxkod))
                 return 10;
             L?.Debug($"  - eksportowanie '{kod}' ...");
-            if (XL.DodajKontrahenta(k, ref exxid, ref exxkod, ref ekspdetailstatusinfo))
+            if (XL.DodajKontrahenta(k, out exxid, out exxkod, out ekspdetailstatusinfo))
                 return 2;
             return 3;
         }
@@ -158,7 +158,7 @@ namespace EWXL
             return false;
         }
 
-        public override int EksportujTowar(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod)
+        public override int EksportujTowar(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod, IDictionary<(int, int), (int, string)> impeksp)
         {
             exxid = -1;
             exxkod = "";
@@ -169,7 +169,7 @@ namespace EWXL
             if (IstniejeTowar(t, out exxid, out exxkod))
                 return 10;
             L?.Debug($"  - eksportowanie  '{kod}' ...");
-            if (XL.DodajTowar(t, ref exxid, ref exxkod, ref ekspdetailstatusinfo))
+            if (XL.DodajTowar(t, out exxid, out exxkod, out ekspdetailstatusinfo))
                 return 2;
             return 3;
         }
@@ -214,7 +214,7 @@ namespace EWXL
             return false;
         }
 
-        public override int EksportujZamowienie(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod)
+        public override int EksportujZamowienie(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod, IDictionary<(int, int), (int, string)> impeksp)
         {
             exxkod = "";
             exxid = -1;
@@ -229,7 +229,7 @@ namespace EWXL
             {
                 if (Ekspkonf.GetParam("ZAMHEAD_DODAJ_KONTRAHENTA", "") == "1")
                 {
-                    if (!XL.DodajKontrahenta(z.Kontrahent, ref dodanyId, ref dodanyKod, ref ekspdetailstatusinfo))
+                    if (!XL.DodajKontrahenta(z.Kontrahent, out dodanyId, out dodanyKod, out ekspdetailstatusinfo))
                     {
                         ekspdetailstatusinfo += $"Kontrahent o akronimie '{z.Kontrahent.Skrotnazwy}' nie istnieje i nie udało się go dodać (dodaj kontrahenta aby wyeksportować ofertę / zamówienie)!";
                         L?.Debug(ekspdetailstatusinfo);
@@ -248,7 +248,7 @@ namespace EWXL
             {
                 if (Ekspkonf.GetParam("ZAMHEAD_DODAJ_KONTRAHENTA", "") == "1")
                 {
-                    if (!XL.DodajKontrahenta(z.Odbiorca, ref dodanyId, ref dodanyKod, ref ekspdetailstatusinfo))
+                    if (!XL.DodajKontrahenta(z.Odbiorca, out dodanyId, out dodanyKod, out ekspdetailstatusinfo))
                     {
                         ekspdetailstatusinfo += $"Kontrahent o akronimie '{z.Odbiorca.Skrotnazwy}' nie istnieje i nie udało się go dodać (dodaj kontrahenta aby wyeksportować ofertę / zamówienie)!";
                         L?.Debug(ekspdetailstatusinfo);
@@ -270,7 +270,7 @@ namespace EWXL
                 {
                     if (Ekspkonf.GetParam("ZAMHEAD_DODAJ_TOWAR", "") == "1")
                     {
-                        if (!XL.DodajTowar(pozycja.Towar, ref towarId, ref dodanyKod, ref ekspdetailstatusinfo))
+                        if (!XL.DodajTowar(pozycja.Towar, out towarId, out dodanyKod, out ekspdetailstatusinfo))
                         {
                             ekspdetailstatusinfo += $"Towar o kodzie '{pozycja.Towar.Skrotnazwy}' nie istnieje i nie udało się go dodać (dodaj towar aby wyeksportować ofertę / zamówienie)!";
                             L?.Debug(ekspdetailstatusinfo);
@@ -288,7 +288,7 @@ namespace EWXL
                     pozycja.Towar.Skrotnazwy = kodTowaru;
             }
             L?.Debug($"  - eksportowanie  '{kod}' ...");
-            if (XL.DodajZamowienie(z, ref exxid, ref exxkod, ref ekspdetailstatusinfo))
+            if (XL.DodajZamowienie(z, out exxid, out exxkod, out ekspdetailstatusinfo))
                 return 2;
             return 3;
         }
@@ -348,7 +348,7 @@ namespace EWXL
             if (!SprawdzFakture(f, out ekspdetailstatusinfo))
                 return 3;
             L?.Debug($"  - pobieranie  '{kod}' ...");
-            if (XL.PobierzFakture(f, ref ekspdetailstatusinfo))
+            if (XL.PobierzFakture(f, out ekspdetailstatusinfo))
                 return 2;
             return 3;
         }

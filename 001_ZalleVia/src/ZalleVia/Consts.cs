@@ -74,4 +74,14 @@ public static class Consts
         public const string SQLPATH = "SQLPATH";
         public const string SQLDATABASE = "SQLDATABASE";
     }
+
+    /// <summary>
+    /// Eksport do systemów zewnętrznych (EKSPKONF)
+    /// </summary>
+    public static class EW
+    {
+        // bity EKSPKONF.OPCJE: powiadomienie autora zlecenia eksportu (SP_DODAJWIADOMOSC)
+        public const int EKSPKONF_OPCJE_POWIAD_AUTORA_BLAD = 1;
+        public const int EKSPKONF_OPCJE_POWIAD_AUTORA_OSTRZ = 2;
+    }
 }

@@ -142,4 +142,10 @@ public static class Extensions
 
     public static TV Get<TK, TV>(this IDictionary<TK, TV> d, TK key, TV def = default) =>
         d != null && d.TryGetValue(key, out var v) ? v : def;
+
+    // --- DateTime ---
+    /// <summary>
+    /// Data w formacie Clarion (ERP XL): liczba dni od 28.12.1800
+    /// </summary>
+    public static int GetClarionDate(this DateTime d) => (int)(d.Date - new DateTime(1800, 12, 28)).TotalDays;
 }

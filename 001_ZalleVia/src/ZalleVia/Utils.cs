@@ -88,7 +88,7 @@ public static class Utils
             return FetchStr(ref aStr, aSeparator);
         }
 
-        public static string FetchWords(ref string aStr, int aMaxLength, string aSeparator)
+        public static string FetchWords(ref string aStr, int aMaxLength, string aSeparator = " ")
         {
             var fResult = "";
             if (string.IsNullOrEmpty(aStr)) return fResult;
@@ -230,7 +230,7 @@ public static class Utils
     {
         public static string IncludeTrailingBackslash(string path)
         {
-            return path?.TrimEnd('\\') + "\\";
+            return OperatingSystem.IsWindows() ? path?.TrimEnd('\\') + "\\" : path?.TrimEnd('/') + "/";
         }
 
 

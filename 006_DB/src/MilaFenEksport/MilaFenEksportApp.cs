@@ -1,9 +1,9 @@
 using ZalleVia;
-using ZalleVia.Consts;
+using static ZalleVia.Consts;
 using ZalleVia.DB;
 using ZalleVia.Entities;
 using ZalleVia.Interfaces;
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -45,8 +45,7 @@ namespace MilaFenEksport
 
         public override bool OnStart()
         {
-            Debug.Assert(GConfig != null && GConsts != null && GDB != null);
-            Debug.Assert(C != null && CmdLine != null && L != null);
+            Debug.Assert(L != null);
 
             if (base.OnStart())
             {
@@ -83,7 +82,6 @@ namespace MilaFenEksport
 
         public override void OnExecute()
         {
-            Debug.Assert(CmdLine != null);
             Debug.Assert(L != null);
 
             if (!BeginLock(2000, idEkspkonf))
@@ -277,7 +275,7 @@ namespace MilaFenEksport
             }
 
             // Zwróć słownik w oryginalnym formacie - "key=value" w osobnych liniach
-            return string.Join(Environment.NewLine,
+            return string.Join("\r\n",
                 dictionary.Select(kvp => $"{kvp.Key}={kvp.Value}") // Formatuj każdy wpis jako "key=value"
             );
         }
@@ -538,9 +536,6 @@ namespace MilaFenEksport
 
         public override bool OnCheckArgs()
         {
-            Debug.Assert(GConsts != null);
-            Debug.Assert(CmdLine != null);
-
             bool res = base.OnCheckArgs();
 
             idEkspkonf = Env.WartoscPrzelacznika(CmdLineArgs.EKSPKONF_ID).ToIntDef(0);
@@ -555,7 +550,6 @@ namespace MilaFenEksport
 
         private bool GetKonf()
         {
-            Debug.Assert(CmdLine != null);
             Debug.Assert(L != null);
 
             Ekspkonf = DB.GetDbEntity<Ekspkonf>(idEkspkonf);
@@ -597,8 +591,8 @@ namespace MilaFenEksport
                 return false;
             }
 
-            var currentUser = WindowsIdentity.GetCurrent();
-            if (currentUser.Name.Split('\\').Last() == "SYSTEM")
+            var currentUser = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName;
+            if (currentUser.Split('\\').Last() == "SYSTEM")
             {
                 L.Error("Usługa MilaFen nie może działać na koncie systemowym!");
                 return false;

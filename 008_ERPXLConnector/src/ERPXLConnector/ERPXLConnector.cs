@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using ZalleVia;
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 using ZalleVia.DB;
 using ZalleVia.Entities;
 

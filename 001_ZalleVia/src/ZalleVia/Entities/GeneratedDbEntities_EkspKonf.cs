@@ -266,14 +266,14 @@ FROM EKSPKONF
 WHERE 0=0
 " + (p.HasParam("ID") ? "AND ID = @ID" : "") + @"
 ";
-        public string GetParam(string key, string def = "")
+        public string GetParam(string key, string defaultValue = "")
         {
             if (dodatkowe == null)
             {
                 dodatkowe = Utils.StringList.ToDictionaryNL(Dodatkowe);
             }
 
-            return dodatkowe.Get(key, def);
+            return dodatkowe.Get(key, defaultValue);
         }
 
         public string GetParamAny(string def, params string[] keys)

@@ -1,0 +1,9 @@
+namespace ZalleVia;
+
+/// <summary>
+/// Para (nazwa, wartość) parametru SelectSQL encji
+/// </summary>
+public static class VT
+{
+    public static (string, object) Create(string name, object value) => (name, value);
+}
