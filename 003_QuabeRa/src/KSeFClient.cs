@@ -1,6 +1,6 @@
 using ZalleVia;
 using ZalleVia.Entities;
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

@@ -46,6 +46,54 @@ public static class Consts
                 public static int TableId(int lokalizacja) => lokalizacja >= 0 && lokalizacja < Tabele.Length ? Tabele[lokalizacja] : -1;
             }
         }
+
+        // --- KSeF (QuabeRa) ---
+        public static class KSEF
+        {
+            /// <summary>Typ identyfikatora nabywcy / podmiotu trzeciego (KSEF.KUPUJACYIDENTTYPE, INNYIDENTTYPE)</summary>
+            public class IDENTTYPE : Lookup<IDENTTYPE>
+            {
+                public IDENTTYPE() : base((0, "None"), (1, "Nip"), (2, "VatUe"), (3, "Other"), (4, "InternalId")) { }
+            }
+
+            /// <summary>Rodzaj faktury (KSEF.IDRODZAJ)</summary>
+            public class IDRODZAJ : Lookup<IDRODZAJ>
+            {
+                public IDRODZAJ() : base((0, "Vat"), (1, "Zal"), (2, "Kor"), (3, "Roz"), (4, "Upr"), (5, "KorZal"), (6, "KorRoz"),
+                    (7, "VatPef"), (8, "VatPefSp"), (9, "KorPef"), (10, "VatRr"), (11, "KorVatRr")) { }
+            }
+
+            /// <summary>Schemat dokumentu (KSEF.IDFORMAT, formCode.systemCode)</summary>
+            public class IDFORMAT : Lookup<IDFORMAT>
+            {
+                public IDFORMAT() : base((0, "FA (2)"), (1, "FA (3)"), (2, "PEF (3)"), (3, "PEF_KOR (3)"), (4, "FA_RR (1)")) { }
+            }
+        }
+
+        public static class KSEFKONF
+        {
+            /// <summary>Klucze wierszy KLUCZ=wartość w KSEFKONF.DODATKOWE</summary>
+            public static class DODATKOWE
+            {
+                public const string DATAOD = "DATAOD";                  // dokumenty od dnia (yyyy-MM-dd)
+                public const string ZAKUP = "ZAKUP";                    // 1 - pobieraj dokumenty zakupu
+                public const string SPRZEDAZ = "SPRZEDAZ";              // 1 - pobieraj dokumenty sprzedaży
+                public const string INNE = "INNE";                      // 1 - pobieraj dokumenty innych (podmiot trzeci)
+                public const string XML = "XML";                        // 1 - pobieraj pliki xml
+                public const string XML2PDF = "XML2PDF";                // polecenie konwersji xml (stdin) do pdf (stdout); $Qrlink$, $Numerksef$
+                public const string XML2HTML = "XML2HTML";              // 1 - twórz html
+                public const string KONTRAHENCI_ROZPOZNAJ = "KONTRAHENCI_ROZPOZNAJ";
+                public const string KONTRAHENCI_ROZPOZNAJ_BRAK = "KONTRAHENCI_ROZPOZNAJ_BRAK"; // indeks BRAK
+                public const string ODBIORCY_ROZPOZNAJ = "ODBIORCY_ROZPOZNAJ";
+                public const string ODBIORCY_ROZPOZNAJ_BRAK = "ODBIORCY_ROZPOZNAJ_BRAK";       // indeks BRAK
+                public const string PARAGONY_ROZPOZNAJ = "PARAGONY_ROZPOZNAJ";
+                public const string PARAGONY_KONTRAHENT = "PARAGONY_KONTRAHENT"; // SKROTNAZWY kontrahenta detalicznego
+
+                /// <summary>Postępowanie z nierozpoznanymi: 0 - nie zapisuj, 1 - kontrahent detaliczny (tylko paragony),
+                /// 2 - ostatnio rozpoznany wg NIP, 3 - ostatnio rozpoznany wg nazwy</summary>
+                public static readonly string[] BRAK = ["nie zapisuj", "kontrahent detaliczny", "ostatnio rozpoznany wg NIP", "ostatnio rozpoznany wg nazwy"];
+            }
+        }
     }
 
     public static class CmdLineArgs

@@ -367,8 +367,8 @@ public static class Utils
             // Konfiguracja procesu
             var fStartInfo = new System.Diagnostics.ProcessStartInfo
             {
-              FileName = "cmd.exe",
-              Arguments = "/c \"" + cmd + "\"",
+              FileName = OperatingSystem.IsWindows() ? "cmd.exe" : "/bin/sh",
+              Arguments = OperatingSystem.IsWindows() ? "/c \"" + cmd + "\"" : "",
               UseShellExecute = false,
               CreateNoWindow = true,
               RedirectStandardInput = true,
@@ -376,6 +376,8 @@ public static class Utils
               RedirectStandardError = true,
               WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
             };
+            if (!OperatingSystem.IsWindows())
+                { fStartInfo.ArgumentList.Add("-c"); fStartInfo.ArgumentList.Add(cmd); }
 
             try
             {

@@ -4,10 +4,10 @@ using System.Text;
 using System.Xml;
 
 using ZalleVia;
-using ZalleVia.Consts;
+using static ZalleVia.Consts;
 using ZalleVia.DB;
 using ZalleVia.Entities;
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 
 using JalmeTia;
 
@@ -591,7 +591,7 @@ public class QuabeRaApp : JalmeTiaApp
                             string bezpiecznyNumer = new string((numerksef ?? "").Where(c => char.IsLetterOrDigit(c) || c == '-').ToArray());
                             string prm = konwersja.Replace("$Numerksef$", bezpiecznyNumer, StringComparison.InvariantCultureIgnoreCase);
 
-                            if (Env.RunConsoleApp(prm, row.Get<byte[]>("Xml"), ref pdfOut, ref output))
+                            if (Env.RunConsoleApp(prm, row.Get<byte[]>("Xml"), out pdfOut, out output))
                             {
                                 Ksef doZapisu = new();
                                 doZapisu.Id = id;
@@ -986,12 +986,12 @@ public class QuabeRaApp : JalmeTiaApp
             {
                 changed = DB.ExecuteNonQuery(DB.AktualizujIdWaluty, tr,
                                              DB.P("Idksefkonf", IdKsefkonf));
-                tr.Commit();
 
                 L?.Info($"Zaaktualizowano walutę dla {changed.Odmien("dokumentu", "dokumentów", "")} {Stoper.Stop()}");
                 string? nierozpoznane_waluty = DB.GetScalar<string>(DB.NierozpoznaneWaluty, tr,
                                                                     string.Empty,
                                                                     DB.P("Idksefkonf", IdKsefkonf));
+                tr.Commit();
                 if (!nierozpoznane_waluty.IsEmpty())
                     L?.Warning($"Nierozpoznane waluty: {nierozpoznane_waluty}");
             }
@@ -1012,9 +1012,9 @@ public class QuabeRaApp : JalmeTiaApp
     /// <summary>
     /// Zwolnienie zasobów wykorzystywanych przez aplikację przy jej kończeniu.
     /// </summary>
-    public virtual void OnStop()
+    public override void OnStop()
     {
-        KSeF.Dispose();
+        KSeF?.Dispose();
         KSeF = null!;
 
         base.OnStop();
