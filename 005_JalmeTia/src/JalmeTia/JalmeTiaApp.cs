@@ -355,7 +355,7 @@ namespace JalmeTia
             }
 
             //Jeśli przełącznik noclose jest włączony - czekaj na naciśnięcie klawisza
-            if(NoClose)
+            if(NoClose && !Console.IsInputRedirected)
                 Console.ReadKey();
 
             Environment.Exit(Environment.ExitCode);
