@@ -76,7 +76,7 @@ def main():
         linie.append(f"{tekst(w, 'NrWierszaFa')}. {tekst(w, 'P_7')}: {tekst(w, 'P_8B')} {tekst(w, 'P_8A')} x "
                      f"{tekst(w, 'P_9A')} = {tekst(w, 'P_11')} (VAT {tekst(w, 'P_12')})")
     linie += ["", f"Razem do zapłaty: {tekst(fa, 'P_15')} {tekst(fa, 'KodWaluty')}", "",
-              "Sprawdź, czy Twoja faktura znajduje się w KSeF:"] + textwrap.wrap(link, 90)
+              "Sprawdź, czy Twoja faktura znajduje się w KSeF:"] + textwrap.wrap(link, 90, break_on_hyphens=False)
     sys.stdout.buffer.write(pdf(linie))
     return 0
 
