@@ -105,12 +105,7 @@ api.MapGet("/auth/{referenceNumber}", (HttpContext c, string referenceNumber) =>
 {
     if (!operacje.TryGetValue(referenceNumber, out var op) || op.Token != Bearer(c))
         return Blad(401, 21301, "Brak autoryzacji.");
-    return Results.Json(new
-    {
-        startDate = op.Start,
-        authenticationMethod = op.Metoda,
-        status = new { code = op.Kod, description = op.Opis, details = op.Szczegoly == null ? null : new[] { op.Szczegoly } }
-    });
+    return Results.Json(new { status = new { code = op.Kod, description = op.Opis, details = op.Szczegoly == null ? null : new[] { op.Szczegoly } } });
 });
 
 api.MapPost("/auth/token/redeem", (HttpContext c) =>
@@ -164,8 +159,7 @@ bool ZuzyjWyzwanie(string? challenge, out long ts) =>
 object Rozpocznij(string? nip, string? blad, int kodBledu, string opisBledu)
 {
     var teraz = DateTime.UtcNow;
-    var op = new Operacja(Hex(32), nip, blad == null ? 200 : kodBledu,
-        blad == null ? "Uwierzytelnianie zakończone sukcesem" : opisBledu, blad, teraz, kodBledu == 450 ? "Token" : "QualifiedSeal");
+    var op = new Operacja(Hex(32), nip, blad == null ? 200 : kodBledu, blad == null ? "Uwierzytelnianie zakończone sukcesem" : opisBledu, blad);
     var referenceNumber = $"{teraz:yyyyMMdd}-AU-{Hex(5)}-{Hex(5)}-{Hex(1)}";
     operacje[referenceNumber] = op;
     return new { referenceNumber, authenticationToken = new { token = op.Token, validUntil = teraz.AddMinutes(15) } };
@@ -185,7 +179,7 @@ record ZadanieTokenu(string? Challenge, Identyfikator? ContextIdentifier, string
 record ZakresDat(string? DateType, DateTime From, DateTime? To);
 record ZapytanieMetadanych(string? SubjectType, ZakresDat? DateRange);
 
-record Operacja(string Token, string? Nip, int Kod, string Opis, string? Szczegoly, DateTime Start, string Metoda)
+record Operacja(string Token, string? Nip, int Kod, string Opis, string? Szczegoly)
 {
     public bool Odebrany { get; set; }
 }
