@@ -74,4 +74,24 @@ public static class Consts
         public const string SQLPATH = "SQLPATH";
         public const string SQLDATABASE = "SQLDATABASE";
     }
+
+    /// <summary>
+    /// Procedury MilaFen wywoływane przed i po imporcie (etap 0 - cały import, dalej kroki importu); ORESULT z bitem 0 = pomiń import
+    /// </summary>
+    public static class BeforeAfterImport
+    {
+        public const string C_BEFORE = "BEFOREIMPORT";
+        public const string C_AFTER = "AFTERIMPORT";
+
+        public static string BeforeImportSQL(int etap) => $"SELECT ORESULT, OMESSAGE FROM {C_BEFORE}(@AID, {etap})";
+        public static string AfterImportSQL(int etap) => $"SELECT ORESULT, OMESSAGE FROM {C_AFTER}(@AID, {etap})";
+    }
+
+    /// <summary>
+    /// Systemy zewnętrzne importu (KONFIMPORT.TYPPROGRAMU, IMPEKSP.IDSYSTEMOUT)
+    /// </summary>
+    public enum CodeFK
+    {
+        RaksSQL = 10,
+    }
 }

@@ -142,4 +142,12 @@ public static class Extensions
 
     public static TV Get<TK, TV>(this IDictionary<TK, TV> d, TK key, TV def = default) =>
         d != null && d.TryGetValue(key, out var v) ? v : def;
+
+    // --- RTF ---
+    /// <summary>
+    /// Tekst jako dokument RTF (strona kodowa 1250): znaki sterujące RTF poprzedzone \, końce wierszy jako \par
+    /// </summary>
+    public static string ToRtf(this string s) =>
+        @"{\rtf1\ansi\ansicpg1250\deff0{\fonttbl{\f0 Arial;}}\f0 " +
+        (s ?? "").Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}").Replace("\r\n", "\n").Replace("\n", "\\par ") + "}";
 }

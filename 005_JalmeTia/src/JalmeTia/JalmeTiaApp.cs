@@ -370,7 +370,7 @@ namespace JalmeTia
             if(p > 100) p = 100;
             if(Postep >= p && !aForce)
                 return; //Nie wykonuj operacji jeśli postęp jest taki sam jak wcześniej
-            if((Environment.TickCount - OstatniaZmianaPostepu) < 1000 && !aForce)
+            if(OstatniaZmianaPostepu != int.MinValue && (Environment.TickCount - OstatniaZmianaPostepu) < 1000 && !aForce)
                 return;
             Postep = p;
 

@@ -6,8 +6,8 @@ using ZalleVia;
 using ZalleVia.DB;
 using ZalleVia.Entities;
 using JalmeTia;
-using ZalleVia.Utils;
-using ZalleVia.Consts;
+using static ZalleVia.Utils;
+using static ZalleVia.Consts;
 
 namespace MilaFenImport
 {
@@ -106,12 +106,13 @@ namespace MilaFenImport
                 L.Error("Procedura '" + BeforeAfterImport.C_BEFORE + "' zwrócila wartość oznaczającą wyłączenie importu!");
                 return;
             }
+            Stat.Zwlog = (info, ile, opis) => ZwlogSave(info, null, ile, 8, opis);
             if (!BeginLock(1000, idKonfimport))
             {
                 return;
             }
 
-            double steps = 20;
+            double steps = 20 / 100.0; // postęp w procentach: krok i z 20 to i / steps = 5 * i %
 
             try
             {

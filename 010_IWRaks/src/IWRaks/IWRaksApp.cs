@@ -5,16 +5,12 @@ using System.Text;
 using System.Data;
 
 using ZalleVia;
-using ZalleVia.Enums;
-using ZalleVia.Consts;
+using static ZalleVia.Consts;
 using ZalleVia.DB;
 using ZalleVia.Interfaces;
-using ZalleVia.TypedVars;
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 
 using MilaFenImport;
-
-using static ZalleVia.Utils.Debug;
 
 namespace IWRaks
 {
@@ -585,7 +581,7 @@ ORDER BY M.NUMER
         {
             get
             {
-                return @"";
+                return @"SELECT ID FROM GM_TOWARY";
             }
         }
 

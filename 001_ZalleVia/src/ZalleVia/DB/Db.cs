@@ -145,7 +145,11 @@ public abstract class Db
         dt = new DataTable();
         using var cmd = Command(sql, t, p);
         using var r = cmd.ExecuteReader();
-        dt.Load(r);
+        // wiersze bez klucza z metadanych (DataTable.Load scaliłby wiersze o tym samym ID, np. z gałęzi UNION ALL)
+        for (int i = 0; i < r.FieldCount; i++)
+            dt.Columns.Add(dt.Columns.Contains(r.GetName(i)) ? r.GetName(i) + i : r.GetName(i), r.GetFieldType(i));
+        while (r.Read())
+            dt.Rows.Add(Enumerable.Range(0, r.FieldCount).Select(r.GetValue).ToArray());
         return dt.Rows.Count;
     }
 

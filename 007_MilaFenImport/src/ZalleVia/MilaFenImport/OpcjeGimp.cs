@@ -1,6 +1,6 @@
 using ZalleVia;
 using ZalleVia.Entities;
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 using ZalleVia.Interfaces;
 
 namespace MilaFenImport

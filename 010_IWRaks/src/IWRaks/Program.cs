@@ -1,0 +1,9 @@
+using IWRaks;
+
+internal class Program
+{
+    static void Main(string[] args)
+    {
+        new IWRaksApp().Execute();
+    }
+}

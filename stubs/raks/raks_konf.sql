@@ -1,0 +1,9 @@
+/* Stand-in bazy konfiguracyjnej Raks SQL (Firebird, dialekt 3, zestaw znaków WIN1250): stawki VAT,
+   które IWRaksApp czyta przez FKKDB (GM_TOWARY.STAWKAVAT i GM_*POZ.ID_STAWKI* wskazują STAWKI.ID). */
+
+CREATE TABLE STAWKI (ID INTEGER NOT NULL PRIMARY KEY, NAZWA VARCHAR(10));
+
+INSERT INTO STAWKI VALUES (1, '23%');
+INSERT INTO STAWKI VALUES (2, '8%');
+INSERT INTO STAWKI VALUES (3, '5%');
+INSERT INTO STAWKI VALUES (4, 'zw');
