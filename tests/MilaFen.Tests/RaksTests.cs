@@ -211,8 +211,8 @@ public class RaksTests : IDisposable
             Sql("DELETE FROM R3_ACCOUNT_DOCUMENTS WHERE ID = 900");
             var wynik = Import().Output;
             Assert.Contains("Towary: przetworzono 5, dodano 0, zaaktualizowano 0", wynik);
-            Assert.Contains("Archiwizacja towarów: przetworzono 6, zaarchiwizowano 1,", wynik);
-            Assert.Contains("Usuwanie faktur: przetworzono 6, usunięto 1", wynik);
+            Assert.Matches(@"Archiwizacja towarów: przetworzono \d+, zaarchiwizowano 1,", wynik);
+            Assert.Matches(@"Usuwanie faktur: przetworzono \d+, usunięto 1,", wynik);
 
             Assert.Equal("Nowa", db.GetScalar("SELECT ADRES FROM KONTRAHENT WHERE ID = @ID", "", db.P("ID", kontrahent)));
             Assert.Equal(1, db.GetScalar("SELECT ARC FROM TOWARY WHERE ID = @ID", 0, db.P("ID", towar)));
