@@ -148,4 +148,12 @@ public static class Extensions
     /// Data w formacie Clarion (ERP XL): liczba dni od 28.12.1800
     /// </summary>
     public static int GetClarionDate(this DateTime d) => (int)(d.Date - new DateTime(1800, 12, 28)).TotalDays;
+
+    // --- RTF ---
+    /// <summary>
+    /// Tekst jako dokument RTF (strona kodowa 1250): znaki sterujące RTF poprzedzone \, końce wierszy jako \par
+    /// </summary>
+    public static string ToRtf(this string s) =>
+        @"{\rtf1\ansi\ansicpg1250\deff0{\fonttbl{\f0 Arial;}}\f0 " +
+        (s ?? "").Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}").Replace("\r\n", "\n").Replace("\n", "\\par ") + "}";
 }
