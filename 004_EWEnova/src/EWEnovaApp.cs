@@ -4,6 +4,7 @@ using ZalleVia.DB;
 using ZalleVia.Interfaces;
 using ZalleVia;
 using MilaFenEksport;
+using MilaFenEksportDb = MilaFenEksport.MilaFenEksportDb;
 using Module = ZalleVia.Entities.Module;
 using System.Collections.Generic;
 using System.IO;

@@ -218,7 +218,7 @@ public static class cdn_api
             .Select(n => Wydruk.Faktura((string)nazwa, n, Wiersze(db, @"SELECT TrE_TwrKod, TrE_TwrNazwa, TrE_Ilosc, TrE_Jm, TrE_Cena, TrE_StawkaPod
                 FROM cdn.TraElem WHERE TrE_GIDNumer = ? ORDER BY TrE_GIDLp", n[0]))).ToList();
         if (strony.Count == 0) return 4;
-        try { Wydruk.ZapiszPdf(info.PlikDocelowy, strony); }
+        try { Stubs.Pdf.Zapisz(info.PlikDocelowy, strony); }
         catch (IOException) { return 5; }
         catch (UnauthorizedAccessException) { return 5; }
         return 0;
