@@ -191,8 +191,9 @@ public sealed class Sesja : IDisposable
         catch (Exception e)
         {
             tr.Rollback();
+            // błąd bazy firmy (reguła enova365): treść i szczegóły bez przedrostków sterownika
             if (e is OdbcException o)
-                throw new EnovaException(o.Errors[0].Message);
+                throw new EnovaException(string.Join(" - ", o.Errors[0].Message.Split(";\n")[0].Replace("ERROR: ", "").Replace("DETAIL: ", "").Split('\n')));
             throw;
         }
         finally { tr = null; }
@@ -219,17 +220,11 @@ public sealed class Sesja : IDisposable
         return cmd.ExecuteNonQuery();
     }
 
-    List<object[]> Wiersze(string sql, params object?[] p)
+    List<object?[]> Wiersze(string sql, params object?[] p)
     {
         using var cmd = Polecenie(sql, p);
-        using var r = cmd.ExecuteReader();
-        var wynik = new List<object[]>();
-        while (r.Read())
-        {
-            var w = new object[r.FieldCount];
-            r.GetValues(w);
-            wynik.Add(w);
-        }
-        return wynik;
+        var t = new System.Data.DataTable();
+        t.Load(cmd.ExecuteReader());
+        return t.Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray).ToList();
     }
 }

@@ -17,6 +17,9 @@ INSERT INTO POLADODATKOWE VALUES (11001, 'USER1', 'Branża', 0);
 INSERT INTO POLADODATKOWE VALUES (11002, 'USER1', 'Kod CN', 2);
 INSERT INTO POLADODATKOWE VALUES (11003, 'USER1', 'Uwagi dla magazynu', 3);
 
+/* identyfikatory nowych konfiguracji eksportu ponad zapisanymi tutaj i w 20_eksport.sql */
+SET GENERATOR EKSPKONF_ID TO 100;
+
 /* konfiguracja importu z enova365: alias ODBC bazy firmy (DSN z stubs/up) i login do niej */
 INSERT INTO KONFIMPORT (IDKONFIMPORT, TYPPROGRAMU, SERWER, LOGIN, HASLO, WERSJAZRODLA) VALUES (110, 11, 'ENOVA', 'enova', 'enova', 0);
 

@@ -20,16 +20,16 @@ public class EksportXLTests
         return xl;
     }
 
-    /// <summary>Kopia konfiguracji eksportu do ERP XL (EKSPKONF 9)</summary>
-    static int Konfiguracja(MilaFenDb db)
+    /// <summary>Kopia konfiguracji eksportu do ERP XL (EKSPKONF 9) lub innej wzorcowej</summary>
+    internal static int Konfiguracja(MilaFenDb db, int wzor = 9)
     {
         var id = db.GEN_ID("EKSPKONF_ID", 1);
         db.ExecuteNonQuery(@"INSERT INTO EKSPKONF (ID, NAZWA, OPCJE, IDSYSTEMOUT, WERSJAZRODLA, SERWER, SCIEZKA, LOGIN, HASLO, WAZNOSC, DODATKOWE)
-            SELECT @ID, NAZWA, OPCJE, IDSYSTEMOUT, WERSJAZRODLA, SERWER, SCIEZKA, LOGIN, HASLO, WAZNOSC, DODATKOWE FROM EKSPKONF WHERE ID = 9", db.P("ID", id));
+            SELECT @ID, NAZWA, OPCJE, IDSYSTEMOUT, WERSJAZRODLA, SERWER, SCIEZKA, LOGIN, HASLO, WAZNOSC, DODATKOWE FROM EKSPKONF WHERE ID = @W", db.P("ID", id), db.P("W", wzor));
         return id;
     }
 
-    static int Zlecenie(MilaFenDb db, int konf, string dodatkowe, DateTime data, params (int Tabela, int Rekord)[] pozycje)
+    internal static int Zlecenie(MilaFenDb db, int konf, string dodatkowe, DateTime data, params (int Tabela, int Rekord)[] pozycje)
     {
         var id = db.GEN_ID("EKSPHEAD_ID", 1);
         db.ExecuteNonQuery("INSERT INTO EKSPHEAD (ID, IDEKSPKONF, DATA, IDOPERATORA, ILOSCPOZYCJI, DODATKOWE) VALUES (@ID, @K, @DATA, 1, @N, @D)",
@@ -40,7 +40,7 @@ public class EksportXLTests
         return id;
     }
 
-    static int Kontrahent(MilaFenDb db, string skrot)
+    internal static int Kontrahent(MilaFenDb db, string skrot)
     {
         var id = db.GEN_ID("KONTRAHENT_ID", 1);
         db.ExecuteNonQuery(@"INSERT INTO KONTRAHENT (ID, SKROTNAZWY, PELNANAZWA, ADRES, KODPOCZTOWY, IDMIASTO, IDKRAJ, PROSTYNIP, FIRMA, IDFORMYPLATNOSCI, IDMANAGERA)
@@ -48,7 +48,7 @@ public class EksportXLTests
         return id;
     }
 
-    static int Towar(MilaFenDb db, string skrot, int idJednostki = 9001, int usuniety = 0)
+    internal static int Towar(MilaFenDb db, string skrot, int idJednostki = 9001, int usuniety = 0)
     {
         var id = db.GEN_ID("TOWARY_ID", 1);
         db.ExecuteNonQuery("INSERT INTO TOWARY (ID, SKROTNAZWY, NAZWA, IDJEDNOSTKI, IDVAT, USUNIETY) VALUES (@ID, @S, @N, @J, 9002, @U)",
@@ -56,7 +56,7 @@ public class EksportXLTests
         return id;
     }
 
-    static int Zamowienie(MilaFenDb db, int kontrahent, params int[] towary)
+    internal static int Zamowienie(MilaFenDb db, int kontrahent, params int[] towary)
     {
         var id = db.GEN_ID("ZAMHEAD_ID", 1);
         db.ExecuteNonQuery(@"INSERT INTO ZAMHEAD (ID, NUMER, NUMERSTR, IDFORMYPLATNOSCI, TERMINPLATNOSCI, TERMINREALIZACJI, DATAWAZNOSCI, IDWALUTY,
@@ -69,7 +69,7 @@ public class EksportXLTests
         return id;
     }
 
-    static string[] Statusy(MilaFenDb db, int eksphead) =>
+    internal static string[] Statusy(MilaFenDb db, int eksphead) =>
         db.GetDataTable("SELECT STATUS || ' ' || STATUSINFO FROM EKSPDETAIL WHERE IDEKSPHEAD = @H ORDER BY ID", out var dt, db.P("H", eksphead)) > 0
             ? dt.Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]).ToArray() : [];
 

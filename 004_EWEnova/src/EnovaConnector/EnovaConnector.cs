@@ -31,24 +31,8 @@ namespace EnovaConnectorLib
 
         public override bool Connect()
         {
-            FKDB = new OdbcDB()
-            {
-                Name = Konfimport.Serwer,
-                User = Konfimport.Login,
-                Pass = Konfimport.Haslo,
-                L = L,
-            };
-
-            try
-            {
-                if (FKDB.Connect()) return Login();
-                return false;
-            }
-            catch (Exception E)
-            {
-                L?.Error("EnovaConnector.Connect: " + E.Message);
-                throw;
-            }
+            FKDB = new OdbcDB() { Name = Konfimport.Serwer, User = Konfimport.Login, Pass = Konfimport.Haslo, L = L };
+            return FKDB.Connect() && Login();
         }
 
         private Assembly resolve(object? sender, ResolveEventArgs? args)
