@@ -2,6 +2,9 @@
    z konfiguracją importu z Optimy (KONFIMPORT 20) i jedno zlecenie czekające na eksport: kontrahent, towar,
    zamówienie (jako RO) i wydruk faktury. Słowniki (szt., 23%, Kraków, Polska) z 20_eksport.sql. */
 
+/* nowe konfiguracje eksportu (kopie w testach) za stałymi ID konfiguracji */
+SELECT GEN_ID(EKSPKONF_ID, 100) FROM RDB$DATABASE;
+
 /* konfiguracja importu z Optimy: alias ODBC bazy firmy Optimy (DSN z stubs/up) i login do niej */
 INSERT INTO KONFIMPORT (IDKONFIMPORT, TYPPROGRAMU, SERWER, LOGIN, HASLO, WERSJAZRODLA) VALUES (20, 2, 'OPTIMA', 'optima', 'optima', 0);
 

@@ -29,7 +29,7 @@ public class EksportXLTests
         return id;
     }
 
-    static int Zlecenie(MilaFenDb db, int konf, string dodatkowe, DateTime data, params (int Tabela, int Rekord)[] pozycje)
+    internal static int Zlecenie(MilaFenDb db, int konf, string dodatkowe, DateTime data, params (int Tabela, int Rekord)[] pozycje)
     {
         var id = db.GEN_ID("EKSPHEAD_ID", 1);
         db.ExecuteNonQuery("INSERT INTO EKSPHEAD (ID, IDEKSPKONF, DATA, IDOPERATORA, ILOSCPOZYCJI, DODATKOWE) VALUES (@ID, @K, @DATA, 1, @N, @D)",
@@ -40,7 +40,7 @@ public class EksportXLTests
         return id;
     }
 
-    static int Kontrahent(MilaFenDb db, string skrot)
+    internal static int Kontrahent(MilaFenDb db, string skrot)
     {
         var id = db.GEN_ID("KONTRAHENT_ID", 1);
         db.ExecuteNonQuery(@"INSERT INTO KONTRAHENT (ID, SKROTNAZWY, PELNANAZWA, ADRES, KODPOCZTOWY, IDMIASTO, IDKRAJ, PROSTYNIP, FIRMA, IDFORMYPLATNOSCI, IDMANAGERA)
@@ -48,7 +48,7 @@ public class EksportXLTests
         return id;
     }
 
-    static int Towar(MilaFenDb db, string skrot, int idJednostki = 9001, int usuniety = 0)
+    internal static int Towar(MilaFenDb db, string skrot, int idJednostki = 9001, int usuniety = 0)
     {
         var id = db.GEN_ID("TOWARY_ID", 1);
         db.ExecuteNonQuery("INSERT INTO TOWARY (ID, SKROTNAZWY, NAZWA, IDJEDNOSTKI, IDVAT, USUNIETY) VALUES (@ID, @S, @N, @J, 9002, @U)",
@@ -56,7 +56,7 @@ public class EksportXLTests
         return id;
     }
 
-    static int Zamowienie(MilaFenDb db, int kontrahent, params int[] towary)
+    internal static int Zamowienie(MilaFenDb db, int kontrahent, params int[] towary)
     {
         var id = db.GEN_ID("ZAMHEAD_ID", 1);
         db.ExecuteNonQuery(@"INSERT INTO ZAMHEAD (ID, NUMER, NUMERSTR, IDFORMYPLATNOSCI, TERMINPLATNOSCI, TERMINREALIZACJI, DATAWAZNOSCI, IDWALUTY,
@@ -69,7 +69,7 @@ public class EksportXLTests
         return id;
     }
 
-    static string[] Statusy(MilaFenDb db, int eksphead) =>
+    internal static string[] Statusy(MilaFenDb db, int eksphead) =>
         db.GetDataTable("SELECT STATUS || ' ' || STATUSINFO FROM EKSPDETAIL WHERE IDEKSPHEAD = @H ORDER BY ID", out var dt, db.P("H", eksphead)) > 0
             ? dt.Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]).ToArray() : [];
 
