@@ -86,16 +86,23 @@ namespace OptimaConnectorLib
 
             try
             {
-                sesja?.Wyloguj();
+                Wyloguj();
             }
             catch (Exception E)
             {
                 L?.Debug($"W czasie zamykania sesji wystąpił błąd: {E.Message}!");
             }
-            sesja = null;
 
             FKDB?.Disconnect();
             FKDB = null;
+        }
+
+        private void Wyloguj()
+        {
+            if (sesja == null) return;
+            L?.Debug($"Zamykanie sesji {sesja.Id} ...");
+            sesja.Wyloguj();
+            sesja = null;
         }
 
         // rekord Optimy: najpierw powiązany w IMPEKSP, potem o kodzie równym skrótowi z MilaFen
