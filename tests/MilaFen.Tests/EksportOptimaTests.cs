@@ -171,7 +171,7 @@ public class EksportOptimaTests
     }
 
     [Fact]
-    public void Kontrahent_ZCentralaITylkoProwadzacyWAktualizacji()
+    public void Aktualizacja_KontrahentTylkoProwadzacyZCentralaITowar()
     {
         var db = Baza.MilaFen();
         var sufiks = db.GEN_ID("KONTRAHENT_ID");
@@ -180,16 +180,23 @@ public class EksportOptimaTests
         db.ExecuteNonQuery("UPDATE KONTRAHENT SET IDCENTRALI = @C WHERE ID = @F", db.P("C", centrala), db.P("F", filia));
         var o = Optima();
         o.ExecuteNonQuery("INSERT INTO CDN.Kontrahenci (Knt_Kod, Knt_Nazwa1, Knt_Opiekun) VALUES (?, 'Nazwa w Optimie', 'JKOW')", o.P("K", $"STARY-{sufiks}"));
+        o.ExecuteNonQuery("INSERT INTO CDN.Towary (Twr_Kod, Twr_Nazwa, Twr_Typ, Twr_JM, Twr_Opis) VALUES (?, 'Nazwa w Optimie', 1, 'szt.', 'opis')", o.P("K", $"STARY-{sufiks}"));
         var stary = Kontrahent(db, $"STARY-{sufiks}");
+        var towar = Towar(db, $"STARY-{sufiks}");
+        db.ExecuteNonQuery("UPDATE TOWARY SET IDRODZAJ = 3 WHERE ID = @T", db.P("T", towar));
 
-        var (kod, _, h) = Eksport(db, "DODAJ_DOSTAWCE=1\r\nKONTRAHENT_AKTUALIZUJ_DANE=1\r\nAKTUALIZUJ_TYLKO_PROWADZACEGO=1", (25, filia), (25, stary));
+        var (kod, _, h) = Eksport(db, "DODAJ_DOSTAWCE=1\r\nKONTRAHENT_AKTUALIZUJ_DANE=1\r\nAKTUALIZUJ_TYLKO_PROWADZACEGO=1\r\n" +
+            "TOWARY_AKTUALIZUJ_DANE=1\r\nTOWAR_OPIS=1\r\nTOWAR_TYP=0", (25, filia), (25, stary), (42, towar));
         Assert.Equal(0, kod);
         var idc = o.GetScalar("SELECT Knt_KntId FROM CDN.Kontrahenci WHERE Knt_Kod = ?", -1, o.P("K", $"CENTRALA-{sufiks}"));
         Assert.Equal(idc, o.GetScalar("SELECT Knt_CentralaId FROM CDN.Kontrahenci WHERE Knt_Kod = ?", -1, o.P("K", $"FILIA-{sufiks}")));
         Assert.Equal($"{idc} CENTRALA-{sufiks}", db.GetScalar("SELECT IDOUT || ' ' || NUMERDOK FROM IMPEKSP WHERE IDTABELI = 25 AND IDLICZ = @K AND IDSYSTEMOUT = 2", "", db.P("K", centrala)));
-        Assert.True(o.GetFirstRow("SELECT Knt_KntId, Knt_Nazwa1, Knt_Opiekun FROM CDN.Kontrahenci WHERE Knt_Kod = ?", out var s, o.P("K", $"STARY-{sufiks}")));
-        Assert.Equal(("Nazwa w Optimie", "ADMIN"), (s.Get<string>("Knt_Nazwa1"), s.Get<string>("Knt_Opiekun")));
-        Assert.Equal($"2 zaktualizowano 'STARY-{sufiks}', id w Optima: {s.Get<int>("Knt_KntId")}", Statusy(db, h)[1]);
+        Assert.True(o.GetFirstRow("SELECT Knt_KntId, Knt_Nazwa1, Knt_Opiekun FROM CDN.Kontrahenci WHERE Knt_Kod = ?", out var k, o.P("K", $"STARY-{sufiks}")));
+        Assert.Equal(("Nazwa w Optimie", "ADMIN"), (k.Get<string>("Knt_Nazwa1"), k.Get<string>("Knt_Opiekun")));
+        Assert.True(o.GetFirstRow("SELECT Twr_TwrId, Twr_Nazwa, Twr_Typ, Twr_Opis FROM CDN.Towary WHERE Twr_Kod = ?", out var t, o.P("K", $"STARY-{sufiks}")));
+        Assert.Equal(($"Towar STARY-{sufiks}", 0, ""), (t.Get<string>("Twr_Nazwa"), t.Get<int>("Twr_Typ"), t.Get<string>("Twr_Opis")));
+        Assert.Equal([$"zaktualizowano 'STARY-{sufiks}', id w Optima: {k.Get<int>("Knt_KntId")}", $"zaktualizowano 'STARY-{sufiks}', id w Optima: {t.Get<int>("Twr_TwrId")}"],
+            Statusy(db, h)[1..].Select(i => i[2..]));
     }
 
     [Fact]
