@@ -3,7 +3,7 @@ using System.Data;
 
 using ZalleVia;
 using ZalleVia.DB;
-using ZalleVia.Utils;
+using static ZalleVia.Utils;
 
 using MilaFenImport;
 

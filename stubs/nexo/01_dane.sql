@@ -1,5 +1,6 @@
--- Stand-in bazy Subiekt nexo: mały zestaw danych przykładowych (3 magazyny, 6 pozycji asortymentu, 5 podmiotów,
--- faktury sprzedaży i zakupu z pozycjami i wpłatami, pro-forma, zamówienie, dokumenty magazynowe WZ, PZ, MM).
+-- Stand-in bazy Subiekt nexo: mały zestaw danych przykładowych (3 magazyny, 8 pozycji asortymentu, 6 podmiotów,
+-- faktury sprzedaży i zakupu z pozycjami i wpłatami, korekta, pro-forma, zamówienie, dokumenty magazynowe WZ, PZ, MM;
+-- symbole dłuższe niż 30 znaków i powtórzenia do testów integracji -test).
 SET search_path = ModelDanychContainer, public;
 
 INSERT INTO Magazyny VALUES (1, 'MAG', 'Magazyn główny'), (2, 'SKLEP', 'Sklep Kraków'), (3, 'SERWIS', 'Magazyn serwisowy');
@@ -16,11 +17,14 @@ INSERT INTO Asortymenty (Id, Symbol, Nazwa, Opis, PKWIU, KodCN, CenaEwidencyjna,
 (3, 'GWOZDZ-50', 'Gwoździe budowlane 50 mm', NULL, '25.93.14.0', '73170080', 7.2, NULL, 'Sprzedaż na wagę', NULL, 2, NULL, false, 3, 1),
 (4, 'PORADNIK', 'Poradnik majsterkowicza', NULL, '58.11.1', '49019900', 30, NULL, NULL, NULL, 2, NULL, false, NULL, 2),
 (5, 'MONTAZ', 'Montaż i uruchomienie', NULL, '33.12.1', NULL, 0, NULL, NULL, NULL, 1, NULL, false, 4, 1),
-(6, 'WIERTLO-8', 'Wiertło do betonu 8 mm (wycofane)', NULL, NULL, NULL, 8, NULL, NULL, NULL, 2, NULL, true, 1, 1);
+(6, 'WIERTLO-8', 'Wiertło do betonu 8 mm (wycofane)', NULL, NULL, NULL, 8, NULL, NULL, NULL, 2, NULL, true, 1, 1),
+(7, 'ZESTAW-WIERTEL-DO-BETONU-SDS-PLUS-5', 'Zestaw wierteł SDS Plus 5 szt.', NULL, NULL, NULL, 40, NULL, NULL, NULL, 2, NULL, false, 1, 1),
+(8, 'ZESTAW-WIERTEL-DO-BETONU-SDS-PLUS-7', 'Zestaw wierteł SDS Plus 7 szt.', NULL, NULL, NULL, 55, NULL, NULL, NULL, 2, NULL, false, 1, 1);
 INSERT INTO AsortymentyHistoria VALUES (1, 'Wkrętarka akumulatorowa 18V', '28.24.11.0'), (2, 'Młotek ślusarski 500 g', '25.73.30.0'),
   (3, 'Gwoździe budowlane 50 mm', '25.93.14.0'), (4, 'Poradnik majsterkowicza', '58.11.1'), (5, 'Montaż i uruchomienie', '33.12.1'),
-  (6, 'Usługa transportowa', '49.41.1');
-INSERT INTO JednostkiMiarAsortymentow VALUES (1, 1, 1), (2, 2, 1), (3, 3, 2), (4, 4, 1), (5, 5, 3), (6, 6, 1);
+  (6, 'Usługa transportowa', '49.41.1'), (7, 'Zestaw wierteł SDS Plus 5 szt.', NULL),
+  (8, 'Zestaw wierteł SDS Plus 7 szt.', NULL);
+INSERT INTO JednostkiMiarAsortymentow VALUES (1, 1, 1), (2, 2, 1), (3, 3, 2), (4, 4, 1), (5, 5, 3), (6, 6, 1), (7, 7, 1), (8, 8, 1);
 INSERT INTO KodyKreskowe VALUES ('5901234123457', 1), ('5901234123464', 2);
 INSERT INTO Cenniki VALUES (1, 'Cennik detaliczny', 1), (2, 'Cennik hurtowy', 2);
 INSERT INTO PozycjeCennika VALUES (1, 1, 399, 250), (1, 2, 349, 250), (2, 1, 39.9, 21.5), (2, 2, 34.9, 21.5), (3, 1, 12, 7.2),
@@ -46,17 +50,18 @@ INSERT INTO ZawartosciDokumentow VALUES (1, decode(
 INSERT INTO Panstwa VALUES (1, 'Polska'), (2, 'Niemcy');
 INSERT INTO Wojewodztwa VALUES (1, 'małopolskie', 1), (2, 'mazowieckie', 1), (3, 'śląskie', 1);
 INSERT INTO ZrodlaPozyskania VALUES (1, 'Targi');
-INSERT INTO Uzytkownicy VALUES (1, 'AN', 'anowak', 'Anna Nowak');
+INSERT INTO Uzytkownicy VALUES (1, 'JK', 'jkowalski', 'Jan Kowalski');
 INSERT INTO Podmioty VALUES
 (1, '1234563218', '123-456-32-18', 'PL1234563218', 'ABC', 'ABC Sp. z o.o.', 2, 7, 'Stały klient', '12 345 67 89', true, 2, 10000, 14, 1),
 (2, NULL, NULL, NULL, 'KOWALSKI', 'Jan Kowalski', 1, 3, NULL, '601 234 567', true, 1, 0, 0, NULL),
-(3, '5252248481', '525-224-84-81', NULL, 'NARZEDZIA-HURT', 'Narzędzia Hurt', 2, 7, 'Dostawca elektronarzędzi', '22 111 22 33', true, NULL, 0, 30, NULL),
+(3, '5252248481', '525-224-84-81', NULL, 'NARZEDZIA-HURT-SPOLKA-AKCYJNA-WARSZAWA', 'Narzędzia Hurt', 2, 7, 'Dostawca elektronarzędzi', '22 111 22 33', true, NULL, 0, 30, NULL),
 (4, '7791011327', '779-101-13-27', NULL, 'STARY', 'Stary Kontrahent', 2, 7, NULL, NULL, false, NULL, 0, 0, NULL),
-(5, '6762461659', '676-246-16-59', NULL, '', 'Moja Firma', 2, 11, NULL, NULL, true, NULL, 0, 0, NULL);
+(5, '6762461659', '676-246-16-59', NULL, '', 'Moja Firma', 2, 11, NULL, NULL, true, NULL, 0, 0, NULL),
+(6, NULL, NULL, NULL, 'Kowalski', 'Anna Kowalska', 1, 3, NULL, NULL, true, NULL, 0, 0, NULL);
 INSERT INTO Firmy VALUES (1, 'ABC Spółka z ograniczoną odpowiedzialnością', '0000123456', '123456785'),
   (3, 'Narzędzia Hurt S.A.', '0000654321', '987654325'), (4, 'Stary Kontrahent s.c.', NULL, NULL), (5, 'Moja Firma Sp. z o.o.', NULL, NULL);
-INSERT INTO Osoby VALUES (2, 'Jan', 'Kowalski', '80010112345');
-INSERT INTO FormyPlatnosci VALUES (1, 'Gotówka'), (2, 'Przelew'), (3, 'Karta płatnicza');
+INSERT INTO Osoby VALUES (2, 'Jan', 'Kowalski', '80010112345'), (6, 'Anna', 'Kowalska', NULL);
+INSERT INTO FormyPlatnosci VALUES (1, 'Gotówka'), (2, 'Przelew'), (3, 'Karta');
 INSERT INTO FormyPlatnosciPodmiotu VALUES (1, 1, 2, 100), (2, 2, 1, 100), (3, 3, 2, 100);
 INSERT INTO Grupy VALUES (1, 'Hurtownie'), (2, 'Klienci detaliczni'), (3, 'Dostawcy');
 INSERT INTO PodmiotGrupa VALUES (1, 1), (2, 2), (3, 3);
@@ -70,10 +75,12 @@ INSERT INTO OpiekunowiePodmiotu VALUES (1, 1);
 INSERT INTO Kontakty VALUES (1, 3, true, 'biuro@abc.example.pl'), (1, 3, false, 'faktury@abc.example.pl'), (1, 4, true, 'www.abc.example.pl'),
   (2, 3, true, 'jan.kowalski@example.pl'), (3, 3, true, 'zamowienia@hurt.example.pl');
 
--- dokumenty: Konfiguracje.TypDokumentu ZK 1, WZ 4, PZ 8, DS 64, DZ 1024, MMW 4096, MMP 8192; ZK z symbolem FP = pro-forma
+-- dokumenty: Konfiguracje.TypDokumentu ZK 1, WZ 4, PZ 8, DS 64, DZ 1024, MMW 4096, MMP 8192; ZK z symbolem FP = pro-forma;
+-- korekta KFS: DS z DokumentKorygowanyId, jej pozycję wskazuje PozycjaKorygujaca_Id pozycji korygowanej
 INSERT INTO KategorieDokumentow VALUES (1), (2), (3);
 INSERT INTO Waluty VALUES (1, 'PLN'), (2, 'EUR');
-INSERT INTO Konfiguracje VALUES (1, 64, 'FS'), (2, 1024, 'FZ'), (3, 1, 'FP'), (4, 1, 'ZK'), (5, 4, 'WZ'), (6, 8, 'PZ'), (7, 4096, 'MMW'), (8, 8192, 'MMP');
+INSERT INTO Konfiguracje VALUES (1, 64, 'FS'), (2, 1024, 'FZ'), (3, 1, 'FP'), (4, 1, 'ZK'), (5, 4, 'WZ'), (6, 8, 'PZ'), (7, 4096, 'MMW'), (8, 8192, 'MMP'),
+  (9, 64, 'KFS');
 INSERT INTO AdresHistorie VALUES (1, 1), (2, 2), (3, 3);
 INSERT INTO PodmiotHistorie VALUES (1, 'ABC Spółka z ograniczoną odpowiedzialnością', 'ABC Sp. z o.o.', '1234563218'),
   (2, '', 'Jan Kowalski', NULL), (3, 'Narzędzia Hurt S.A.', 'Narzędzia Hurt', '5252248481');
@@ -81,16 +88,17 @@ INSERT INTO Dokumenty (Id, Symbol, NumerWewnetrzny_Numer, NumerWewnetrzny_PelnaS
   DataWprowadzenia, DataSprzedazy, Wartosc_NettoPrzedRabatem, SumaRabatuNetto, Wartosc_NettoPoRabacie, Wartosc_VatPoRabacie,
   Wartosc_BruttoPoRabacie, Wystawil, Odebral, Uwagi, MagazynId, PodmiotId, KategoriaDokumentuId, Dokument_Waluta_Id,
   KonfiguracjaId, AdresKontrahentaId, PodmiotWybranyId, FormaPlatnosciId, DokumentMMW_MagazynDocelowyId,
-  DokumentMagazynowy_DokumentZrodlowyId) VALUES
-(1, 'FS', 1, 'FS 1/2026', 'ZK 1/2026', '2026-11-03 10:15', '2026-11-03', 923, 34.9, 888.1, 204.26, 1092.36, 'Anna Nowak', 'Piotr Zieliński', 'Dostawa kurierem', 1, 1, 1, 1, 1, 1, 1, 2, NULL, NULL),
-(2, 'FS', 2, 'FS 2/2026', NULL, '2026-11-05 12:40', '2026-11-05', 104.9, 0, 104.9, 17.38, 122.28, 'Anna Nowak', 'Jan Kowalski', NULL, 1, 2, 1, 1, 1, 2, 2, 3, NULL, NULL),
-(3, 'FZ', 1, 'FZ 1/2026', 'FV/2026/11/0042', '2026-11-02 09:00', '2026-11-02', 2860, 0, 2860, 657.8, 3517.8, 'Anna Nowak', NULL, NULL, 1, 3, 2, 1, 2, 3, 3, 2, NULL, NULL),
-(4, 'FP', 1, 'FP 1/2026', NULL, '2026-11-20 14:00', '2026-11-20', 349, 0, 349, 80.27, 429.27, 'Anna Nowak', NULL, 'Oferta ważna 14 dni', 1, 1, 3, 1, 3, 1, 1, 2, NULL, NULL),
-(5, 'ZK', 1, 'ZK 1/2026', NULL, '2026-11-01 08:30', NULL, 349, 0, 349, 80.27, 429.27, 'Anna Nowak', NULL, NULL, 1, 1, 3, 1, 4, 1, 1, NULL, NULL, NULL),
-(6, 'WZ', 1, 'WZ 1/2026', NULL, '2026-11-03 10:20', NULL, 803, 34.9, 768.1, 176.66, 944.76, 'Anna Nowak', 'Piotr Zieliński', NULL, 1, 1, 1, 1, 5, NULL, NULL, NULL, NULL, 1),
-(7, 'PZ', 1, 'PZ 1/2026', NULL, '2026-11-02 09:10', NULL, 2860, 0, 2860, 657.8, 3517.8, 'Anna Nowak', NULL, NULL, 1, 3, 2, 1, 6, NULL, NULL, NULL, NULL, 3),
-(8, 'MMW', 1, 'MMW 1/2026', NULL, '2026-11-12 16:00', NULL, 965, 0, 965, 0, 965, 'Anna Nowak', NULL, 'Uzupełnienie sklepu', 1, NULL, 3, 1, 7, NULL, NULL, NULL, 2, NULL),
-(9, 'MMP', 1, 'MMP 1/2026', NULL, '2026-11-12 16:05', NULL, 965, 0, 965, 0, 965, 'Anna Nowak', NULL, 'Uzupełnienie sklepu', 2, NULL, 3, 1, 8, NULL, NULL, NULL, NULL, NULL);
+  DokumentMagazynowy_DokumentZrodlowyId, DokumentKorygowanyId) VALUES
+(1, 'FS', 1, 'FS 1/2026', 'ZK 1/2026', '2026-11-03 10:15', '2026-11-03', 923, 34.9, 888.1, 204.26, 1092.36, 'Anna Nowak', 'Piotr Zieliński', 'Dostawa kurierem', 1, 1, 1, 1, 1, 1, 1, 2, NULL, NULL, NULL),
+(2, 'FS', 2, 'FS 2/2026', NULL, '2026-11-05 12:40', '2026-11-05', 104.9, 0, 104.9, 17.38, 122.28, 'Anna Nowak', 'Jan Kowalski', NULL, 1, 2, 1, 1, 1, 2, 2, 3, NULL, NULL, NULL),
+(3, 'FZ', 1, 'FZ 1/2026', 'FV/2026/11/0042', '2026-11-02 09:00', '2026-11-02', 2860, 0, 2860, 657.8, 3517.8, 'Anna Nowak', NULL, NULL, 1, 3, 2, 1, 2, 3, 3, 2, NULL, NULL, NULL),
+(4, 'FP', 1, 'FP 1/2026', NULL, '2026-11-20 14:00', '2026-11-20', 349, 0, 349, 80.27, 429.27, 'Anna Nowak', NULL, 'Oferta ważna 14 dni', 1, 1, 3, 1, 3, 1, 1, 2, NULL, NULL, NULL),
+(5, 'ZK', 1, 'ZK 1/2026', NULL, '2026-11-01 08:30', NULL, 349, 0, 349, 80.27, 429.27, 'Anna Nowak', NULL, NULL, 1, 1, 3, 1, 4, 1, 1, NULL, NULL, NULL, NULL),
+(6, 'WZ', 1, 'WZ 1/2026', NULL, '2026-11-03 10:20', NULL, 803, 34.9, 768.1, 176.66, 944.76, 'Anna Nowak', 'Piotr Zieliński', NULL, 1, 1, 1, 1, 5, NULL, NULL, NULL, NULL, 1, NULL),
+(7, 'PZ', 1, 'PZ 1/2026', NULL, '2026-11-02 09:10', NULL, 2860, 0, 2860, 657.8, 3517.8, 'Anna Nowak', NULL, NULL, 1, 3, 2, 1, 6, NULL, NULL, NULL, NULL, 3, NULL),
+(8, 'MMW', 1, 'MMW 1/2026', NULL, '2026-11-12 16:00', NULL, 965, 0, 965, 0, 965, 'Anna Nowak', NULL, 'Uzupełnienie sklepu', 1, NULL, 3, 1, 7, NULL, NULL, NULL, 2, NULL, NULL),
+(9, 'MMP', 1, 'MMP 1/2026', NULL, '2026-11-12 16:05', NULL, 965, 0, 965, 0, 965, 'Anna Nowak', NULL, 'Uzupełnienie sklepu', 2, NULL, 3, 1, 8, NULL, NULL, NULL, NULL, NULL, NULL),
+(10, 'KFS', 1, 'KFS 1/2026', NULL, '2026-11-06 11:00', '2026-11-03', -21, 0, -21, -4.83, -25.83, 'Anna Nowak', NULL, 'Zwrot 2 kg gwoździ', 1, 1, 1, 1, 9, 1, 1, 2, NULL, NULL, 1);
 INSERT INTO PlatnosciDokumentow VALUES (1, 1, 2, '2026-11-17'), (2, 2, 3, '2026-11-05'), (3, 3, 2, '2026-12-02'), (4, 4, 2, '2026-12-04');
 INSERT INTO DokumentyElektroniczne VALUES (1, '1234563218-20261103-0A1B2C3D4E5F-7A'), (2, '1234563218-20261105-1B2C3D4E5F6A-3C');
 
@@ -115,7 +123,10 @@ INSERT INTO PozycjeDokumentu (Id, Dokument_Id, LP, Ilosc, Opis, AsortymentAktual
 (81, 8, 1, 3, NULL, 1, 1, 1, 250, 250, 4, 0, 750, 750, 1, 1),
 (82, 8, 2, 10, NULL, 2, 2, 1, 21.5, 21.5, 4, 0, 215, 215, 2, 1),
 (91, 9, 1, 3, NULL, 1, 1, 2, 250, 250, 4, 0, 750, 750, 1, 1),
-(92, 9, 2, 10, NULL, 2, 2, 2, 21.5, 21.5, 4, 0, 215, 215, 2, 1);
+(92, 9, 2, 10, NULL, 2, 2, 2, 21.5, 21.5, 4, 0, 215, 215, 2, 1),
+(101, 10, 1, 8, NULL, 3, 3, 1, 7.2, 10.5, 4, 0, 84, 84, 3, 1);
+-- pozycja 12 (FS 1/2026) skorygowana pozycją 101 (KFS 1/2026): 10 -> 8 kg
+UPDATE PozycjeDokumentu SET PozycjaKorygujaca_Id = 101 WHERE Id = 12;
 
 -- rozrachunki dokumentów (1-3) i wpłat (11, 12) powiązane rozliczeniami
 INSERT INTO Rozrachunki VALUES (1, 1, 1092.36, 592.36, '2026-11-03', 'FS 1/2026', NULL), (2, 2, 122.28, 0, '2026-11-05', 'FS 2/2026', NULL),

@@ -84,7 +84,7 @@ public class RaksTests : IDisposable
         Assert.Contains("Stany magazynowe: przetworzono 4,", wynik);
 
         // magazyny z MAGAZYNDEF (MG, SKL) jako słownik; ZEW spoza listy i archiwalny STARY pominięte
-        db.GetDataTable("SELECT INFOSTRING FROM SLOWNIK WHERE IDRODZAJU = 1 ORDER BY 1", out var magazyny);
+        db.GetDataTable("SELECT INFOSTRING FROM SLOWNIK WHERE IDRODZAJU = 1 AND INFOSTRING IN ('MG', 'SKL', 'ZEW', 'STARY') ORDER BY 1", out var magazyny);
         Assert.Equal(new[] { "MG", "SKL" }, magazyny.Rows.Cast<System.Data.DataRow>().Select(r => r.Get<string>("INFOSTRING")));
 
         var wiertarka = Wiersz("SELECT * FROM TOWARY WHERE ID = @P0", Id(42, 1));

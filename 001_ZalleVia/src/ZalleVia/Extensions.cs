@@ -156,4 +156,10 @@ public static class Extensions
     public static string ToRtf(this string s) =>
         @"{\rtf1\ansi\ansicpg1250\deff0{\fonttbl{\f0 Arial;}}\f0 " +
         (s ?? "").Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}").Replace("\r\n", "\n").Replace("\n", "\\par ") + "}";
+
+    // --- IWSubiektNexo ---
+    /// <summary>
+    /// Czy tekst jest niepusty i składa się z samych cyfr (null = nie)
+    /// </summary>
+    public static bool IsDigitsOnly(this string? s) => !string.IsNullOrEmpty(s) && s.All(char.IsAsciiDigit);
 }
