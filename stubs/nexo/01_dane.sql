@@ -76,7 +76,8 @@ INSERT INTO Kontakty VALUES (1, 3, true, 'biuro@abc.example.pl'), (1, 3, false, 
   (2, 3, true, 'jan.kowalski@example.pl'), (3, 3, true, 'zamowienia@hurt.example.pl');
 
 -- dokumenty: Konfiguracje.TypDokumentu ZK 1, WZ 4, PZ 8, DS 64, DZ 1024, MMW 4096, MMP 8192; ZK z symbolem FP = pro-forma;
--- korekta KFS: DS z DokumentKorygowanyId, jej pozycję wskazuje PozycjaKorygujaca_Id pozycji korygowanej
+-- korekta KFS: DS z DokumentKorygowanyId, jej pozycję wskazuje PozycjaKorygujaca_Id pozycji korygowanej;
+-- FS 3/2026 bez podmiotu (sprzedaż detaliczna: w MilaFen na kontrahenta dla paragonów KONFIMPORT.NAZWASKROTKON)
 INSERT INTO KategorieDokumentow VALUES (1), (2), (3);
 INSERT INTO Waluty VALUES (1, 'PLN'), (2, 'EUR');
 INSERT INTO Konfiguracje VALUES (1, 64, 'FS'), (2, 1024, 'FZ'), (3, 1, 'FP'), (4, 1, 'ZK'), (5, 4, 'WZ'), (6, 8, 'PZ'), (7, 4096, 'MMW'), (8, 8192, 'MMP'),
@@ -98,7 +99,8 @@ INSERT INTO Dokumenty (Id, Symbol, NumerWewnetrzny_Numer, NumerWewnetrzny_PelnaS
 (7, 'PZ', 1, 'PZ 1/2026', NULL, '2026-11-02 09:10', NULL, 2860, 0, 2860, 657.8, 3517.8, 'Anna Nowak', NULL, NULL, 1, 3, 2, 1, 6, NULL, NULL, NULL, NULL, 3, NULL),
 (8, 'MMW', 1, 'MMW 1/2026', NULL, '2026-11-12 16:00', NULL, 965, 0, 965, 0, 965, 'Anna Nowak', NULL, 'Uzupełnienie sklepu', 1, NULL, 3, 1, 7, NULL, NULL, NULL, 2, NULL, NULL),
 (9, 'MMP', 1, 'MMP 1/2026', NULL, '2026-11-12 16:05', NULL, 965, 0, 965, 0, 965, 'Anna Nowak', NULL, 'Uzupełnienie sklepu', 2, NULL, 3, 1, 8, NULL, NULL, NULL, NULL, NULL, NULL),
-(10, 'KFS', 1, 'KFS 1/2026', NULL, '2026-11-06 11:00', '2026-11-03', -21, 0, -21, -4.83, -25.83, 'Anna Nowak', NULL, 'Zwrot 2 kg gwoździ', 1, 1, 1, 1, 9, 1, 1, 2, NULL, NULL, 1);
+(10, 'KFS', 1, 'KFS 1/2026', NULL, '2026-11-06 11:00', '2026-11-03', -21, 0, -21, -4.83, -25.83, 'Anna Nowak', NULL, 'Zwrot 2 kg gwoździ', 1, 1, 1, 1, 9, 1, 1, 2, NULL, NULL, 1),
+(11, 'FS', 3, 'FS 3/2026', NULL, '2026-11-07 09:30', '2026-11-07', 39.9, 0, 39.9, 9.18, 49.08, 'Anna Nowak', NULL, NULL, 1, NULL, 1, 1, 1, NULL, NULL, 1, NULL, NULL, NULL);
 INSERT INTO PlatnosciDokumentow VALUES (1, 1, 2, '2026-11-17'), (2, 2, 3, '2026-11-05'), (3, 3, 2, '2026-12-02'), (4, 4, 2, '2026-12-04');
 INSERT INTO DokumentyElektroniczne VALUES (1, '1234563218-20261103-0A1B2C3D4E5F-7A'), (2, '1234563218-20261105-1B2C3D4E5F6A-3C');
 
@@ -124,7 +126,8 @@ INSERT INTO PozycjeDokumentu (Id, Dokument_Id, LP, Ilosc, Opis, AsortymentAktual
 (82, 8, 2, 10, NULL, 2, 2, 1, 21.5, 21.5, 4, 0, 215, 215, 2, 1),
 (91, 9, 1, 3, NULL, 1, 1, 2, 250, 250, 4, 0, 750, 750, 1, 1),
 (92, 9, 2, 10, NULL, 2, 2, 2, 21.5, 21.5, 4, 0, 215, 215, 2, 1),
-(101, 10, 1, 8, NULL, 3, 3, 1, 7.2, 10.5, 4, 0, 84, 84, 3, 1);
+(101, 10, 1, 8, NULL, 3, 3, 1, 7.2, 10.5, 4, 0, 84, 84, 3, 1),
+(111, 11, 1, 1, NULL, 2, 2, 1, 21.5, 39.9, 4, 0, 39.9, 39.9, 2, 1);
 -- pozycja 12 (FS 1/2026) skorygowana pozycją 101 (KFS 1/2026): 10 -> 8 kg
 UPDATE PozycjeDokumentu SET PozycjaKorygujaca_Id = 101 WHERE Id = 12;
 

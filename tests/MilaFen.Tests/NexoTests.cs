@@ -72,8 +72,8 @@ public class NexoTests : IDisposable
         Assert.Contains("Stany magazynowe: przetworzono 6,", wynik);
 
         var wkretarka = Wiersz("TOWARY", Id(42, 1));
-        Assert.Equal(["WKR-18V", "5901234123457", "Wkrętarka akumulatorowa 18V", "28.24.11.0", 399m, 349m, 250m, 15m],
-            Kolumny(wkretarka, "SKROTNAZWY", "KOD", "NAZWA", "SWW", "CENA0", "CENA1", "CENAZAKUPU", "ILOSC"));
+        Assert.Equal(["WKR-18V", "5901234123457", "Wkrętarka akumulatorowa 18V", "28.24.11.0", "Wkrętarka z dwoma akumulatorami", 399m, 349m, 250m, 15m],
+            Kolumny(wkretarka, "SKROTNAZWY", "KOD", "NAZWA", "SWW", "MODYFIKATOR", "CENA0", "CENA1", "CENAZAKUPU", "ILOSC"));
         Assert.Equal(["23 %", "szt.", "Elektronarzędzia"], new[] { "IDVAT", "IDJEDNOSTKI", "IDGRUPYTOWAROWEJ" }.Select(k => Slownik(wkretarka[k])));
         var zdjecie = wkretarka.Get<byte[]>("ZDJECIE");
         Assert.Equal((401, 0xFF, 0xD8), (zdjecie.Length, zdjecie[0], zdjecie[1])); // JPEG z nexo
@@ -109,8 +109,8 @@ public class NexoTests : IDisposable
     public void Import_FakturyPozycjeIWplaty()
     {
         var wynik = Import().Output;
-        Assert.Contains("Faktury: przetworzono 5,", wynik); // FS, FS, FZ, FP, KFS; bez zamówienia ZK
-        Assert.Contains("Pozycje faktur: przetworzono 10,", wynik);
+        Assert.Contains("Faktury: przetworzono 6,", wynik); // FS 1-3, FZ, FP, KFS; bez zamówienia ZK
+        Assert.Contains("Pozycje faktur: przetworzono 11,", wynik);
         Assert.Contains("Wpłaty: przetworzono 2,", wynik);
 
         var fs = Wiersz("FAKHEAD", Id(4, 1));
@@ -135,6 +135,7 @@ public class NexoTests : IDisposable
         Assert.Equal(fs["ID"], korekta["IDKORYGOWANEJ"]);
         Assert.Equal(-2m, db.GetScalar("SELECT ILOSC FROM FAKDETAIL WHERE IDFAKHEAD = @F", 0m, db.P("F", korekta["ID"])));
         Assert.Equal(-1, Id(4, 5)); // zamówienie
+        Assert.Equal(db.GetScalar("SELECT ID FROM KONTRAHENT WHERE SKROTNAZWY = 'KLIENT DETALICZNY'", 0), Wiersz("FAKHEAD", Id(4, 11)).Get<int>("IDKONTRAHENTA"));
     }
 
     [Fact]
@@ -170,8 +171,8 @@ public class NexoTests : IDisposable
         try
         {
             var wynik = Import().Output;
-            Assert.Contains("Faktury: przetworzono 4,", wynik);
-            Assert.Contains("Pozycje faktur: przetworzono 9,", wynik);
+            Assert.Contains("Faktury: przetworzono 5,", wynik);
+            Assert.Contains("Pozycje faktur: przetworzono 10,", wynik);
             Assert.Matches(@"Usuwanie faktur: przetworzono \d+, usunięto 1,", wynik);
             Assert.Equal(-1, Id(4, 4));
             Assert.Equal(0, Ile("SELECT COUNT(*) FROM FAKHEAD WHERE ID = @P", fp));
@@ -259,7 +260,7 @@ public class NexoTests : IDisposable
                 INSERT INTO MDC.Rozliczenia VALUES ({n});
                 INSERT INTO MDC.PozycjeRozliczen VALUES ({n}, 60, {n}, {n}), ({n1}, 60, {n}, {n1})");
             var wynik = Import().Output;
-            Assert.Contains("Faktury: przetworzono 5,", wynik);
+            Assert.Contains("Faktury: przetworzono 6,", wynik);
             Assert.Contains("Wpłaty: przetworzono 3,", wynik);
             Assert.Equal(60m, Wiersz("FAKHEAD", faktura).Get<decimal>("WPLATA"));
             db.GetFirstRow("SELECT * FROM FAKWPLATY WHERE IDFAKHEAD = @F", out var wplata, db.P("F", faktura));
