@@ -104,7 +104,7 @@ public class EksportEnovaTests
         Assert.Equal(("ZO Zatwierdzony MAG JKOWALSKI pilne", 135m), (dok.Get<string>("Dane"), dok.Get<decimal>("Wartosc")));
 
         int[] ids = [.. new[] { $"MYSZ-{sufiks}", $"PODKLADKA-{sufiks}" }.Select(t => e.GetScalar("SELECT ID FROM Towary WHERE Kod = ?", -1, e.P("K", t)))];
-        db.GetDataTable("SELECT IDTABELI || ' ' || IDOUT || ' ' || NUMERDOK FROM IMPEKSP WHERE IDSYSTEMOUT = 11 AND IDLICZ IN (@K, @P, @S1, @S2) ORDER BY IDTABELI, IDLICZ",
+        db.GetDataTable("SELECT IDTABELI || ' ' || IDOUT || ' ' || NUMERDOK FROM IMPEKSP WHERE IDSYSTEMOUT = 11 AND (IDTABELI = 25 AND IDLICZ = @K OR IDTABELI = 42 AND IDLICZ IN (@P, @S1, @S2)) ORDER BY IDTABELI, IDLICZ",
             out var dt, db.P("K", k), db.P("P", p), db.P("S1", s1), db.P("S2", s2));
         Assert.Equal([$"25 {idk} NOWY-{sufiks}", $"42 {ids[0]} MYSZ-{sufiks}", $"42 {ids[1]} PODKLADKA-{sufiks}", $"42 {idp} ZESTAW-{sufiks}"],
             dt.Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
