@@ -13,12 +13,6 @@ namespace MilaFenImport
         protected int cnt;
         protected ILogger L;
         protected bool bzmoff;
-        protected string summary = "";
-
-        /// <summary>
-        /// Zapis podsumowania kroku (nazwa, liczba przetworzonych, podsumowanie) do dziennika zadania wsadowego (ZWLOG)
-        /// </summary>
-        public static Action<string, int, string> Zwlog;
 
         protected abstract void DoLogHeader();
         protected abstract void DoLogSummary();
@@ -37,7 +31,7 @@ namespace MilaFenImport
         }
 
         public void LogHeader() { if (!silent) DoLogHeader(); }
-        public void LogSummary() { if (!silent) { DoLogSummary(); DoLogTime(); Zwlog?.Invoke(name, cnt, summary); } }
+        public void LogSummary() { if (!silent) { DoLogSummary(); DoLogTime(); } }
 
         private void DoLogTime()
         {
@@ -82,7 +76,7 @@ namespace MilaFenImport
 
         protected override void DoLogSummary()
         {
-            L?.InfoOrError(summary = $"{name}: przetworzono {cnt}, dodano {dod}, zaaktualizowano {akt}, brak zmian {bzm}, usunięto {del}, błędy {err}", err > 0);
+            L?.InfoOrError($"{name}: przetworzono {cnt}, dodano {dod}, zaaktualizowano {akt}, brak zmian {bzm}, usunięto {del}, błędy {err}", err > 0);
         }
     }
 
@@ -109,7 +103,7 @@ namespace MilaFenImport
 
         protected override void DoLogSummary()
         {
-            L?.Info(summary = $"{name}: przetworzono {cnt}, zaarchiwizowano {arc}, brak zmian {bzm}");
+            L?.Info($"{name}: przetworzono {cnt}, zaarchiwizowano {arc}, brak zmian {bzm}");
         }
 
         protected override void DoLogHeader()
@@ -153,7 +147,7 @@ namespace MilaFenImport
 
         protected override void DoLogSummary()
         {
-            L?.Info(summary = $"{name}: przetworzono {cnt}, usunięto {del}, brak zmian {bzm}");
+            L?.Info($"{name}: przetworzono {cnt}, usunięto {del}, brak zmian {bzm}");
         }
 
         protected override void DoLogHeader()
@@ -194,7 +188,7 @@ namespace MilaFenImport
 
         protected override void DoLogSummary()
         {
-            L?.InfoOrError(summary = $"{name}: przetworzono {cnt}, dodano {dod}, zaaktualizowano {akt}, brak zmian {bzm}, błędy {err}", err > 0);
+            L?.InfoOrError($"{name}: przetworzono {cnt}, dodano {dod}, zaaktualizowano {akt}, brak zmian {bzm}, błędy {err}", err > 0);
         }
     }
 

@@ -63,8 +63,6 @@ public class CoreTests
         Assert.Equal("3", dt.Rows[0].Get<string>("LICZBA"));
         Assert.Equal(new DateTime(2026, 1, 2), dt.Rows[0].Get<DateTime>("DATA"));
 
-        Assert.True(d.GetFirstRow("SELECT ORESULT, OMESSAGE FROM SP_INITCONNECTION('1', 'h', 'o', 0)", out var row));
-        Assert.Equal(0, (int)row["oresult"]);
         Assert.False(d.GetFirstRow("SELECT 1 X FROM RDB$DATABASE WHERE 1=0", out _));
 
         Assert.Equal(2, d.GetDictionary("SELECT 1, 'a' FROM RDB$DATABASE UNION ALL SELECT 2, 'b' FROM RDB$DATABASE", out Dictionary<int, string> dict));

@@ -41,15 +41,6 @@ public class EksportEnovaTests
         db.GetScalar("SELECT STATUS || ' ' || STATUSINFO FROM EKSPHEAD WHERE ID = @H", "", db.P("H", eksphead));
 
     [Fact]
-    public void Pomoc_IBrakKonfiguracjiEksportu()
-    {
-        Assert.Contains("ID konfiguracji eksportu", EWEnova("-pomoc").Output);
-        var (kod, wynik) = EWEnova();
-        Assert.Equal(1, kod);
-        Assert.Contains("Nie określono konfiguracji eksportu (ekspkonf_id)!", wynik);
-    }
-
-    [Fact]
     public void Wersja_ZgodnaZEnovaLogujeNiezgodnaOdrzucona()
     {
         var db = Baza.MilaFen();

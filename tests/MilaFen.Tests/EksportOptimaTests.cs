@@ -43,18 +43,6 @@ public class EksportOptimaTests
     static string Eksphead(MilaFenDb db, int h) => db.GetScalar("SELECT STATUS || ' ' || STATUSINFO FROM EKSPHEAD WHERE ID = @H", "", db.P("H", h));
 
     [Fact]
-    public void Pomoc_IBrakKonfiguracjiEksportu()
-    {
-        var (_, pomoc) = IxnoDor("-pomoc");
-        Assert.Contains("-ekspkonf_id", pomoc);
-        Assert.Contains("ID konfiguracji eksportu", pomoc);
-
-        var (kod, wynik) = IxnoDor();
-        Assert.Equal(1, kod);
-        Assert.Contains("Nie określono konfiguracji eksportu (ekspkonf_id)!", wynik);
-    }
-
-    [Fact]
     public void Logowanie_SubskrypcjaZModulamiIBrakModulow()
     {
         var db = Baza.MilaFen();

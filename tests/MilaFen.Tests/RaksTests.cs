@@ -243,17 +243,12 @@ public class RaksTests : IDisposable
     }
 
     [Fact]
-    public void ZadanieWsadowe_PostepZwlogIBlokada()
+    public void ZadanieWsadowe_PostepIBlokada()
     {
         db.ExecuteNonQuery("UPDATE ZWZADANIA SET POSTEP = 0 WHERE ID = 1");
-        db.ExecuteNonQuery("DELETE FROM ZWLOG WHERE IDZADANIA = 1");
         Assert.Equal(0, Import("-zwzadania_id=1").ExitCode);
 
         Assert.True(db.GetScalar("SELECT POSTEP FROM ZWZADANIA WHERE ID = 1", 0) > 0);
-        var zwlog = Wiersz("SELECT * FROM ZWLOG WHERE IDZADANIA = 1 AND INFO = 'Faktury'");
-        Assert.Equal(5, zwlog.Get<int>("PARAM1"));
-        Assert.StartsWith("Faktury: przetworzono 5,", zwlog.Get<string>("INFOFUL"));
-        Assert.Equal(14, db.GetScalar("SELECT COUNT(*) FROM ZWLOG WHERE IDZADANIA = 1", 0));
         Assert.Equal(0, db.GetScalar("SELECT COUNT(*) FROM BLOKADY WHERE TYPOBIEKTU = 1000 AND IDOBIEKTU = 10", -1));
     }
 

@@ -106,7 +106,6 @@ namespace MilaFenImport
                 L.Error("Procedura '" + BeforeAfterImport.C_BEFORE + "' zwrócila wartość oznaczającą wyłączenie importu!");
                 return;
             }
-            Stat.Zwlog = (info, ile, opis) => ZwlogSave(info, null, ile, 8, opis);
             if (!BeginLock(1000, idKonfimport))
             {
                 return;
