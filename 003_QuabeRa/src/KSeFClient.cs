@@ -223,7 +223,8 @@ namespace QuabeRa
                     foreach (var invoice in invoicesArray)
                     {
                       last = MapToKsef(invoice);
-                      totalInvoices.Add(last);
+                      if (!totalInvoices.Exists(k => k.Numerksef == last.Numerksef)) // po przesunięciu 'from' ostatni dokument wraca w wynikach
+                        totalInvoices.Add(last);
                     }
 
                     if (!hasMore)
@@ -769,7 +770,7 @@ namespace QuabeRa
                 {
                   this.details = xdetails[0].GetString();
                 }
-                catch { }
+                catch { this.details = string.Empty; }
               }
               switch (this.code)
               {

@@ -92,7 +92,7 @@ namespace EWXL
                     id = XL.GetIdKontrahentaWgNIP(prostynip);
                 }
             }
-            if (id >= 0)
+            if (id > 0)
             {
                 kod = XL.GetAkronimKontrahenta(id);
                 return true;
@@ -149,7 +149,7 @@ namespace EWXL
                 var imp = Array.Find(t.Impeksp, i => i.Idsystemout == 9 && i.Wersjazrodla == Ekspkonf.Wersjazrodla);
                 id = imp?.Idout.ToIntDef(-1) ?? -1;
             }
-            if (id >= 0)
+            if (id > 0)
             {
                 kod = XL.GetKodTowaru(id);
                 return true;
@@ -177,6 +177,11 @@ namespace EWXL
         public override bool SprawdzZamowienie(Zamhead? z, out string err)
         {
             err = "";
+            if (z == null)
+            {
+                err = "nieokreślone zamówienie!";
+                return false;
+            }
             // kontrahent
             if (!SprawdzKontrahenta(z.Kontrahent, out err))
                 return false;

@@ -459,7 +459,7 @@ namespace IWSubiektNexo
 
       if (idDokumentu <= 0)
       {
-        ((ImportStat)s).Add(6, -1, r.Get<int>("ID"), numer, 80);
+        ((ImportStat)s).Add(6, -1, r.Get<int>("IDHEAD"), numer, 80);
         return;
       }
 
@@ -758,8 +758,8 @@ END * COALESCE(KWD.Kurs, 1.0) / COALESCE(KWD.LiczbaJednostek, 1), 2) CENANETTO,
 ROUND(CASE PD.Cena_RodzajRabatu
   WHEN 1 THEN PD.Cena_RabatWartosc
   WHEN 2 THEN PD.Cena_RabatWartosc
-  WHEN 3 THEN PD.Cena_RabatWartosc / PD.Ilosc
-  WHEN 4 THEN (PD.Wartosc_NettoPrzedRabatem - PD.Wartosc_NettoPoRabacie) / PD.Ilosc
+  WHEN 3 THEN PD.Cena_RabatWartosc / NULLIF(PD.Ilosc, 0)
+  WHEN 4 THEN (PD.Wartosc_NettoPrzedRabatem - PD.Wartosc_NettoPoRabacie) / NULLIF(PD.Ilosc, 0)
 END * COALESCE(KWD.Kurs, 1.0) / COALESCE(KWD.LiczbaJednostek, 1), 2) RABATNETTO
 FROM ModelDanychContainer.PozycjeDokumentu PD
 JOIN ModelDanychContainer.Dokumenty D ON D.ID = PD.Dokument_Id
@@ -881,8 +881,8 @@ END * COALESCE(KWD.Kurs, 1.0) / COALESCE(KWD.LiczbaJednostek, 1), 2) CENANETTO,
 ROUND(CASE PD.Cena_RodzajRabatu
   WHEN 1 THEN PD.Cena_RabatWartosc
   WHEN 2 THEN PD.Cena_RabatWartosc
-  WHEN 3 THEN PD.Cena_RabatWartosc / PD.Ilosc
-  WHEN 4 THEN (PD.Wartosc_NettoPrzedRabatem - PD.Wartosc_NettoPoRabacie) / PD.Ilosc
+  WHEN 3 THEN PD.Cena_RabatWartosc / NULLIF(PD.Ilosc, 0)
+  WHEN 4 THEN (PD.Wartosc_NettoPrzedRabatem - PD.Wartosc_NettoPoRabacie) / NULLIF(PD.Ilosc, 0)
 END * COALESCE(KWD.Kurs, 1.0) / COALESCE(KWD.LiczbaJednostek, 1), 2) RABATNETTO
 FROM ModelDanychContainer.PozycjeDokumentu PD
 JOIN ModelDanychContainer.Dokumenty D ON D.ID = PD.Dokument_Id

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Data;
+using System.Text;
 using JalmeTia;
 using ZalleVia;
 using ZalleVia.Entities;
@@ -130,6 +131,13 @@ public class CoreTests
         Assert.Equal("T_ENCJA2", d.GetDbEntity<ParametrRow>(e.Id).Name);
         Assert.Equal("T_ENCJA3", d.GetDbEntity<ParametrRow>(e.Id + 100000).Name);
         Assert.Throws<InvalidOperationException>(() => new ParametrRow().SaveUpsert(d, null));
+
+        // nieudane wstawienie: encja bez wygenerowanego ID, ponowny zapis wstawia wiersz
+        var bledny = new ParametrRow { Name = new string('X', 81), Idoperatora = -1, Idrepkopie = -1 };
+        Assert.ThrowsAny<Exception>(() => bledny.Save(d));
+        bledny.Name = "T_ENCJA4";
+        bledny.Save(d);
+        Assert.Equal("T_ENCJA4", d.GetDbEntity<ParametrRow>(bledny.Id).Name);
     }
 
     [Fact]
@@ -147,6 +155,15 @@ public class CoreTests
         Assert.Equal(false, new Parametry(d).GetValue(null, "C_KNF_GONETUPDATE_APLIKACJA"));
         Assert.Equal(100, new Parametry(d).GetValue(null, "C_KNF_KORESPONDENCJA_SMS_LIMIT"));
         Assert.Throws<KeyNotFoundException>(() => new Parametry(d).GetValue(null, "C_BRAK"));
+
+        // wiersz operatora przed wierszem replikacji i globalnym; wartość zapamiętana osobno dla każdego operatora
+        d.ExecuteNonQuery("DELETE FROM PARAMETRY WHERE NAME = 'C_KNF_WYDRUKI_DANE_OPERATORA'");
+        d.ExecuteNonQuery("INSERT INTO PARAMETRY (ID, NAME, WARTSTRING, IDOPERATORA, IDREPKOPIE) VALUES (GEN_ID(PARAMETRY_ID, 1), 'C_KNF_WYDRUKI_DANE_OPERATORA', 'globalny', -1, -1)");
+        d.ExecuteNonQuery("INSERT INTO PARAMETRY (ID, NAME, WARTSTRING, IDOPERATORA, IDREPKOPIE) VALUES (GEN_ID(PARAMETRY_ID, 1), 'C_KNF_WYDRUKI_DANE_OPERATORA', 'operator 7', 7, -1)");
+        d.ExecuteNonQuery("INSERT INTO PARAMETRY (ID, NAME, WARTSTRING, IDOPERATORA, IDREPKOPIE) VALUES (GEN_ID(PARAMETRY_ID, 1), 'C_KNF_WYDRUKI_DANE_OPERATORA', 'replika 5', -1, 5)");
+        var p = new Parametry(d);
+        Assert.Equal("operator 7", p.GetValue(null, "C_KNF_WYDRUKI_DANE_OPERATORA", 7, 5));
+        Assert.Equal("globalny", p.GetValue(null, "C_KNF_WYDRUKI_DANE_OPERATORA", 8));
     }
 
     [Fact]
@@ -163,6 +180,8 @@ public class CoreTests
         Assert.Equal("12 faktur", 12.Odmien("faktura", "faktury", "faktur"));
         Assert.Equal("B", "A=1\r\nB=B\r\n".ValueNL("B"));
         Assert.Equal("x", "A=1".ValueNL("C", "x"));
+        Assert.Equal("2", "XB=1\r\nB=2".ValueNL("B")); // cały klucz od początku wiersza
+        Assert.Equal("2", Utils.StringList.ValueCM("XB=1,B=2", "B"));
         Assert.Equal("2", Utils.StringList.ToDictionaryNL("A=1\r\nB=2")["B"]);
         Assert.Equal("3", Utils.StringList.ToDictionaryCM("A=1,\"B=2,3\",C=3")["C"]);
         Assert.Equal("ul. Długa 5/3", Utils.String.FormatAdres("ul. Długa", "5", "3"));
@@ -173,6 +192,21 @@ public class CoreTests
         Assert.Equal(5, 1.SetBit(2));
         Assert.False(5.SetBit(0, false).GetBit(0));
         Assert.Equal(3, 9.InRange(0, 3));
+    }
+
+    [Fact]
+    public void Env_RunConsoleApp_DuzeWejscieIWyjscieOrazLimitCzasu()
+    {
+        // program pisze dużo przed przeczytaniem całego wejścia
+        var wynik = Task.Run(() => (Utils.Env.RunConsoleApp("head -c 300000 /dev/zero; wc -c", new byte[300000], out byte[] o, out byte[] e, 20000), o));
+        Assert.True(wynik.Wait(30000), "zakleszczenie");
+        Assert.True(wynik.Result.Item1);
+        Assert.EndsWith("300000\n", Encoding.ASCII.GetString(wynik.Result.o));
+
+        // po przekroczeniu limitu kończone jest też polecenie uruchomione przez powłokę
+        Assert.False(Utils.Env.RunConsoleApp("sleep 7.123; echo x", null, out byte[] _, out byte[] blad, 500));
+        Assert.Equal("Przekroczono limit czasu (500 ms).", Encoding.UTF8.GetString(blad));
+        Assert.DoesNotContain(System.Diagnostics.Process.GetProcessesByName("sleep"), s => File.ReadAllText($"/proc/{s.Id}/cmdline").Contains("7.123"));
     }
 
     sealed class Disposer(MilaFenDb db) : IDisposable

@@ -114,7 +114,7 @@ public class EksportXLTests
         var t = Towar(db, $"TOWAR-A{sufiks}");
         var t2 = Towar(db, $"TOWAR-B{sufiks}");
         var z = Zamowienie(db, k, t, t2);
-        var h = Zlecenie(db, Konfiguracja(db), "FAKHEAD_DO_ZS=1", DateTime.Now, (25, k), (42, t), (52, z));
+        var h = Zlecenie(db, Konfiguracja(db), "FAKHEAD_DO_ZS=1\r\nTOWARY_GRUPASCIEZKA=PODGRUPA", DateTime.Now, (25, k), (42, t), (52, z)); // towary bez podgrupy
 
         var (kod, wynik) = EWXL($"-ekspkonf_id={db.GetScalar("SELECT IDEKSPKONF FROM EKSPHEAD WHERE ID = @H", 0, db.P("H", h))}");
         Assert.Equal(0, kod);

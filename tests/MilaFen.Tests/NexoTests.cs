@@ -197,11 +197,14 @@ public class NexoTests : IDisposable
                 INSERT INTO MDC.Dokumenty (Id, NumerWewnetrzny_Numer, NumerWewnetrzny_PelnaSygnatura, DataWprowadzenia, DataSprzedazy, MagazynId, PodmiotId, KonfiguracjaId, DokumentMagazynowy_DokumentZrodlowyId)
                   VALUES ({n}, {n}, 'FS {n}', CURRENT_DATE, CURRENT_DATE, 1, {n}, 1, NULL), ({n1}, {n}, 'WZ {n}', CURRENT_DATE, NULL, 1, {n}, 5, {n});
                 INSERT INTO MDC.PozycjeDokumentu (Id, Dokument_Id, LP, Ilosc, AsortymentAktualnyId, Cena_NettoPrzedRabatem, Cena_RodzajRabatu)
-                  VALUES ({n}, {n}, 1, 1, {n}, 100, 1), ({n1}, {n1}, 1, 1, {n}, 100, 1)");
+                  VALUES ({n}, {n}, 1, 1, {n}, 100, 1), ({n1}, {n1}, 1, 1, {n}, 100, 1);
+                INSERT INTO MDC.PozycjeDokumentu (Id, Dokument_Id, LP, Ilosc, AsortymentAktualnyId, Cena_NettoPrzedRabatem, Cena_RodzajRabatu, Cena_RabatWartosc)
+                  VALUES (-{n}, {n}, 2, 0, {n}, 0, 3, 5)");
             Import();
             var (towar, kontrahent, faktura, wz) = (Id(42, n), Id(25, n), Id(4, n), Id(79, n + 1));
             Assert.True(towar > 0 && kontrahent > 0 && faktura > 0 && wz > 0);
             Assert.Equal(wz, Ile("SELECT ID FROM MAGHEAD WHERE IDFAKHEAD = @P", faktura));
+            Assert.Equal(2, Ile("SELECT COUNT(*) FROM FAKDETAIL WHERE IDFAKHEAD = @P", faktura)); // z pozycją o ilości 0 i rabacie wartościowym
             Assert.Equal(1, Ile("SELECT COUNT(*) FROM STANY WHERE IDTOWARU = @P", towar));
             db.ExecuteNonQuery("UPDATE TOWARY SET CENA1 = 77 WHERE ID = @ID", db.P("ID", towar)); // cena A bez ceny w nexo
 

@@ -68,6 +68,13 @@ FROM KSEF K LEFT JOIN KSEFHEAD H ON H.ID = K.ID WHERE K.IDKSEFKONF = @K", out va
         Assert.Contains("ECDSA: TAK, 256 bit", wynik);
         Assert.Contains("Weryfikowanie podpisu lokalnie: poprawny", wynik);
         Assert.Contains("Zalogowano do systemu KSeF", wynik);
+
+        // baza MilaFen z pliku MilaFen.ini podanego ścieżką (-inipath) zamiast -dbhost/-dbpath
+        var ini = Path.Combine(Directory.CreateTempSubdirectory().FullName, "MilaFen.ini");
+        File.WriteAllLines(ini, ["SQLHOST=127.0.0.1", "SQLPATH=milafen"]);
+        (kod, wynik) = Program.Uruchom("003_QuabeRa", "QuabeRa", "-test", $"-inipath={ini}", "-ksefkonf_id=1");
+        Assert.Equal(0, kod);
+        Assert.Contains("Zalogowano do systemu KSeF", wynik);
     }
 
     [Fact]
@@ -122,6 +129,7 @@ FROM KSEF K LEFT JOIN KSEFHEAD H ON H.ID = K.ID WHERE K.IDKSEFKONF = @K", out va
         Assert.Equal(2, fv.Get<int>("LICZBAWIERSZY"));
         Assert.Equal(80m, dok["DM/1123/2026"].Get<decimal>("NETTO5"));
         Assert.Equal(15m, dok["DM/1123/2026"].Get<decimal>("SUMAOBCIAZEN"));
+        Assert.Equal(15m, d.GetDbEntity<ZalleVia.Entities.Ksef>(dok["DM/1123/2026"].Get<int>("ID")).Sumaobciazen);
 
         // kontrahenci wg NIP, odbiorca (podmiot trzeci z rolą 2), paragon -> kontrahent detaliczny, waluty
         Assert.Equal(3001, fv.Get<int>("IDKONTRAHENTA"));
@@ -210,5 +218,14 @@ INNYIDENTVALUE, INNYNAZWA, INNYROLA, IDKONTRAHENTA, IDODBIORCY, WALUTA, XML) VAL
         Assert.Equal(-2, d.GetScalar("SELECT WERSJAPARSERA FROM KSEFHEAD WHERE ID = @ID", 0, d.P("ID", zepsuty)));
         Assert.Contains($"milafen://127/{zepsuty} - błąd w czasie konwersji xml do pdf (pominięto): Niepoprawny plik XML", wynik);
         Assert.Equal(0, Wartosc("PDFSIZE", zepsuty));
+
+        // BRAK=2 także dla odbiorców: NIP nierozpoznany na jednym dokumencie nie wyklucza rozpoznania następnego wg numeru KSeF
+        d.ExecuteNonQuery("UPDATE KSEFKONF SET DODATKOWE = REPLACE(DODATKOWE, 'ODBIORCY_ROZPOZNAJ_BRAK=3', 'ODBIORCY_ROZPOZNAJ_BRAK=2') WHERE ID = @ID", d.P("ID", konf));
+        Dokument(2, "nip-1", nip: "5550000003", innyNip: "5550000096");
+        var nip2 = Dokument(2, "nip-2", nip: "5550000003", innyNip: "5550000096");
+        Faktura("nip-2", 2, 3002, 3001);
+        QuabeRa($"-ksefkonf_id={konf}");
+        Assert.Equal(3002, Wartosc("IDKONTRAHENTA", nip2));
+        Assert.Equal(3001, Wartosc("IDODBIORCY", nip2));
     }
 }

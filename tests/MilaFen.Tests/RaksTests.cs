@@ -76,8 +76,9 @@ public class RaksTests : IDisposable
     [Fact]
     public void Import_MagazynyTowaryZdjeciaIStany()
     {
-        var (kod, wynik) = Import();
+        var (kod, wynik) = Import("-loglevel=0");
         Assert.Equal(0, kod);
+        Assert.Contains("AFTERIMPORT(1) = 0", wynik); // procedury przed i po imporcie towarów
         Assert.Contains("Magazyny: przetworzono 2,", wynik);
         Assert.Contains("Towary: przetworzono 5,", wynik);
         Assert.Contains("Zdjęcia i opisy towarów: przetworzono 5,", wynik);
@@ -155,6 +156,10 @@ public class RaksTests : IDisposable
         var wiertarka = Wiersz("SELECT * FROM FAKDETAIL WHERE IDFAKHEAD = @P0 AND LP = 1", fs["ID"]);
         Assert.Equal(new[] { 2m, 300m, 15m, 250m }, new[] { "ILOSC", "CENANETTO", "RABATNETTO", "ZAKUPNETTO" }.Select(c => wiertarka.Get<decimal>(c)));
         Assert.Equal(Id(42, 1), wiertarka.Get<int>("IDTOWARU"));
+
+        // korekta ilości: cena i rabat jako różnice po i przed korektą
+        var korekta = Wiersz("SELECT * FROM FAKDETAIL WHERE IDFAKHEAD = @P0 AND LP = 1", Id(4, 103));
+        Assert.Equal(new[] { -1m, 0m, 0m }, new[] { "ILOSC", "CENANETTO", "RABATNETTO" }.Select(c => korekta.Get<decimal>(c)));
 
         var kompensata = Wiersz("SELECT * FROM FAKWPLATY WHERE IDFAKHEAD = @P0 AND IDFORMYPLATNOSCI = 7", fs["ID"]);
         Assert.Equal(309.1m, kompensata.Get<decimal>("KWOTA"));

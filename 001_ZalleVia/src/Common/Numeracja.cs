@@ -25,7 +25,7 @@ public class Numeracja : ISRFunction
             string numeracja = (string)_P.GetValue(t, "C_KNF_NUMERACJA_KORESPONDENCJI");
             StringReplacer sr = new StringReplacer(StringReplacer.C_SR_KORESPONDENCJA_NUMER_INFO, StringReplacer.C_SR_DEFAULT_INFO);
             normalnyNumer = sr.ReplaceKeywords(numeracja, this, aTableId, t);
-            if (!normalnyNumer.Contains("$NR$"))
+            if (numeracja.Contains("$NR$") && !normalnyNumer.Contains("$NR$"))
             {
                 while (_db.GetScalar<int>("SELECT 1 FROM KORESPONDENCJADZIENNIK WHERE NR=@NR AND USUNIETY = 0", t, 0, new FbParameter("@NR", normalnyNumer)) == 1)
                 {

@@ -255,6 +255,9 @@ public class StringReplacer
                 definicjeStalych.C_SR_YY => (DateTime.Now.Year - 2000).ToString(),
                 definicjeStalych.C_SR_MM => DateTime.Now.Month.ToString("00"),
                 definicjeStalych.C_SR_DD => DateTime.Now.Day.ToString("00"),
+                definicjeStalych.C_SR_HH => DateTime.Now.Hour.ToString("00"),
+                definicjeStalych.C_SR_NN => DateTime.Now.Minute.ToString("00"),
+                definicjeStalych.C_SR_SS => DateTime.Now.Second.ToString("00"),
                 _ => string.Empty
             };
             kv.Value.Value = val;

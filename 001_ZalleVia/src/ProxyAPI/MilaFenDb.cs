@@ -197,7 +197,7 @@ WHERE KH.ID = @ID
     {
         aKomunikat = "";
         aIdBlokady = -1;
-        if (aTypObiektu <= 0 && aIdObiektu <= 0)
+        if (aTypObiektu <= 0 || aIdObiektu <= 0)
         {
             aKomunikat = $"Nieprawidłowe parametry blokady TypObiektu={aTypObiektu}, IdObiektu={aIdObiektu}!";
             return false;

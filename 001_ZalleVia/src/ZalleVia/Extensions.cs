@@ -87,7 +87,7 @@ public static class Extensions
     public static byte[] RepairedXml(this byte[] b)
     {
         var s = Encoding.UTF8.GetString(b).TrimStart('\uFEFF');
-        return Encoding.UTF8.GetBytes(new string(s.Where(XmlConvert.IsXmlChar).ToArray()));
+        return Encoding.UTF8.GetBytes(new string(s.Where((c, i) => XmlConvert.IsXmlChar(c) || char.IsSurrogatePair(s, i) || i > 0 && char.IsSurrogatePair(s, i - 1)).ToArray()));
     }
 
     /// <summary>

@@ -34,8 +34,9 @@ namespace ZalleVia
             if (string.IsNullOrEmpty(aNazwa))
                 throw new ArgumentException("Nazwa parametru nie może być pusta", nameof(aNazwa));
 
-            // 1. Najpierw sprawdzamy cache
-            if (_cache.TryGetValue(aNazwa, out var cached))
+            // 1. Najpierw sprawdzamy cache (dla nazwy, operatora i replikacji)
+            var klucz = $"{aNazwa}|{aIdOperatora}|{aIdRepKopie}";
+            if (_cache.TryGetValue(klucz, out var cached))
                 return cached;
 
             // 2. Jeśli nie ma w cache, szukamy definicji
@@ -49,33 +50,31 @@ namespace ZalleVia
                 try
                 {
                     if (def.rodzaj == Parametr.pboolean) 
-                        val=((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", transaction, null,
+                        val=((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA",$"%{def.nazwa}"),_db.P("IDOPERATORA",aIdOperatora??-1),_db.P("IDREPKOPIE",aIdRepKopie??-1)) == "1";
                     else if (def.rodzaj == Parametr.pboolean || def.rodzaj == Parametr.pinteger)
-                        val=((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", transaction, null,
+                        val=((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA",$"%{def.nazwa}"),_db.P("IDOPERATORA",aIdOperatora??-1),_db.P("IDREPKOPIE",aIdRepKopie??-1));
                     else if (def.rodzaj == Parametr.pfloat)
-                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTFLOAT FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", transaction, null,
+                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTFLOAT FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA", $"%{def.nazwa}"), _db.P("IDOPERATORA", aIdOperatora ?? -1), _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else if (def.rodzaj == Parametr.pstring)
-                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", transaction, null,
+                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA", $"%{def.nazwa}"), _db.P("IDOPERATORA", aIdOperatora ?? -1), _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else if (def.rodzaj == Parametr.pblob)
-                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTBLOBSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", transaction, null,
+                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTBLOBSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA", $"%{def.nazwa}"), _db.P("IDOPERATORA", aIdOperatora ?? -1), _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else
                         throw new Exception($"Brak obługi pobierania parametrów o rodzaju {def.rodzaj} z bazy dla zdefiniowanego parametru = {def.nazwa}");
 
-
+                    // Jeśli funkcja zaczęła swoją pracę od siebie, to ją kończymy tutaj
+                    if (t == null)
+                        transaction.Commit();
                 }
                 finally
                 {
                     if (t == null)
-                    {
-                        // Jeśli funkcja zaczęła swoją pracę od siebie, to ją kończymy tutaj
-                        transaction.Commit();
                         transaction.Dispose();
-                    }
                 }
                 if (val == null || val== DBNull.Value)
                     val=def.def; // jak nie ma wartości zwracamy domyślna wartość
@@ -84,11 +83,11 @@ namespace ZalleVia
             {
                 // Logowanie błędu dostępu do DB
                 _db.L?.Warning("Błąd przy pobieraniu parametru '" + aNazwa + "' z bazy: "+ex.Message);
-                val = def.def; // Zwracamy domyślną w razie błędu połączenia
+                return def.def; // Zwracamy domyślną w razie błędu połączenia (bez zapisu w cache)
             }
 
             // Zapisujemy w cache na przyszłość
-            _cache[aNazwa] = val;
+            _cache[klucz] = val;
 
             return val;
         }

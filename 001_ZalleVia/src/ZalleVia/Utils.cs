@@ -139,7 +139,7 @@ public static class Utils
         {
             if (string.IsNullOrEmpty(list) || string.IsNullOrEmpty(key))
                 return def;
-            var fPos = list.IndexOf(key + "=");
+            var fPos = ("\n" + list).IndexOf("\n" + key + "=");
             if (fPos == -1)
                 return def;
             var fResult = list.Substring(fPos + key.Length + 1);
@@ -151,7 +151,7 @@ public static class Utils
         {
             if (string.IsNullOrEmpty(list) || string.IsNullOrEmpty(key))
                 return def;
-            var fPos = list.IndexOf(key + "=");
+            var fPos = ("," + list).IndexOf("," + key + "=");
             if (fPos == -1)
                 return def;
             var fResult = list.Substring(fPos + key.Length + 1);
@@ -390,6 +390,16 @@ public static class Utils
                     return false;
                 }
 
+                // Odczyt wyników asynchronicznie, aby uniknąć Deadlocka przy wypełnionym buforze (4KB context)
+                // Używamy MemoryStream bezpośrednio w zadaniach
+                using var msOut = new MemoryStream();
+                using var msErr = new MemoryStream();
+
+                // Czytamy równolegle stdout i stderr, żeby nie zablokować buforu 
+                // jednym strumieniu, gdy czekamy na drugi.
+                var fReadOutTask = System.Threading.Tasks.Task.Run(() => fProcess.StandardOutput.BaseStream.CopyTo(msOut));
+                var fReadErrTask = System.Threading.Tasks.Task.Run(() => fProcess.StandardError.BaseStream.CopyTo(msErr));
+
                 // Obsługa Standard Input
                 if (input is not null && input.Length > 0)
                     try
@@ -403,22 +413,13 @@ public static class Utils
                     }
                     catch (Exception ex)
                     {
-                        error = System.Text.Encoding.UTF8.GetBytes("Błąd zapisu do STDIN: " + ex.Message);
+                        error = System.Text.Encoding.UTF8.GetBytes("Błąd zapisu do STDIN: " + ex.Message + "\n");
+                        try { fProcess.StandardInput.Close(); } catch { /* strumień już zamknięty */ }
                         // Kontynuujemy, bo proces może już działać lub wyrzucić błąd w STDERR
                     }
                 else
                     // Jeśli nie ma inputu, warto od razu poinformować proces (opcjonalnie)
                     fProcess.StandardInput.Close();
-
-                // Odczyt wyników asynchronicznie, aby uniknąć Deadlocka przy wypełnionym buforze (4KB context)
-                // Używamy MemoryStream bezpośrednio w zadaniach
-                using var msOut = new MemoryStream();
-                using var msErr = new MemoryStream();
-
-                // Czytamy równolegle stdout i stderr, żeby nie zablokować buforu 
-                // jednym strumieniu, gdy czekamy na drugi.
-                var fReadOutTask = System.Threading.Tasks.Task.Run(() => fProcess.StandardOutput.BaseStream.CopyTo(msOut));
-                var fReadErrTask = System.Threading.Tasks.Task.Run(() => fProcess.StandardError.BaseStream.CopyTo(msErr));
 
                 // Oczekiwanie na zakończenie procesu
                 bool exited = fProcess.WaitForExit(timeout);
@@ -428,20 +429,25 @@ public static class Utils
                     // Timeout - zabijamy proces
                     try 
                     {
-                        fProcess.Kill();
+                        fProcess.Kill(true); // razem z procesami potomnymi powłoki
                     } 
                     catch 
                     { /* Ignorujemy błędy przy zabijaniu */ 
                     }
+                    System.Threading.Tasks.Task.WaitAll([fReadOutTask, fReadErrTask], 2000);
                     error = System.Text.Encoding.UTF8.GetBytes($"Przekroczono limit czasu ({timeout} ms).");
                     return false;
                 }
 
                 // Upewniamy się, że czytanie dobiegło końca
-                System.Threading.Tasks.Task.WaitAll([fReadOutTask, fReadErrTask], 2000);
+                if (!System.Threading.Tasks.Task.WaitAll([fReadOutTask, fReadErrTask], timeout))
+                {
+                    error = System.Text.Encoding.UTF8.GetBytes($"Przekroczono limit czasu ({timeout} ms).");
+                    return false;
+                }
 
                 output = msOut.ToArray();
-                error = msErr.ToArray();
+                error = [.. error, .. msErr.ToArray()];
 
                 return fProcess.ExitCode == 0;
             }

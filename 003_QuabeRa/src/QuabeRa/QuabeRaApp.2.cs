@@ -678,7 +678,7 @@ public class QuabeRaApp : JalmeTiaApp
                                             idkontrahenta = DB.GetScalar<int>(DB.OstatnieRozpoznanieKontrahentaWgNip, tr, idkontrahenta,
                                                                               DB.P("NIP", dMetadana.Nip),
                                                                               DB.P("Idksefkonf", IdKsefkonf));
-                                            słownikNip[dMetadana.Nip] = idkontrahenta; // Domyślnie najwyższy Id dla NIP
+                                            if (idkontrahenta > 0) słownikNip[dMetadana.Nip] = idkontrahenta; // Domyślnie najwyższy Id dla NIP (nierozpoznany nie jest zapamiętywany)
                                             break;
 
                                         case 3:
@@ -788,7 +788,7 @@ public class QuabeRaApp : JalmeTiaApp
                                             idkontrahenta = DB.GetScalar<int>(DB.OstatnieRozpoznanieOdbiorcyWgNip, tr, idkontrahenta,
                                                                               DB.P("NIP", dMetadana.Nip),
                                                                               DB.P("Idksefkonf", IdKsefkonf));
-                                            słownikNip[dMetadana.Nip] = idkontrahenta;  // Domyślnie najwyższy Id dla NIP
+                                            if (idkontrahenta > 0) słownikNip[dMetadana.Nip] = idkontrahenta;  // Domyślnie najwyższy Id dla NIP (nierozpoznany nie jest zapamiętywany)
                                             break;
 
                                         case 3:

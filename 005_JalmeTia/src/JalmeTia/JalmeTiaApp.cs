@@ -185,7 +185,7 @@ namespace JalmeTia
         /// </summary>
         private void ReadMilaFenIni()
         {
-            var pini = WartoscPrzelacznika(CmdLineArgs.INIPATH, "").Replace("/", "\\");
+            var pini = WartoscPrzelacznika(CmdLineArgs.INIPATH, "").Replace('/', Path.DirectorySeparatorChar);
             if(string.IsNullOrWhiteSpace(pini))
                 pini = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), MilaFenIni.NAME);
 

@@ -260,10 +260,10 @@ namespace MilaFenEksport
             var lines = ekspkonf.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             var otherLines = eksphead.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-            var dictionary = lines.ToDictionary(
-                line => line.Split('=', 2)[0], // Klucz to część przed "="
+            var dictionary = lines.Where(line => line.Contains('=')).GroupBy(
+                line => line.Split('=', 2)[0], // Klucz to część przed "=" (powtórzony klucz - ostatnia wartość)
                 line => line.Split('=', 2)[1]  // Wartość to część po "="
-            );
+            ).ToDictionary(g => g.Key, g => g.Last());
 
             foreach (var line in otherLines)
             {

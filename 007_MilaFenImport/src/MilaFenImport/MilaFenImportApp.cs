@@ -358,6 +358,12 @@ namespace MilaFenImport
             }
 
             importStat.LogSummary();
+
+            if (aId < 0)
+            {
+                AfterImport(1);
+            }
+
             return result;
         }
 

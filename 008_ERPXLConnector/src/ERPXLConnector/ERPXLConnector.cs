@@ -514,7 +514,7 @@ namespace ERPXLConnectorLib
             string sciezka = Ekspkonf.GetParam("TOWARY_GRUPASCIEZKA", "");
             if (!string.IsNullOrWhiteSpace(sciezka))
             {
-                if (sciezka.Equals("PODGRUPA", StringComparison.OrdinalIgnoreCase)) sciezka = towar.Podgrupa?.Nazwa;
+                if (sciezka.Equals("PODGRUPA", StringComparison.OrdinalIgnoreCase)) sciezka = towar.Podgrupa?.Nazwa ?? "";
                 if (sciezka.Equals("GRUPA", StringComparison.OrdinalIgnoreCase)) sciezka = towar.Grupa?.Nazwa;
                 if (!string.IsNullOrEmpty(sciezka))
                 {

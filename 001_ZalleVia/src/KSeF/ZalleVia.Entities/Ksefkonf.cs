@@ -115,7 +115,7 @@ namespace ZalleVia.Entities
         public string Dodatkowe
         {
             get { return GetValue<string>("Dodatkowe"); }
-            set { SetValue("Dodatkowe", value); }
+            set { SetValue("Dodatkowe", value); dodatkowe = null; }
         }
 
         [Column("USUNIETY"), Required]

@@ -110,6 +110,7 @@ namespace ZalleVia.Entities
         public void Save(Db db, IDbTransaction t = null)
         {
             bool isInsert = this.Id <= 0;
+            int idPrzedZapisem = this.Id;
             // Jeśli transakcja została przekazana, używamy jej. Jeśli nie, tworzymy własną.
             var transaction = t ?? db.StartTransaction();
 
@@ -158,6 +159,7 @@ namespace ZalleVia.Entities
             catch
             {
                 if (t == null) transaction.Rollback();
+                if (isInsert) this.Id = idPrzedZapisem; // wiersz nie został zapisany - bez wygenerowanego ID
                 throw;
             }
             finally

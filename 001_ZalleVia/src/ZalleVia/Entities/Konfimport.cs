@@ -172,7 +172,7 @@ namespace ZalleVia.Entities
         public string Infoblob
         {
             get => GetValue<string>("Infoblob");
-            set => SetValue("Infoblob", value);
+            set { SetValue("Infoblob", value); infoblob = null; }
         }
 
         public override int TableId { get => 1000; }
