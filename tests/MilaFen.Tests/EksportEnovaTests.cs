@@ -12,7 +12,7 @@ namespace MilaFen.Tests;
 public class EksportEnovaTests
 {
     static (int ExitCode, string Output) EWEnova(params string[] args) =>
-        Program.Uruchom("004_EWEnova", "EWEnova", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
+        Program.Uruchom("src/EWEnova", "EWEnova", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
 
     static (int ExitCode, string Output) Eksport(MilaFenDb db, int eksphead) =>
         EWEnova($"-ekspkonf_id={db.GetScalar("SELECT IDEKSPKONF FROM EKSPHEAD WHERE ID = @H", 0, db.P("H", eksphead))}");

@@ -12,7 +12,7 @@ namespace MilaFen.Tests;
 public class EksportOptimaTests
 {
     static (int ExitCode, string Output) IxnoDor(params string[] args) =>
-        Program.Uruchom("002_part", "IxnoDor", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
+        Program.Uruchom("src/IxnoDor", "IxnoDor", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
 
     static OdbcDB Optima()
     {

@@ -11,7 +11,7 @@ namespace MilaFen.Tests;
 public class EksportXLTests
 {
     static (int ExitCode, string Output) EWXL(params string[] args) =>
-        Program.Uruchom("009_part", "EWXL", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
+        Program.Uruchom("src/EWXL", "EWXL", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
 
     static OdbcDB XL()
     {

@@ -13,7 +13,7 @@ public class NexoTests : IDisposable
 
     public void Dispose() => db.Disconnect();
 
-    static (int ExitCode, string Output) Nexo(params string[] args) => Program.Uruchom("011_NexoConsole", "NexoConsole", args);
+    static (int ExitCode, string Output) Nexo(params string[] args) => Program.Uruchom("src/NexoConsole", "NexoConsole", args);
 
     static (int ExitCode, string Output) Import(params string[] args) => Nexo(["-dbhost=127.0.0.1", "-dbpath=milafen", "-konfimport_id=12", .. args]);
 

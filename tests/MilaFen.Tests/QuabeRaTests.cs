@@ -14,7 +14,7 @@ public class QuabeRaTests
     const string KatalogFaktur = "/var/lib/milafen-ksef/faktury";
 
     static (int ExitCode, string Output) QuabeRa(params string[] args) =>
-        Program.Uruchom("003_QuabeRa", "QuabeRa", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
+        Program.Uruchom("src/QuabeRa", "QuabeRa", ["-dbhost=127.0.0.1", "-dbpath=milafen", .. args]);
 
     /// <summary>Kopia konfiguracji 1 (token KSeF) - własne dokumenty testu; opcjonalnie inny token lub DODATKOWE</summary>
     static int NowaKonfiguracja(MilaFenDb d, string? token = null, string? dodatkowe = null)
@@ -72,7 +72,7 @@ FROM KSEF K LEFT JOIN KSEFHEAD H ON H.ID = K.ID WHERE K.IDKSEFKONF = @K", out va
         // baza MilaFen z pliku MilaFen.ini podanego ścieżką (-inipath) zamiast -dbhost/-dbpath
         var ini = Path.Combine(Directory.CreateTempSubdirectory().FullName, "MilaFen.ini");
         File.WriteAllLines(ini, ["SQLHOST=127.0.0.1", "SQLPATH=milafen"]);
-        (kod, wynik) = Program.Uruchom("003_QuabeRa", "QuabeRa", "-test", $"-inipath={ini}", "-ksefkonf_id=1");
+        (kod, wynik) = Program.Uruchom("src/QuabeRa", "QuabeRa", "-test", $"-inipath={ini}", "-ksefkonf_id=1");
         Assert.Equal(0, kod);
         Assert.Contains("Zalogowano do systemu KSeF", wynik);
     }

@@ -19,7 +19,7 @@ public class RaksTests : IDisposable
     {
         var lcAll = Environment.GetEnvironmentVariable("LC_ALL");
         Environment.SetEnvironmentVariable("LC_ALL", "pl_PL.UTF-8");
-        try { return Program.Uruchom("010_IWRaks", "IWRaks", args); }
+        try { return Program.Uruchom("src/IWRaks", "IWRaks", args); }
         finally { Environment.SetEnvironmentVariable("LC_ALL", lcAll); }
     }
 
