@@ -166,7 +166,7 @@ VALUES (GEN_ID(KSEFKONF_ID, 1), 'KSeF - MilaFen (token)', 'http://127.0.0.1:1838
   'INNE=1' || ASCII_CHAR(13) || ASCII_CHAR(10) ||
   'XML=1' || ASCII_CHAR(13) || ASCII_CHAR(10) ||
   'XML2HTML=1' || ASCII_CHAR(13) || ASCII_CHAR(10) ||
-  'XML2PDF=python3 ../../../../stubs/xml2pdf/xml2pdf.py $Qrlink$ $Numerksef$' || ASCII_CHAR(13) || ASCII_CHAR(10) ||
+  'XML2PDF=python3 ../../../../../stubs/xml2pdf/xml2pdf.py $Qrlink$ $Numerksef$' || ASCII_CHAR(13) || ASCII_CHAR(10) ||
   'KONTRAHENCI_ROZPOZNAJ=1' || ASCII_CHAR(13) || ASCII_CHAR(10) ||
   'KONTRAHENCI_ROZPOZNAJ_BRAK=2' || ASCII_CHAR(13) || ASCII_CHAR(10) ||
   'ODBIORCY_ROZPOZNAJ=1' || ASCII_CHAR(13) || ASCII_CHAR(10) ||

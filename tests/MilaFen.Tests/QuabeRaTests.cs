@@ -165,7 +165,7 @@ FROM KSEF K LEFT JOIN KSEFHEAD H ON H.ID = K.ID WHERE K.IDKSEFKONF = @K", out va
         var d = Baza.MilaFen();
         var konf = NowaKonfiguracja(d, dodatkowe: """
             XML=1
-            XML2PDF=python3 ../../../../stubs/xml2pdf/xml2pdf.py $Qrlink$ $Numerksef$
+            XML2PDF=python3 ../../../../../stubs/xml2pdf/xml2pdf.py $Qrlink$ $Numerksef$
             KONTRAHENCI_ROZPOZNAJ=1
             KONTRAHENCI_ROZPOZNAJ_BRAK=2
             ODBIORCY_ROZPOZNAJ=1
