@@ -106,7 +106,7 @@ namespace EWXL
             exxid = -1;
             exxkod = "";
             L?.Debug($"  - walidacja '{kod}' ...");
-            var k = ((Db)DB).GetDbEntity<Kontrahent>(id, 1);
+            var k = DB.GetDbEntity<Kontrahent>(id, 1);
             if (!SprawdzKontrahenta(k, out ekspdetailstatusinfo))
                 return 3;
             if (IstniejeKontrahent(k, out exxid, out exxkod))
@@ -163,7 +163,7 @@ namespace EWXL
             exxid = -1;
             exxkod = "";
             L?.Debug($"  - walidacja '{kod}' ...");
-            var t = ((Db)DB).GetDbEntity<Towar>(id, 1);
+            var t = DB.GetDbEntity<Towar>(id, 1);
             if (!SprawdzTowar(t, out ekspdetailstatusinfo))
                 return 3;
             if (IstniejeTowar(t, out exxid, out exxkod))
@@ -224,7 +224,7 @@ namespace EWXL
             exxkod = "";
             exxid = -1;
             ekspdetailstatusinfo = "";
-            var z = ((Db)DB).GetDbEntity<Zamhead>(id, 3);
+            var z = DB.GetDbEntity<Zamhead>(id, 3);
             if (!SprawdzZamowienie(z, out ekspdetailstatusinfo))
                 return 3;
             if (IstniejeZamowienie(z, out exxid, out exxkod))
@@ -349,7 +349,7 @@ namespace EWXL
             if (!SprawdzParametryEksportu(out ekspdetailstatusinfo))
                 return 3;
             L?.Debug($"  - walidacja '{kod}' ...");
-            var f = ((Db)DB).GetDbEntity<ZalleVia.Entities.Fakhead>(id, 1);
+            var f = DB.GetDbEntity<ZalleVia.Entities.Fakhead>(id, 1);
             if (!SprawdzFakture(f, out ekspdetailstatusinfo))
                 return 3;
             L?.Debug($"  - pobieranie  '{kod}' ...");
