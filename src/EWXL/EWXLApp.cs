@@ -146,7 +146,7 @@ namespace EWXL
             id = XL.GetIdTowaru(t.Skrotnazwy);
             if (id <= 0 && t.Impeksp != null && t.Impeksp.Length > 0)
             {
-                var imp = Array.Find(t.Impeksp, i => i.Idsystemout == 9 && i.Wersjazrodla == Ekspkonf.Wersjazrodla);
+                var imp = Array.Find(t.Impeksp, i => i.Idsystemout == IdSystemOut && i.Wersjazrodla == Ekspkonf.Wersjazrodla);
                 id = imp?.Idout.ToIntDef(-1) ?? -1;
             }
             if (id > 0)
