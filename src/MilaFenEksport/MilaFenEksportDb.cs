@@ -266,13 +266,7 @@ EXECUTE PROCEDURE SP_IMPEKSDODAJPOZYCJE (
 
     public void UaktualnijEkspDetailStatus(IDbTransaction t, int aId, int aStatus, string aStatusInfo = "", string aNumerDok = "")
     {
-        ExecuteNonQuery(@"
-UPDATE EKSPDETAIL SET 
-  STATUS = @STATUS,
-  STATUSINFO = @STATUSINFO,
-  NUMERDOK = @NUMERDOK
-WHERE ID = @ID
-", t, P("ID", aId), P("STATUS", aStatus), P("STATUSINFO", aStatusInfo.Left(250)), P("NUMERDOK", aNumerDok.Left(50)));
+        ExecuteNonQuery(SQL.EkspdetailU, t, P("ID", aId), P("STATUS", aStatus), P("STATUSINFO", aStatusInfo.Left(250)), P("NUMERDOK", aNumerDok.Left(50)));
     }
 
 }
