@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using ZalleVia.DB;
 
 namespace ZalleVia
 {
@@ -50,19 +49,19 @@ namespace ZalleVia
                 try
                 {
                     if (def.rodzaj == Parametr.pboolean) 
-                        val=((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
+                        val=_db.GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA",$"%{def.nazwa}"),_db.P("IDOPERATORA",aIdOperatora??-1),_db.P("IDREPKOPIE",aIdRepKopie??-1)) == "1";
                     else if (def.rodzaj == Parametr.pboolean || def.rodzaj == Parametr.pinteger)
-                        val=((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
+                        val=_db.GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA",$"%{def.nazwa}"),_db.P("IDOPERATORA",aIdOperatora??-1),_db.P("IDREPKOPIE",aIdRepKopie??-1));
                     else if (def.rodzaj == Parametr.pfloat)
-                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTFLOAT FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
+                        val = _db.GetScalar<string>("SELECT FIRST 1 WARTFLOAT FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA", $"%{def.nazwa}"), _db.P("IDOPERATORA", aIdOperatora ?? -1), _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else if (def.rodzaj == Parametr.pstring)
-                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
+                        val = _db.GetScalar<string>("SELECT FIRST 1 WARTSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA", $"%{def.nazwa}"), _db.P("IDOPERATORA", aIdOperatora ?? -1), _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else if (def.rodzaj == Parametr.pblob)
-                        val = ((Db)_db).GetScalar<string>("SELECT FIRST 1 WARTBLOBSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
+                        val = _db.GetScalar<string>("SELECT FIRST 1 WARTBLOBSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY IDOPERATORA DESC, IDREPKOPIE DESC, NAME ", transaction, null,
                             _db.P("NAZWA", $"%{def.nazwa}"), _db.P("IDOPERATORA", aIdOperatora ?? -1), _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else
                         throw new Exception($"Brak obługi pobierania parametrów o rodzaju {def.rodzaj} z bazy dla zdefiniowanego parametru = {def.nazwa}");
