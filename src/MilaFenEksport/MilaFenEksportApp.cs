@@ -91,7 +91,7 @@ namespace MilaFenEksport
             try
             {
                 Eksphead[] heads = DB.GetDbEntities<Eksphead>(
-                    VT.Create("IDEKSPKONF", idEkspkonf));
+                    SelectSQLParam.Create("IDEKSPKONF", idEkspkonf));
                 if (heads != null && heads.Length > 0)
                 {
                     int num_heads = heads.Length;
@@ -290,9 +290,9 @@ namespace MilaFenEksport
             log = "";
 
             Ekspdetail[] details = DB.GetDbEntities<Ekspdetail>(
-                VT.Create("IDEKSPHEAD", ideksphead),
-                VT.Create("IDSYSTEMOUT", Ekspkonf.Idsystemout),
-                VT.Create("WERSJAZRODLA", Ekspkonf.Wersjazrodla));
+                SelectSQLParam.Create("IDEKSPHEAD", ideksphead),
+                SelectSQLParam.Create("IDSYSTEMOUT", Ekspkonf.Idsystemout),
+                SelectSQLParam.Create("WERSJAZRODLA", Ekspkonf.Wersjazrodla));
             int idet = 0;
             int det_count = 0;
 
