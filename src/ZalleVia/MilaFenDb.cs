@@ -209,24 +209,24 @@ WHERE KH.ID = @ID
                 PO("OIDBLOKADY"), PO("OIDSESJI"), PO("OOPERATOR"), PO("ODATACZASBLOKADY"), PO("OOPIS"));
             aIdBlokady = res.Get<int>("OIDBLOKADY", -1);
             int oidsesji = res.Get<int>("OIDSESJI", -1);
-            string aoperator = res.Get<string>("OOPERATOR", "");
+            string ooperator = res.Get<string>("OOPERATOR", "");
             DateTime odataczasblokady = (DateTime)res.Get<string, object>("ODATACZASBLOKADY");
-            string aoopis = res.Get<string>("OOPIS", "");
+            string oopis = res.Get<string>("OOPIS", "");
 
             if (aIdBlokady <= 0)
             {
-                if (String.IsNullOrEmpty(aoperator))
+                if (String.IsNullOrEmpty(ooperator))
                 {
                     aKomunikat = "Pozycja zablokowana do edycji przez innego operatora w dniu " + odataczasblokady.ToString("dd.MM.yyyy") + " o " + odataczasblokady.ToString("HH:mm:ss");
                 }
                 else
                 {
-                    aKomunikat = $"Pozycja zablokowana do edycji przez {aoperator} w dniu {odataczasblokady.ToString("dd.MM.yyyy")} o {odataczasblokady.ToString("HH:mm:ss")}";
+                    aKomunikat = $"Pozycja zablokowana do edycji przez {ooperator} w dniu {odataczasblokady.ToString("dd.MM.yyyy")} o {odataczasblokady.ToString("HH:mm:ss")}";
                 }
 
-                if (!String.IsNullOrEmpty(aoopis))
+                if (!String.IsNullOrEmpty(oopis))
                 {
-                    aKomunikat += " (baza " + aoopis + ")";
+                    aKomunikat += " (baza " + oopis + ")";
                 }
 
             }
