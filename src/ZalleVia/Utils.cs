@@ -24,8 +24,8 @@ public static class Utils
             var rs = new System.Xml.XmlReaderSettings { CheckCharacters = false };
 
             var reader = System.Xml.XmlReader.Create(new StringReader(xml), rs);
-            var ms = new XmlSerializer(typeof(T));
-            return (T?)ms.Deserialize(reader);
+            var serializer = new XmlSerializer(typeof(T));
+            return (T?)serializer.Deserialize(reader);
         }
 
         public static string Serialize(object o)
