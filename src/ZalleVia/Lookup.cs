@@ -17,7 +17,7 @@ public abstract class Lookup<T> : ILookup
 
     public static T Instance => InstanceHolder.Value;
 
-    protected Lookup(params (int pID, string Name)[] data)
+    protected Lookup(params (int Id, string Name)[] data)
     {
         _data = data;
         _idToName = new Lazy<IDictionary<int, string>>(BuildIdMap);
