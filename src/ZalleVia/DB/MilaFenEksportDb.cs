@@ -1,5 +1,6 @@
 using FirebirdSql.Data.FirebirdClient;
 using ZalleVia.DB;
+using ZalleVia.Entities;
 using System;
 using System.Data;
 
@@ -552,7 +553,7 @@ WHERE ID = @ID
       switch (aIdTabeli)
       {
         // Kontrahent
-        case 25:
+        case Module.Kontrahent:
           DataTable _dtKh;
           if (this.GetDataTable(SQL.Kontrahent, out _dtKh, P("ID", aIdRekordu), P("IDSYSTEMOUT", aIdSystemOut), P("WERSJAZRODLA", aWersjaZrodla)) > 0)
           {
@@ -562,7 +563,7 @@ WHERE ID = @ID
           }
           break;
         // Towary
-        case 42:
+        case Module.Towar:
           DataTable _dtTowary;
           if (this.GetDataTable(SQL.Towar, out _dtTowary, P("ID", aIdRekordu), P("IDSYSTEMOUT", aIdSystemOut), P("WERSJAZRODLA", aWersjaZrodla)) > 0)
           {
@@ -572,7 +573,7 @@ WHERE ID = @ID
           }
           break;
         // ZAMHEAD
-        case 52:
+        case Module.Zamhead:
           DataTable _dtZamHead;
           DataTable _dtZamDetail;
           if (this.GetDataTable(SQL.Zamhead, out _dtZamHead, P("ID", aIdRekordu)) > 0 && this.GetDataTable(SQL.Zamdetail, out _dtZamDetail, P("ID", aIdRekordu), P("IDSYSTEMOUT", aIdSystemOut), P("WERSJAZRODLA", aWersjaZrodla)) > 0)
