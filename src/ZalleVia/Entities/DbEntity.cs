@@ -30,7 +30,7 @@ namespace ZalleVia.Entities
         
         
         protected Dictionary<string, object> _data = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-        // 1. Przechowywanie zmian
+        // Przechowywanie zmian
         private HashSet<string> _modifiedColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Ta metoda pozwala sprawdzić, czy w ogóle coś się zmieniło.
@@ -40,7 +40,7 @@ namespace ZalleVia.Entities
         public IEnumerable<string> GetModifiedColumns() => _modifiedColumns;
         public void ResetModifiedColumns() => _modifiedColumns.Clear();
 
-        // 2. Rejestry reguł walidacji
+        // Rejestry reguł walidacji
         private List<(string Property, EntityRule Rule, string CustomMessage)> _validationRules
             = new List<(string Property, EntityRule Rule, string CustomMessage)>();
         [NotMapped]
@@ -70,7 +70,6 @@ namespace ZalleVia.Entities
             return ValidationErrors.Count == 0;
         }
 
-        // 3. Modyfikacja metod SetValue (Twoja logika śledzenia)
         protected void SetValue(string name, object value)
         {
             if (!_data.TryGetValue(name, out var oldVal) || !Object.Equals(oldVal, value))
@@ -100,7 +99,7 @@ namespace ZalleVia.Entities
             return default(T);
         }
 
-        // --- 4. Dynamiczny Indekser ---
+        // --- Dynamiczny Indekser ---
         public object this[string propertyName]
         {
             get => GetValue<object>(propertyName);
@@ -212,7 +211,7 @@ namespace ZalleVia.Entities
 
                     if (maxAttr != null && maxAttr.Length > 0)
                     {
-                        // Używamy Twojej metody TruncateByBytes, żeby nie ukroić w połowie znaku polskiego (UTF-8 vs CP1250)
+                        // Używamy metody TruncateByBytes, żeby nie ukroić w połowie znaku polskiego (UTF-8 vs CP1250)
                         str = TruncateByBytes(str, maxAttr.Length);
                     }
                     val = str;
@@ -256,7 +255,7 @@ namespace ZalleVia.Entities
         // Metoda do automatycznego tworzenia nowych encji z bazy danych - GENERUJ SEBIE
         public void Generate(Db db)
         {
-            // 1. Pobranie schematu z bazy na podstawie Twojego SelectSQL
+            // Pobranie schematu z bazy na podstawie SelectSQL
             List<DbColumnInfo> schema = db.GetSQLSchema(this.SelectSQL());
             if (schema == null || schema.Count == 0)
                 throw new Exception("Błąd pobierania schematu.");
