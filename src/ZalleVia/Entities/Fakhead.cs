@@ -353,7 +353,7 @@ namespace ZalleVia.Entities
             set => SetValue("Idkorygowanej", value);
         }
 
-        public override int TableId { get => 4; }
+        public override int TableId { get => Module.Fakhead; }
 
         public override string SelectSQL(params (string, object)[] p) => $@"
 SELECT
@@ -408,7 +408,7 @@ WHERE 0 = 0
 ORDER BY ID  
 ";
         [DynamicParam("Id", "IDLICZ")]
-        [StaticParam("IDTABELI", 4)]
+        [StaticParam("IDTABELI", Module.Fakhead)]
         public Impeksp[] Impeksp { get; set; }
 
         public int IdOut(int aIdSystemout, int aWersjazrodla)

@@ -373,7 +373,7 @@ namespace ZalleVia.Entities
             set { SetValue(value); }
         }
 
-        public override int TableId => 25;
+        public override int TableId => Module.Kontrahent;
 
         public override string SelectSQL(params (string, object)[] p) => $@"
 SELECT 
@@ -466,7 +466,7 @@ ORDER BY ID
         public Kontrahent Centrala { get; set; }
 
         [DynamicParam("Id", "IDLICZ")]
-        [StaticParam("IDTABELI", 25)]
+        [StaticParam("IDTABELI", Module.Kontrahent)]
         public Impeksp[] Impeksp { get; set; }
 
         public int[] Idout(int idsystemout, int wersjazrodla)

@@ -72,7 +72,7 @@ namespace ZalleVia.Entities
         [Required]
         public int Usuniety { get => GetValue<int>("Usuniety"); set => SetValue("Usuniety", value); }
 
-        public override int TableId => 42;
+        public override int TableId => Module.Towar;
 
         public override string SelectSQL(params (string Name, object Value)[] p) => $@"
 SELECT
@@ -109,7 +109,7 @@ ORDER BY ID
         public Slownik Podgrupa { get; set; }
 
         [DynamicParam("Id", "IDLICZ")]
-        [StaticParam("IDTABELI", 42)]
+        [StaticParam("IDTABELI", Module.Towar)]
         public Impeksp[] Impeksp { get; set; }
 
         [DynamicParam("Id", "IDTOWARU")]

@@ -96,7 +96,7 @@ namespace ZalleVia.Entities
         [Column("USUNIETY")]
         public int Usuniety { get => GetValue<int>("Usuniety"); set => SetValue("Usuniety", value); }
 
-        public override int TableId => 52;
+        public override int TableId => Module.Zamhead;
 
         public override string SelectSQL(params (string Name, object Value)[] p) => $@"
 SELECT
