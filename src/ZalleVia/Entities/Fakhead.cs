@@ -415,9 +415,9 @@ ORDER BY ID
         {
             if (this.Impeksp?.Length > 0)
             {
-                var id = Array.Find(Impeksp, i => i.Idsystemout == aIdSystemout && i.Wersjazrodla == aWersjazrodla);
-                if (id == null) return -1;
-                return id.Idout.ToIntDef(-1);
+                var powiazanie = Array.Find(Impeksp, i => i.Idsystemout == aIdSystemout && i.Wersjazrodla == aWersjazrodla);
+                if (powiazanie == null) return -1;
+                return powiazanie.Idout.ToIntDef(-1);
             }
             return -1;
         }        

@@ -473,17 +473,17 @@ ORDER BY ID
         {
             if (Impeksp == null || Impeksp.Length == 0)
                 return Array.Empty<int>();
-            var dbIdsystem = Array.FindAll(Impeksp, i => i.Idsystemout == idsystemout && i.Wersjazrodla == wersjazrodla && i.Arc == 0);
-            if (dbIdsystem == null || dbIdsystem.Length == 0)
+            var powiazania = Array.FindAll(Impeksp, i => i.Idsystemout == idsystemout && i.Wersjazrodla == wersjazrodla && i.Arc == 0);
+            if (powiazania == null || powiazania.Length == 0)
                 return Array.Empty<int>();
 
             var list = new List<int>();
-            for (int j = 0; j < dbIdsystem.Length; j++)
+            for (int j = 0; j < powiazania.Length; j++)
             {
-                var ao = dbIdsystem[j].Idout.ToIntDef(-1);
-                if (ao > 0)
+                var idout = powiazania[j].Idout.ToIntDef(-1);
+                if (idout > 0)
                 {
-                    list.Add(ao);
+                    list.Add(idout);
                 }
             }
 
