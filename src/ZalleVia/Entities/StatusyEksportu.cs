@@ -3,7 +3,7 @@ namespace ZalleVia.Entities
     /// <summary>
     /// Stałe eksportu: statusy pozycji zlecenia (EKSPDETAIL.STATUS) i wczytywanych obiektów (GetDbEntity varnt)
     /// </summary>
-    public static class EKDb
+    public static class StatusyEksportu
     {
         public static class Ekspdetailstatus
         {
