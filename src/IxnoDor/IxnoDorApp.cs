@@ -110,10 +110,10 @@ namespace IxnoDor
         public bool IstniejeKontrahent(Kontrahent k, out int id, out string kod, IDictionary<(int, int), (int, string)> impeksp)
         {
             var cres = IstniejeKontrahent(k, out id, out kod);
-            if (!cres && impeksp.ContainsKey((25, k.Id)))
+            if (!cres && impeksp.ContainsKey((Module.Kontrahent, k.Id)))
             {
-                id = impeksp[(25, k.Id)].Item1;
-                kod = impeksp[(25, k.Id)].Item2;
+                id = impeksp[(Module.Kontrahent, k.Id)].Item1;
+                kod = impeksp[(Module.Kontrahent, k.Id)].Item2;
                 cres = true;
             }
             return cres;
@@ -124,10 +124,10 @@ namespace IxnoDor
             exxkod = "";
             ekspdetailstatusinfo = "";
 
-            if (impeksp.ContainsKey((25, id)))
+            if (impeksp.ContainsKey((Module.Kontrahent, id)))
             {
-                exxid = impeksp[(25, id)].Item1;
-                exxkod = impeksp[(25, id)].Item2;
+                exxid = impeksp[(Module.Kontrahent, id)].Item1;
+                exxkod = impeksp[(Module.Kontrahent, id)].Item2;
                 return 2;
             }
 
@@ -191,10 +191,10 @@ namespace IxnoDor
         public bool IstniejeTowar(Towar t, out int id, out string kod, IDictionary<(int, int), (int, string)> impeksp)
         {
             var cres = IstniejeTowar(t, out id, out kod);
-            if (!cres && impeksp.ContainsKey((42, t.Id)))
+            if (!cres && impeksp.ContainsKey((Module.Towar, t.Id)))
             {
-                id = impeksp[(42, t.Id)].Item1;
-                kod = impeksp[(42, t.Id)].Item2;
+                id = impeksp[(Module.Towar, t.Id)].Item1;
+                kod = impeksp[(Module.Towar, t.Id)].Item2;
                 cres = true;
             }
             return cres;
@@ -204,10 +204,10 @@ namespace IxnoDor
             exxid = -1;
             exxkod = "";
             ekspdetailstatusinfo = "";
-            if (impeksp.ContainsKey((42, id)))
+            if (impeksp.ContainsKey((Module.Towar, id)))
             {
-                exxid = impeksp[(42, id)].Item1;
-                exxkod = impeksp[(42, id)].Item2;
+                exxid = impeksp[(Module.Towar, id)].Item1;
+                exxkod = impeksp[(Module.Towar, id)].Item2;
                 return 2;
             }
 
@@ -305,7 +305,7 @@ namespace IxnoDor
                             if (xdi.IsNotEmpty()) L?.Info("  - " + xdi);
                         }
                     }
-                    impeksp[(25, kh.Id)] = (exx_kh_id, exx_kh_kod);
+                    impeksp[(Module.Kontrahent, kh.Id)] = (exx_kh_id, exx_kh_kod);
                     if (z.Kontrahent.Id == z.Odbiorca?.Id) break;
                 }
             }
@@ -319,7 +319,7 @@ namespace IxnoDor
                         zd.Towar.Skrotnazwy = $"{z.Numerstr}/{zd.Lp}";
                         if (IstniejeTowar(zd.Towar, out var _exx_kh_id, out var _exx_kh_kod))
                         {
-                            impeksp[(42, zd.Towar.Id)] = (_exx_kh_id, _exx_kh_kod);
+                            impeksp[(Module.Towar, zd.Towar.Id)] = (_exx_kh_id, _exx_kh_kod);
                             zd.Towar.Skrotnazwy = _exx_kh_kod;
                             continue;
                         }
@@ -347,7 +347,7 @@ namespace IxnoDor
                         if (xdi.IsNotEmpty()) L?.Info("  - " + xdi);
                     }
                 }
-                impeksp[(42, zd.Towar.Id)] = (exx_kh_id, exx_kh_kod);
+                impeksp[(Module.Towar, zd.Towar.Id)] = (exx_kh_id, exx_kh_kod);
                 zd.Towar.Skrotnazwy = exx_kh_kod;
             }
 
