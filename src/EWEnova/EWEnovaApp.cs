@@ -217,26 +217,26 @@ namespace EWEnova
             {
                 exxid = impeksp[(Module.Kontrahent, id)].Item1;
                 exxkod = impeksp[(Module.Kontrahent, id)].Item2;
-                return (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
 
             var k = DB.GetDbEntity<Kontrahent>(id, StatusyEksportu.StatusObiektu.Normalny);
 
             L?.Info("  - walidacja '" + kod + "' ...");
             if (!SprawdzKontrahenta(k, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
 
             if (!SprawdzPowiazanieKontrahenta(k, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
 
             if (Ekspkonf.GetParam("KONTRAHENT_AKTUALIZUJ_DANE", "") != "1" && IstniejeKontrahent(k, out exxid, out exxkod))
-                return (int)StatusyEksportu.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
 
             L?.Info("  - eksportowanie '" + kod + "' ...");
             if (Enova.DodajKontrahenta(k, out exxid, out exxkod, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
 
-            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
 
         public override bool SprawdzTowar(Towar t, out string err)
@@ -372,20 +372,20 @@ namespace EWEnova
             {
                 exxid = impeksp[(Module.Towar, id)].Item1;
                 exxkod = impeksp[(Module.Towar, id)].Item2;
-                return (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
 
             var t = DB.GetDbEntity<Towar>(id, StatusyEksportu.StatusObiektu.Normalny | StatusyEksportu.StatusObiektu.Archiwalny);
 
             L?.Info("  - walidacja '" + kod + "' ...");
             if (!SprawdzTowar(t, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
 
             if (!SprawdzPowiazanieTowaru(t, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
 
             if (Ekspkonf.GetParam("TOWARY_AKTUALIZUJ_DANE", "") != "1" && IstniejeTowar(t, out exxid, out exxkod, impeksp))
-                return (int)StatusyEksportu.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
 
             if (t.Idrodzaj == 2)
             {
@@ -398,13 +398,13 @@ namespace EWEnova
                             if (!SprawdzTowar(tp.Towar, out ekspdetailstatusinfo))
                             {
                                 ekspdetailstatusinfo = "towar o kodzie " + tp.Towar.Skrotnazwy + "' ma nieprawidłowe dane: " + ekspdetailstatusinfo;
-                                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                             }
                         }
                         if (!SprawdzPowiazanieTowaru(tp.Towar, out ekspdetailstatusinfo))
                         {
                             ekspdetailstatusinfo = $"towar o kodzie {tp.Towar.Skrotnazwy}' ma nieprawidłowe powiązanie z {SystemOut}: {ekspdetailstatusinfo}";
-                            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                         }
                     }
 
@@ -420,7 +420,7 @@ namespace EWEnova
                         {
                             string expstatus;
                             int eksstatus = EksportujTowar(tp.Towar.Id, tp.Towar.Skrotnazwy, out expstatus, out tidexp, out tkodexp, impeksp);
-                            if (eksstatus == (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
+                            if (eksstatus == StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
                             {
                                 impeksp[(Module.Towar, tp.Towar.Id)] = (tidexp, tkodexp);
                                 if (expstatus.IsNotEmpty())
@@ -438,9 +438,9 @@ namespace EWEnova
 
             L?.Info("  - eksportowanie  '" + kod + "' ...");
             if (Enova.DodajTowar(t, out exxid, out exxkod, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
 
-            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
 
         public override bool SprawdzZamowienie(Zamhead z, out string err)
@@ -506,10 +506,10 @@ namespace EWEnova
             L?.Info("  - walidacja '" + z.Numerstr + "' ...");
 
             if (!SprawdzZamowienie(z, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
 
             if (IstniejeZamowienie(z, out exxid, out exxkod))
-                return (int)StatusyEksportu.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
 
             foreach (var k in new Kontrahent[] { z.Kontrahent, z.Odbiorca })
             {
@@ -518,7 +518,7 @@ namespace EWEnova
                     if (!IstniejeKontrahent(k, out int ido, out string kodo) && Ekspkonf.GetParam("ZAMHEAD_DODAJ_KONTRAHENTA", "") != "1")
                     {
                         ekspdetailstatusinfo = $"kontrahent o akronimie '{k.Skrotnazwy}' nie istnieje (dodaj kontrahenta, aby wyeksportować ofertę / zamówienie)";
-                        return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
 
                     if (IstniejeKontrahent(k, out int idk, out string kodk) && Ekspkonf.GetParam("KONTRAHENT_AKTUALIZUJ_DANE", "") != "1")
@@ -526,7 +526,7 @@ namespace EWEnova
                         if (!SprawdzPowiazanieKontrahenta(k, out ekspdetailstatusinfo))
                         {
                             ekspdetailstatusinfo = $"kontrahent o akronimie '{k.Skrotnazwy}' ma nieprawidłowe powiązanie z {SystemOut}: {ekspdetailstatusinfo}";
-                            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                         }
 
                         impeksp[(Module.Kontrahent, k.Id)] = (idk, kodk);
@@ -536,17 +536,17 @@ namespace EWEnova
                         if (!SprawdzKontrahenta(k, out ekspdetailstatusinfo))
                         {
                             ekspdetailstatusinfo = "kontrahent o akronimie '" + k.Skrotnazwy + "' ma nieprawidłowe dane: " + ekspdetailstatusinfo;
-                            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                         }
 
                         if (!SprawdzPowiazanieKontrahenta(k, out ekspdetailstatusinfo))
                         {
                             ekspdetailstatusinfo = $"kontrahent o akronimie '{k.Skrotnazwy}' ma nieprawidłowe powiązanie z {SystemOut}: {ekspdetailstatusinfo}";
-                            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                         }
 
                         int eksstatus = EksportujKontrahenta(k.Id, k.Skrotnazwy, out string expstatus, out int idkc, out string kodkc, impeksp);
-                        if (eksstatus == (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
+                        if (eksstatus == StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
                         {
                             impeksp[(Module.Kontrahent, k.Id)] = (idkc, kodkc);
                             if (expstatus.IsNotEmpty())
@@ -569,7 +569,7 @@ namespace EWEnova
                 if (!IstniejeTowar(d.Towar, out int idt, out string kodt, impeksp) && Ekspkonf.GetParam("ZAMHEAD_DODAJ_TOWAR", "") != "1")
                 {
                     ekspdetailstatusinfo = "towar o kodzie '" + d.Towar.Skrotnazwy + "' nie istnieje (dodaj towar, aby wyeksportować ofertę / zamówienie)";
-                    return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                    return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                 }
 
                 if (IstniejeTowar(d.Towar, out int idte, out string kodte) && Ekspkonf.GetParam("TOWARY_AKTUALIZUJ_DANE", "") != "1")
@@ -577,7 +577,7 @@ namespace EWEnova
                     if (!SprawdzPowiazanieTowaru(d.Towar, out ekspdetailstatusinfo))
                     {
                         ekspdetailstatusinfo = $"towar o kodzie '{d.Towar.Skrotnazwy}' ma nieprawidłowe powiązanie z {SystemOut}: {ekspdetailstatusinfo}";
-                        return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
 
                     impeksp[(Module.Towar, d.Towar.Id)] = (idte, kodte);
@@ -588,17 +588,17 @@ namespace EWEnova
                     if (!SprawdzTowar(d.Towar, out ekspdetailstatusinfo))
                     {
                         ekspdetailstatusinfo = "towar o kodzie " + d.Towar.Skrotnazwy + "' ma nieprawidłowe dane: " + ekspdetailstatusinfo;
-                        return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
 
                     if (!SprawdzPowiazanieTowaru(d.Towar, out ekspdetailstatusinfo))
                     {
                         ekspdetailstatusinfo = $"towar o kodzie {d.Towar.Skrotnazwy}' ma nieprawidłowe powiązanie z {SystemOut}: {ekspdetailstatusinfo}";
-                        return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
 
                     int eksstatus = EksportujTowar(d.Towar.Id, d.Towar.Skrotnazwy, out string expstatus, out int idtc, out string kodtc, impeksp);
-                    if (eksstatus == (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
+                    if (eksstatus == StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
                     {
                         impeksp[(Module.Towar, d.Towar.Id)] = (idtc, kodtc);
                         d.Towar.Skrotnazwy = kodtc;
@@ -608,16 +608,16 @@ namespace EWEnova
                     else
                     {
                         ekspdetailstatusinfo = "nie udało się dodać lub zaktualizować towaru o kodzie '" + d.Towar.Skrotnazwy + "': " + expstatus;
-                        return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
                 }
             }
 
             L?.Debug("  - eksportowanie '" + kod + "' ...");
             if (Enova.DodajZamowienie(z, out exxid, out exxkod, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
 
-            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
 
         public override bool SprawdzFakture(Fakhead f, out string err)
@@ -676,19 +676,19 @@ namespace EWEnova
         public override int PobierzFakture(int id, string kod, out string ekspdetailstatusinfo)
         {
             if (!SprawdzParametryEksportu(out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
 
             L?.Debug("  - walidacja '" + kod + "' ...");
             var f = DB.GetDbEntity<Fakhead>(id, StatusyEksportu.StatusObiektu.Normalny);
 
             if (!SprawdzFakture(f, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
 
             L?.Debug("  - pobieranie  '" + kod + "' ...");
             if (Enova.PobierzFakture(f, out ekspdetailstatusinfo))
-                return (int)StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
 
-            return (int)StatusyEksportu.Ekspdetailstatus.Odrzucono;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
         public bool SprawdzParametryEksportu(out string err)
         {
