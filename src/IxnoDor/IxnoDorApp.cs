@@ -214,11 +214,11 @@ namespace IxnoDor
             var t = DB.GetDbEntity<Towar>(id);
             if (Ekspkonf.GetParam("TALVIVO", "") == "1")
             {
-                var kxcn = kod.Split(new[] { "$$$TALVIVO-SEP$$$" }, StringSplitOptions.None);
-                t.Skrotnazwy = kxcn[0];
-                kod = kxcn[0];
-                t.Nazwa = kxcn[1];
-                t.Modyfikator = kxcn[2];
+                var czesciKodu = kod.Split(new[] { "$$$TALVIVO-SEP$$$" }, StringSplitOptions.None);
+                t.Skrotnazwy = czesciKodu[0];
+                kod = czesciKodu[0];
+                t.Nazwa = czesciKodu[1];
+                t.Modyfikator = czesciKodu[2];
             }
 
             L?.Info($"  - walidacja '{kod}' ...");
