@@ -159,7 +159,7 @@ namespace IxnoDor
                 err = "nieokreślony towar!";
                 return false;
             }
-            var tid = $"'{t.Skrotnazwy}' milafen://42/{t.Id}";
+            var fulltowar = $"'{t.Skrotnazwy}' milafen://42/{t.Id}";
 
             if (t.Usuniety == 1 && Ekspkonf.GetParam("EKSPORTUJ_USUNIETE_REKORDY", defaultValue: "") != "1")
             {
@@ -174,12 +174,12 @@ namespace IxnoDor
             }
             if (string.IsNullOrEmpty(t.Jednostka?.Nazwa))
             {
-                err = $"brak jednostki miary dla towaru {tid}, uzupełnij jednostkę i ponów eksport!";
+                err = $"brak jednostki miary dla towaru {fulltowar}, uzupełnij jednostkę i ponów eksport!";
                 return false;
             }
             if (string.IsNullOrEmpty(t.VAT?.Nazwa))
             {
-                err = $"brak stawki VAT dla towaru {tid}, uzupełnij stawkę i ponów eksport!";
+                err = $"brak stawki VAT dla towaru {fulltowar}, uzupełnij stawkę i ponów eksport!";
                 return false;
             }
             return true;
