@@ -312,15 +312,15 @@ namespace IxnoDor
 
             foreach (var zd in z.Pozycje)
             {
-                if (!IstniejeTowar(zd.Towar, out var exx_kh_id, out var exx_kh_kod))
+                if (!IstniejeTowar(zd.Towar, out var exx_twr_id, out var exx_twr_kod))
                 {
                     if (Ekspkonf.GetParam("TALVIVO", "") == "1")
                     {
                         zd.Towar.Skrotnazwy = $"{z.Numerstr}/{zd.Lp}";
-                        if (IstniejeTowar(zd.Towar, out var _exx_kh_id, out var _exx_kh_kod))
+                        if (IstniejeTowar(zd.Towar, out var _exx_twr_id, out var _exx_twr_kod))
                         {
-                            impeksp[(Module.Towar, zd.Towar.Id)] = (_exx_kh_id, _exx_kh_kod);
-                            zd.Towar.Skrotnazwy = _exx_kh_kod;
+                            impeksp[(Module.Towar, zd.Towar.Id)] = (_exx_twr_id, _exx_twr_kod);
+                            zd.Towar.Skrotnazwy = _exx_twr_kod;
                             continue;
                         }
                     }
@@ -337,7 +337,7 @@ namespace IxnoDor
                         xxkod += $"$$$TALVIVO-SEP$$$" + zd.Nazwa + $"$$$TALVIVO-SEP$$$" + zd.Modyfikator;
                     }
 
-                    if (EksportujTowar(zd.Towar.Id, xxkod, out var xdi, out exx_kh_id, out exx_kh_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
+                    if (EksportujTowar(zd.Towar.Id, xxkod, out var xdi, out exx_twr_id, out exx_twr_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
                     {
                         ekspdetailstatusinfo = $"nie udało się dodać towaru o kodzie '{zd.Towar.Skrotnazwy}': {xdi}";
                         return EKDb.Ekspdetailstatus.Odrzucono;
@@ -347,8 +347,8 @@ namespace IxnoDor
                         if (xdi.IsNotEmpty()) L?.Info("  - " + xdi);
                     }
                 }
-                impeksp[(Module.Towar, zd.Towar.Id)] = (exx_kh_id, exx_kh_kod);
-                zd.Towar.Skrotnazwy = exx_kh_kod;
+                impeksp[(Module.Towar, zd.Towar.Id)] = (exx_twr_id, exx_twr_kod);
+                zd.Towar.Skrotnazwy = exx_twr_kod;
             }
 
             L?.Info($"  - eksportowanie '{kod}' ...");
