@@ -295,14 +295,14 @@ namespace IxnoDor
                                 $"nie istnieje (dodaj kontrahenta, aby wyeksportować zamówienie)!";
                             return EKDb.Ekspdetailstatus.Odrzucono;
                         }
-                        if (EksportujKontrahenta(kh.Id, kh.Skrotnazwy, out var xdi, out exx_kh_id, out exx_kh_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
+                        if (EksportujKontrahenta(kh.Id, kh.Skrotnazwy, out var statusinfo, out exx_kh_id, out exx_kh_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
                         {
-                            ekspdetailstatusinfo = $"nie udało się dodać kontrahenta o akronimie '{kh.Skrotnazwy}': {xdi}";
+                            ekspdetailstatusinfo = $"nie udało się dodać kontrahenta o akronimie '{kh.Skrotnazwy}': {statusinfo}";
                             return EKDb.Ekspdetailstatus.Odrzucono;
                         }
                         else
                         {
-                            if (xdi.IsNotEmpty()) L?.Info("  - " + xdi);
+                            if (statusinfo.IsNotEmpty()) L?.Info("  - " + statusinfo);
                         }
                     }
                     impeksp[(Module.Kontrahent, kh.Id)] = (exx_kh_id, exx_kh_kod);
@@ -337,14 +337,14 @@ namespace IxnoDor
                         xxkod += $"$$$TALVIVO-SEP$$$" + zd.Nazwa + $"$$$TALVIVO-SEP$$$" + zd.Modyfikator;
                     }
 
-                    if (EksportujTowar(zd.Towar.Id, xxkod, out var xdi, out exx_twr_id, out exx_twr_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
+                    if (EksportujTowar(zd.Towar.Id, xxkod, out var statusinfo, out exx_twr_id, out exx_twr_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
                     {
-                        ekspdetailstatusinfo = $"nie udało się dodać towaru o kodzie '{zd.Towar.Skrotnazwy}': {xdi}";
+                        ekspdetailstatusinfo = $"nie udało się dodać towaru o kodzie '{zd.Towar.Skrotnazwy}': {statusinfo}";
                         return EKDb.Ekspdetailstatus.Odrzucono;
                     }
                     else
                     {
-                        if (xdi.IsNotEmpty()) L?.Info("  - " + xdi);
+                        if (statusinfo.IsNotEmpty()) L?.Info("  - " + statusinfo);
                     }
                 }
                 impeksp[(Module.Towar, zd.Towar.Id)] = (exx_twr_id, exx_twr_kod);
