@@ -331,13 +331,13 @@ namespace IxnoDor
                         return EKDb.Ekspdetailstatus.Odrzucono;
                     }
 
-                    var xxkod = zd.Towar.Skrotnazwy;
+                    var kodTowaru = zd.Towar.Skrotnazwy;
                     if (Ekspkonf.GetParam("TALVIVO", "") == "1")
                     {
-                        xxkod += $"$$$TALVIVO-SEP$$$" + zd.Nazwa + $"$$$TALVIVO-SEP$$$" + zd.Modyfikator;
+                        kodTowaru += $"$$$TALVIVO-SEP$$$" + zd.Nazwa + $"$$$TALVIVO-SEP$$$" + zd.Modyfikator;
                     }
 
-                    if (EksportujTowar(zd.Towar.Id, xxkod, out var statusinfo, out exx_twr_id, out exx_twr_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
+                    if (EksportujTowar(zd.Towar.Id, kodTowaru, out var statusinfo, out exx_twr_id, out exx_twr_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
                     {
                         ekspdetailstatusinfo = $"nie udało się dodać towaru o kodzie '{zd.Towar.Skrotnazwy}': {statusinfo}";
                         return EKDb.Ekspdetailstatus.Odrzucono;
