@@ -109,14 +109,14 @@ namespace IxnoDor
         }
         public bool IstniejeKontrahent(Kontrahent k, out int id, out string kod, IDictionary<(int, int), (int, string)> impeksp)
         {
-            var cres = IstniejeKontrahent(k, out id, out kod);
-            if (!cres && impeksp.ContainsKey((Module.Kontrahent, k.Id)))
+            var istnieje = IstniejeKontrahent(k, out id, out kod);
+            if (!istnieje && impeksp.ContainsKey((Module.Kontrahent, k.Id)))
             {
                 id = impeksp[(Module.Kontrahent, k.Id)].Item1;
                 kod = impeksp[(Module.Kontrahent, k.Id)].Item2;
-                cres = true;
+                istnieje = true;
             }
-            return cres;
+            return istnieje;
         }
         public override int EksportujKontrahenta(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod, IDictionary<(int, int), (int, string)> impeksp)
         {
@@ -190,14 +190,14 @@ namespace IxnoDor
         }
         public bool IstniejeTowar(Towar t, out int id, out string kod, IDictionary<(int, int), (int, string)> impeksp)
         {
-            var cres = IstniejeTowar(t, out id, out kod);
-            if (!cres && impeksp.ContainsKey((Module.Towar, t.Id)))
+            var istnieje = IstniejeTowar(t, out id, out kod);
+            if (!istnieje && impeksp.ContainsKey((Module.Towar, t.Id)))
             {
                 id = impeksp[(Module.Towar, t.Id)].Item1;
                 kod = impeksp[(Module.Towar, t.Id)].Item2;
-                cres = true;
+                istnieje = true;
             }
-            return cres;
+            return istnieje;
         }
         public override int EksportujTowar(int id, string kod, out string ekspdetailstatusinfo, out int exxid, out string exxkod, IDictionary<(int, int), (int, string)> impeksp)
         {
