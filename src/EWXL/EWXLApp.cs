@@ -108,13 +108,13 @@ namespace EWXL
             L?.Debug($"  - walidacja '{kod}' ...");
             var k = DB.GetDbEntity<Kontrahent>(id, 1);
             if (!SprawdzKontrahenta(k, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             if (IstniejeKontrahent(k, out exxid, out exxkod))
-                return EKDb.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
             L?.Debug($"  - eksportowanie '{kod}' ...");
             if (XL.DodajKontrahenta(k, out exxid, out exxkod, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
-            return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
 
         public override bool SprawdzTowar(Towar? t, out string err)
@@ -165,13 +165,13 @@ namespace EWXL
             L?.Debug($"  - walidacja '{kod}' ...");
             var t = DB.GetDbEntity<Towar>(id, 1);
             if (!SprawdzTowar(t, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             if (IstniejeTowar(t, out exxid, out exxkod))
-                return EKDb.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
             L?.Debug($"  - eksportowanie  '{kod}' ...");
             if (XL.DodajTowar(t, out exxid, out exxkod, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
-            return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
 
         public override bool SprawdzZamowienie(Zamhead? z, out string err)
@@ -226,9 +226,9 @@ namespace EWXL
             ekspdetailstatusinfo = "";
             var z = DB.GetDbEntity<Zamhead>(id, 3);
             if (!SprawdzZamowienie(z, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             if (IstniejeZamowienie(z, out exxid, out exxkod))
-                return EKDb.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
             // kontrahent
             if (!IstniejeKontrahent(z.Kontrahent, out var dodanyId, out var dodanyKod))
             {
@@ -238,14 +238,14 @@ namespace EWXL
                     {
                         ekspdetailstatusinfo += $"Kontrahent o akronimie '{z.Kontrahent.Skrotnazwy}' nie istnieje i nie udało się go dodać (dodaj kontrahenta aby wyeksportować ofertę / zamówienie)!";
                         L?.Debug(ekspdetailstatusinfo);
-                        return EKDb.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
                 }
                 else
                 {
                     ekspdetailstatusinfo += $"Kontrahent o akronimie '{z.Kontrahent.Skrotnazwy}' nie istnieje (dodaj kontrahenta aby wyeksportować ofertę / zamówienie)!";
                     L?.Debug(ekspdetailstatusinfo);
-                    return EKDb.Ekspdetailstatus.Odrzucono;
+                    return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                 }
             }
             // odbiorca
@@ -257,14 +257,14 @@ namespace EWXL
                     {
                         ekspdetailstatusinfo += $"Kontrahent o akronimie '{z.Odbiorca.Skrotnazwy}' nie istnieje i nie udało się go dodać (dodaj kontrahenta aby wyeksportować ofertę / zamówienie)!";
                         L?.Debug(ekspdetailstatusinfo);
-                        return EKDb.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
                 }
                 else
                 {
                     ekspdetailstatusinfo += $"Kontrahent o akronimie '{z.Odbiorca.Skrotnazwy}' nie istnieje (dodaj kontrahenta aby wyeksportować ofertę / zamówienie)!";
                     L?.Debug(ekspdetailstatusinfo);
-                    return EKDb.Ekspdetailstatus.Odrzucono;
+                    return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                 }
             }
             // towary
@@ -279,14 +279,14 @@ namespace EWXL
                         {
                             ekspdetailstatusinfo += $"Towar o kodzie '{pozycja.Towar.Skrotnazwy}' nie istnieje i nie udało się go dodać (dodaj towar aby wyeksportować ofertę / zamówienie)!";
                             L?.Debug(ekspdetailstatusinfo);
-                            return EKDb.Ekspdetailstatus.Odrzucono;
+                            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                         }
                     }
                     else
                     {
                         ekspdetailstatusinfo += $"Towar o kodzie '{pozycja.Towar.Skrotnazwy}' nie istnieje (dodaj towar aby wyeksportować ofertę / zamówienie)!";
                         L?.Debug(ekspdetailstatusinfo);
-                        return EKDb.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
                 }
                 else
@@ -294,8 +294,8 @@ namespace EWXL
             }
             L?.Debug($"  - eksportowanie  '{kod}' ...");
             if (XL.DodajZamowienie(z, out exxid, out exxkod, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
-            return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
 
         public override bool SprawdzFakture(ZalleVia.Entities.Fakhead? f, out string err)
@@ -347,15 +347,15 @@ namespace EWXL
         public override int PobierzFakture(int id, string kod, out string ekspdetailstatusinfo)
         {
             if (!SprawdzParametryEksportu(out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             L?.Debug($"  - walidacja '{kod}' ...");
             var f = DB.GetDbEntity<ZalleVia.Entities.Fakhead>(id, 1);
             if (!SprawdzFakture(f, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             L?.Debug($"  - pobieranie  '{kod}' ...");
             if (XL.PobierzFakture(f, out ekspdetailstatusinfo))
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
-            return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
+            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
         }
 
         public bool SprawdzParametryEksportu(out string err)

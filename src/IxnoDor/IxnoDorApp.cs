@@ -128,7 +128,7 @@ namespace IxnoDor
             {
                 exxid = impeksp[(Module.Kontrahent, id)].Item1;
                 exxkod = impeksp[(Module.Kontrahent, id)].Item2;
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
 
             var kh = DB.GetDbEntity<Kontrahent>(id);
@@ -137,18 +137,18 @@ namespace IxnoDor
 
             if (!SprawdzKontrahenta(kh, out ekspdetailstatusinfo))
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
 
             L?.Info($"  - eksportowanie '{kod}' ...");
 
             if (Optima.DodajKontrahenta(kh, out exxid, out exxkod, out ekspdetailstatusinfo, impeksp))
             {
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
             else
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
         }
         public override bool SprawdzTowar(Towar t, out string err)
@@ -208,7 +208,7 @@ namespace IxnoDor
             {
                 exxid = impeksp[(Module.Towar, id)].Item1;
                 exxkod = impeksp[(Module.Towar, id)].Item2;
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
 
             var t = DB.GetDbEntity<Towar>(id);
@@ -225,23 +225,23 @@ namespace IxnoDor
 
             if (!SprawdzTowar(t, out ekspdetailstatusinfo))
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
             if (Ekspkonf.GetParam("TOWARY_AKTUALIZUJ_DANE", defaultValue: "") != "1"
                 && IstniejeTowar(t, out exxid, out exxkod))
             {
-                return EKDb.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
             }
 
             L?.Info($"  - eksportowanie '{kod}' ...");
 
             if (Optima.DodajTowar(t, out exxid, out exxkod, out ekspdetailstatusinfo))
             {
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
             else
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
         }
         public override bool SprawdzZamowienie(Zamhead z, out string err)
@@ -276,11 +276,11 @@ namespace IxnoDor
 
             if (!SprawdzZamowienie(z, out ekspdetailstatusinfo))
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
             if (IstniejeZamowienie(z, out exxid, out exxkod))
             {
-                return EKDb.Ekspdetailstatus.Anulowano;
+                return StatusyEksportu.Ekspdetailstatus.Anulowano;
             }
 
             foreach (var kh in new[] { z.Kontrahent, z.Odbiorca })
@@ -293,12 +293,12 @@ namespace IxnoDor
                         {
                             ekspdetailstatusinfo = $"kontrahent o akronimie '{kh.Skrotnazwy}' " +
                                 $"nie istnieje (dodaj kontrahenta, aby wyeksportować zamówienie)!";
-                            return EKDb.Ekspdetailstatus.Odrzucono;
+                            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                         }
-                        if (EksportujKontrahenta(kh.Id, kh.Skrotnazwy, out var statusinfo, out exx_kh_id, out exx_kh_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
+                        if (EksportujKontrahenta(kh.Id, kh.Skrotnazwy, out var statusinfo, out exx_kh_id, out exx_kh_kod, impeksp) != StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
                         {
                             ekspdetailstatusinfo = $"nie udało się dodać kontrahenta o akronimie '{kh.Skrotnazwy}': {statusinfo}";
-                            return EKDb.Ekspdetailstatus.Odrzucono;
+                            return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                         }
                         else
                         {
@@ -328,7 +328,7 @@ namespace IxnoDor
                     {
                         ekspdetailstatusinfo = $"towar o kodzie '{zd.Towar.Skrotnazwy}' " +
                             $"nie istnieje (dodaj towar, aby wyeksportować zamówienie)!";
-                        return EKDb.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
 
                     var kodTowaru = zd.Towar.Skrotnazwy;
@@ -337,10 +337,10 @@ namespace IxnoDor
                         kodTowaru += $"$$$TALVIVO-SEP$$$" + zd.Nazwa + $"$$$TALVIVO-SEP$$$" + zd.Modyfikator;
                     }
 
-                    if (EksportujTowar(zd.Towar.Id, kodTowaru, out var statusinfo, out exx_twr_id, out exx_twr_kod, impeksp) != EKDb.Ekspdetailstatus.Wyeksportowano)
+                    if (EksportujTowar(zd.Towar.Id, kodTowaru, out var statusinfo, out exx_twr_id, out exx_twr_kod, impeksp) != StatusyEksportu.Ekspdetailstatus.Wyeksportowano)
                     {
                         ekspdetailstatusinfo = $"nie udało się dodać towaru o kodzie '{zd.Towar.Skrotnazwy}': {statusinfo}";
-                        return EKDb.Ekspdetailstatus.Odrzucono;
+                        return StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     }
                     else
                     {
@@ -355,11 +355,11 @@ namespace IxnoDor
 
             if (Optima.DodajZamowienie(z, out exxid, out exxkod, out ekspdetailstatusinfo, impeksp))
             {
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
             else
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
         }
         public override bool SprawdzFakture(Fakhead f, out string err)
@@ -410,7 +410,7 @@ namespace IxnoDor
         {
             if (!SprawdzParametryEksportu(out ekspdetailstatusinfo))
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
 
             L?.Debug($"  - walidacja '{kod}' ...");
@@ -419,18 +419,18 @@ namespace IxnoDor
 
             if (!SprawdzFakture(f, out ekspdetailstatusinfo))
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
 
             L?.Debug($"  - pobieranie  '{kod}' ...");
 
             if (Optima.PobierzFakture(f, out ekspdetailstatusinfo))
             {
-                return EKDb.Ekspdetailstatus.Wyeksportowano;
+                return StatusyEksportu.Ekspdetailstatus.Wyeksportowano;
             }
             else
             {
-                return EKDb.Ekspdetailstatus.Odrzucono;
+                return StatusyEksportu.Ekspdetailstatus.Odrzucono;
             }
         }
         public bool SprawdzParametryEksportu(out string err)

@@ -314,7 +314,7 @@ namespace MilaFenEksport
 
                 if (string.IsNullOrWhiteSpace(det.Rekord_kod))
                 {
-                    s = EKDb.Ekspdetailstatus.Odrzucono;
+                    s = StatusyEksportu.Ekspdetailstatus.Odrzucono;
                     line = $"brak danych lub nieprawidłowa tabela ({det.Idtabeli}, {det.Idrekordu})";
                 }
 
@@ -351,7 +351,7 @@ namespace MilaFenEksport
                         if (!(det.Idtabeli == 42
                           && Ekspkonf.GetParam("TOWARY_AKTUALIZUJ_DANE") == "1"))
                         {
-                            s = EKDb.Ekspdetailstatus.Odrzucono;
+                            s = StatusyEksportu.Ekspdetailstatus.Odrzucono;
                             line = $"rekord '{det.Rekord_kod}' milafen://{det.Idtabeli}/{det.Idrekordu} jest już powiązany z rekordem w tym systemie zewnętrznym ({det.Rekord_exxkod}, {det.Rekord_exxid})";
                         }
                     }
@@ -396,12 +396,12 @@ namespace MilaFenEksport
 
                             default:
                                 line = $"Lokalizacja ({det.Idtabeli}) nie jest obsługiwana!";
-                                s = EKDb.Ekspdetailstatus.Odrzucono;
+                                s = StatusyEksportu.Ekspdetailstatus.Odrzucono;
                                 break;
                         }
                         switch (s)
                         {
-                            case EKDb.Ekspdetailstatus.Wyeksportowano:
+                            case StatusyEksportu.Ekspdetailstatus.Wyeksportowano:
                                 if (det.Rekord_impeksp == 1 && det.Rekord_usuniety == 0 && exidrekordu > 0 && !string.IsNullOrEmpty(exkod))
                                 {
                                     if (DB.BazaGlowna) DB.DodajPowiazanieIMPEKSP(null, det.Idtabeli, det.Idrekordu, Ekspkonf.Idsystemout, exidrekordu.ToString(), exkod, Ekspkonf.Wersjazrodla);
@@ -413,8 +413,8 @@ namespace MilaFenEksport
                                 ++det_count;
                                 break;
 
-                            case EKDb.Ekspdetailstatus.Odrzucono:
-                            case EKDb.Ekspdetailstatus.Anulowano:
+                            case StatusyEksportu.Ekspdetailstatus.Odrzucono:
+                            case StatusyEksportu.Ekspdetailstatus.Anulowano:
                                 break;
 
                             default:
@@ -454,14 +454,14 @@ namespace MilaFenEksport
 
                 switch (s)
                 {
-                    case EKDb.Ekspdetailstatus.Wyeksportowano:
+                    case StatusyEksportu.Ekspdetailstatus.Wyeksportowano:
                         if (!string.IsNullOrWhiteSpace(line))
                         {
                             L?.Info("  - " + line);
                         }
                         break;
 
-                    case EKDb.Ekspdetailstatus.Odrzucono:
+                    case StatusyEksportu.Ekspdetailstatus.Odrzucono:
                     case 4:
                         status = 4;
                         L?.Error("  - " + line);
@@ -472,7 +472,7 @@ namespace MilaFenEksport
                     case 7:
                     case 8:
                     case 9:
-                    case EKDb.Ekspdetailstatus.Anulowano:
+                    case StatusyEksportu.Ekspdetailstatus.Anulowano:
                         L?.Warning("  - " + line);
                         if (status < 3)
                         {
