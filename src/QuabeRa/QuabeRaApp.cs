@@ -650,13 +650,13 @@ public class QuabeRaApp : JalmeTiaApp
                 int brak = 0;
                 try
                 {
-                    List<KsefRec1> rekordy = null!;
-                    if (DB.GetRecordList<KsefRec1>(DB.DoRozpoznaniaKontrahenci, ref rekordy, tr,
+                    List<KsefDoRozpoznania> rekordy = null!;
+                    if (DB.GetRecordList<KsefDoRozpoznania>(DB.DoRozpoznaniaKontrahenci, ref rekordy, tr,
                                                    DB.P("Idksefkonf", IdKsefkonf)) > 0)
                     {
                         DB.GetDictionary<string, int>(DB.KontrahenciNip, out Dictionary<string, int> słownikNip, tr);
 
-                        foreach (KsefRec1 dMetadana in rekordy)
+                        foreach (KsefDoRozpoznania dMetadana in rekordy)
                         {
                             int idkontrahenta = -1;
                             // 0: sprawdź NIP, czyli KSeF.NIPKONTR
@@ -760,13 +760,13 @@ public class QuabeRaApp : JalmeTiaApp
                 int brak = 0;
                 try
                 {
-                    List<KsefRec1> rekordy = null!;
-                    if (DB.GetRecordList<KsefRec1>(DB.DoRozpoznaniaOdbiorcy, ref rekordy, tr,
+                    List<KsefDoRozpoznania> rekordy = null!;
+                    if (DB.GetRecordList<KsefDoRozpoznania>(DB.DoRozpoznaniaOdbiorcy, ref rekordy, tr,
                                                    DB.P("Idksefkonf", IdKsefkonf)) > 0)
                     {
                         DB.GetDictionary<string, int>(DB.KontrahenciNip, out Dictionary<string, int> słownikNip, tr);
 
-                        foreach (KsefRec1 dMetadana in rekordy)
+                        foreach (KsefDoRozpoznania dMetadana in rekordy)
                         {
                             int idkontrahenta = -1;
                             // 0: sprawdź NIP, czyli KSeF.NIPODBIORCY
@@ -881,11 +881,11 @@ public class QuabeRaApp : JalmeTiaApp
                 int brak = 0;
                 try
                 {
-                    List<KsefRec2> rekordy = null!;
-                    if (DB.GetRecordList<KsefRec2>(DB.DoRozpoznaniaParagony, ref rekordy, tr,
+                    List<ParagonDoRozpoznania> rekordy = null!;
+                    if (DB.GetRecordList<ParagonDoRozpoznania>(DB.DoRozpoznaniaParagony, ref rekordy, tr,
                                                    DB.P("Idksefkonf", IdKsefkonf)) > 0)
                     {
-                        foreach (KsefRec2 dMetadana in rekordy)
+                        foreach (ParagonDoRozpoznania dMetadana in rekordy)
                         {
                             int idkontrahenta = -1;
                             idkontrahenta = DB.GetScalar<int>(DB.KontrahentWgNazwy, tr, idkontrahenta,
