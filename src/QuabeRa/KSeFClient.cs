@@ -179,10 +179,10 @@ namespace QuabeRa
         foreach (var (periodFrom, periodTo) in periods)
         {
           var currentFrom = periodFrom.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-          var periodTo2 = periodTo.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+          var currentTo = periodTo.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
           int pageOffset = 0;
           bool continuePeriod = true;
-          L?.Debug($" [invoices/query/metadata] Pobieranie dokumentów ({subjectType}) od {currentFrom:HH:mm dd-MM-yyyy} od {periodTo2:HH:mm dd-MM-yyyy} ...");
+          L?.Debug($" [invoices/query/metadata] Pobieranie dokumentów ({subjectType}) od {currentFrom:HH:mm dd-MM-yyyy} od {currentTo:HH:mm dd-MM-yyyy} ...");
           while (continuePeriod)
           {
             var url = $"invoices/query/metadata?pageSize=100&pageOffset={pageOffset}&sortOrder=Asc";
@@ -194,7 +194,7 @@ namespace QuabeRa
               {
                 dateType = "PermanentStorage",
                 from = currentFrom,
-                to = periodTo2
+                to = currentTo
               }
             };
             using var response = await ExecuteWithRetryAsync(() => Client.PostAsJsonAsync(url, payload), " [invoices/query/metadata]");
