@@ -567,10 +567,10 @@ namespace QuabeRa
           // Weryfikacja podpisu po stronie klienta przed wysłaniem
           var verifyDoc = new XmlDocument { PreserveWhitespace = true };
           verifyDoc.LoadXml(signedXml);
-          var signedXml2 = new SignedXml(verifyDoc);
+          var verifySignedXml = new SignedXml(verifyDoc);
           var signatureNode = verifyDoc.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#")[0]!;
-          signedXml2.LoadXml((XmlElement)signatureNode);
-          bool isValid = signedXml2.CheckSignature(certificate, verifySignatureOnly: true);
+          verifySignedXml.LoadXml((XmlElement)signatureNode);
+          bool isValid = verifySignedXml.CheckSignature(certificate, verifySignatureOnly: true);
           L?.Debug(" [auth/xades-signature] Weryfikowanie podpisu lokalnie: " + (isValid ? "poprawny" : "niepoprawny"));
 
           if (!isValid)
