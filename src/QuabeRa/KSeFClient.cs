@@ -637,7 +637,7 @@ namespace QuabeRa
       foreach (var segmentRelative in cert.SubjectName.EnumerateRelativeDistinguishedNames())
       {
         var oid = segmentRelative.GetSingleElementType().Value;
-        var s1 = segmentRelative.GetSingleElementType().FriendlyName;
+        var friendlyName = segmentRelative.GetSingleElementType().FriendlyName;
         var value = segmentRelative.GetSingleElementValue();
 
         var key = oid switch
@@ -649,7 +649,7 @@ namespace QuabeRa
           "2.5.4.5" => "SN",
           "2.5.4.42" => "GVN",
           "2.5.4.4" => "SRN",
-          _ => s1 ?? oid
+          _ => friendlyName ?? oid
         };
 
         L?.Debug($"{prefix}      {key} = {value}");
@@ -660,7 +660,7 @@ namespace QuabeRa
       foreach (var segmentRelative in cert.IssuerName.EnumerateRelativeDistinguishedNames())
       {
         var oid = segmentRelative.GetSingleElementType().Value;
-        var s1 = segmentRelative.GetSingleElementType().FriendlyName;
+        var friendlyName = segmentRelative.GetSingleElementType().FriendlyName;
         var value = segmentRelative.GetSingleElementValue();
 
         var key = oid switch
@@ -669,7 +669,7 @@ namespace QuabeRa
           "2.5.4.11" => "OU",
           "2.5.4.10" => "O",
           "2.5.4.6" => "C",
-          _ => s1 ?? oid
+          _ => friendlyName ?? oid
         };
 
         L?.Debug($"{prefix}      {key} = {value}");
