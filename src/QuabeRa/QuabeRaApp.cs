@@ -138,8 +138,6 @@ public class QuabeRaApp : JalmeTiaApp
     /// </summary>
     private async Task OnExecuteAsync()
     {
-        bool ev = false;
-
         L?.Info("Logowanie do systemu KSeF ...");
         int ilosc_krokow = 11;                                          // Liczba wszystkich kroków wykonywania funkcji
         int procentyNaKrok = 100 / ilosc_krokow;                        // Procent postępu zadania na każdy krok
@@ -147,13 +145,12 @@ public class QuabeRaApp : JalmeTiaApp
         {
             UstawPostep(procentyNaKrok, null, true);
 
-            bool updateModified = ev;
+            bool updateModified = false;
             updateModified |= await PobierzMetadane(2 * procentyNaKrok) > 0;
             if (updateModified)
                 DB.EVENT("KSEF");
 
-            ev = false;
-            updateModified = ev;
+            updateModified = false;
             updateModified |= await PobierzXML(3 * procentyNaKrok) > 0;
             updateModified |= CzytajXML(4 * procentyNaKrok) > 0;
 
