@@ -164,10 +164,10 @@ namespace QuabeRa
       string subjectType;
       switch (idtypu)
       {
-        case 1:
+        case (int)Ksef.Typ.Zakupu:
           subjectType = ZAKUP_SUBJECT;
           break;
-        case 2:
+        case (int)Ksef.Typ.Sprzedazy:
           subjectType = SPRZEDAZ_SUBJECT;
           break;
         default:

@@ -188,17 +188,17 @@ public class QuabeRaApp : JalmeTiaApp
             switch (k)
             {
                 case 0:
-                    idtypu = 2;
+                    idtypu = (int)Ksef.Typ.Sprzedazy;
                     slowo = "sprzedaży";
                     kluczParam = FieldValues.KSEFKONF.DODATKOWE.SPRZEDAZ;
                     break;
                 case 1:
-                    idtypu = 1;
+                    idtypu = (int)Ksef.Typ.Zakupu;
                     slowo = "zakupu";
                     kluczParam = FieldValues.KSEFKONF.DODATKOWE.ZAKUP;
                     break;
                 default:
-                    idtypu = 0;
+                    idtypu = (int)Ksef.Typ.Inne;
                     slowo = "innych";
                     kluczParam = FieldValues.KSEFKONF.DODATKOWE.INNE;
                     break;
