@@ -384,7 +384,7 @@ namespace IWRaks
                    );
             }
             else
-                ((ImportStat)s).Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMER"), 4);
+                s.Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMER"), 4);
         }
 
         public override void OnImportujFakturyPozycja(IDbTransaction t, DataRow r, ImportStat2 s = null)
@@ -418,9 +418,9 @@ namespace IWRaks
                     lMagId
                     );
             else if (lHeadId <= 0)
-                ((ImportStat)s).Add(6, -1, r.Get<int>("ID"), lPozycjaOpis, 3);
+                s.Add(6, -1, r.Get<int>("ID"), lPozycjaOpis, 3);
             else
-                ((ImportStat)s).Add(7, -1, r.Get<int>("ID_TOWARU"), lPozycjaOpis, 3);
+                s.Add(7, -1, r.Get<int>("ID_TOWARU"), lPozycjaOpis, 3);
         }
 
         public override void OnImportujFakturyWplata(IDbTransaction t, DataRow r, ImportStat2 s = null)
@@ -521,9 +521,9 @@ namespace IWRaks
                     r.Get<byte[]>("UWAGI").GetString()
                     );
             else if (lHeadId <= 0)
-                ((ImportStat)s).Add(6, -1, r.Get<int>("ID"), lPozycjaOpis, 80);
+                s.Add(6, -1, r.Get<int>("ID"), lPozycjaOpis, 80);
             else
-                ((ImportStat)s).Add(7, -1, r.Get<int>("ID_TOWARU"), lPozycjaOpis, 80);
+                s.Add(7, -1, r.Get<int>("ID_TOWARU"), lPozycjaOpis, 80);
         }
 
         #endregion

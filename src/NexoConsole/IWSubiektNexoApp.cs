@@ -330,7 +330,7 @@ namespace IWSubiektNexo
         return;
       }
 
-      ((ImportStat)s).Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMERSTR"), 4);
+      s.Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMERSTR"), 4);
     }
 
     override public void OnImportujFakturyPozycja(IDbTransaction t, DataRow r, ImportStat2 s)
@@ -366,11 +366,11 @@ namespace IWSubiektNexo
 
       if (idFaktury <= 0)
       {
-        ((ImportStat)s).Add(6, -1, r.Get<int>("IDHEAD"), numer, 3);
+        s.Add(6, -1, r.Get<int>("IDHEAD"), numer, 3);
         return;
       }
 
-      ((ImportStat)s).Add(7, -1, r.Get<int>("IDTOWARU"), numer, 3);
+      s.Add(7, -1, r.Get<int>("IDTOWARU"), numer, 3);
     }
 
     override public void OnImportujFakturyWplata(IDbTransaction t, DataRow r, ImportStat2 s)
@@ -405,7 +405,7 @@ namespace IWSubiektNexo
         idKontrahenta = ImportujKontrahentow(r.Get<int>("IDKONTRAHENTA"), t);
         if (idKontrahenta <= 0)
         {
-          ((ImportStat)s).Add(4, -1, r.Field<int>("ID"), r.Get<string>("NUMERSTR"), 79);
+          s.Add(4, -1, r.Field<int>("ID"), r.Get<string>("NUMERSTR"), 79);
           return;
         }
       }
@@ -459,11 +459,11 @@ namespace IWSubiektNexo
 
       if (idDokumentu <= 0)
       {
-        ((ImportStat)s).Add(6, -1, r.Get<int>("IDHEAD"), numer, 80);
+        s.Add(6, -1, r.Get<int>("IDHEAD"), numer, 80);
         return;
       }
 
-      ((ImportStat)s).Add(7, -1, r.Get<int>("IDTOWARU"), numer, 80);
+      s.Add(7, -1, r.Get<int>("IDTOWARU"), numer, 80);
     }
     #endregion
 
