@@ -258,7 +258,7 @@ namespace IWRaks
             }
         }
 
-        public override int OnImportujKontrahenta(System.Data.IDbTransaction t, System.Data.DataRow r, ImportStat4 s = null)
+        public override int OnImportujKontrahenta(System.Data.IDbTransaction t, System.Data.DataRow r, ImportStatKontrahentow s = null)
         {
             var lRodzaj = (r.Get<short>("PURCHASER") == 1 && r.Get<short>("DELIVERER") == 1 ? "ODBIORCA/DOSTAWCA" : (r.Get<short>("PURCHASER") == 1 ? "ODBIORCA" : (r.Get<short>("DELIVERER") == 1 ? "DOSTAWCA" : "")) ?? "");
             return DB.ImportujKontrahenta(

@@ -87,7 +87,7 @@ namespace MilaFenImport
 
         public abstract int OnImportujStanMagazynowy(IDbTransaction t, DataRow r, MagStat s);
 
-        public abstract int OnImportujKontrahenta(IDbTransaction t, DataRow r, ImportStat4 s);
+        public abstract int OnImportujKontrahenta(IDbTransaction t, DataRow r, ImportStatKontrahentow s);
 
         public abstract void OnImportujFakture(IDbTransaction t, DataRow r, ImportStat2 s);
 
@@ -514,7 +514,7 @@ namespace MilaFenImport
                 }
             }
 
-            var importStat = new ImportStat4("KH", "Kontrahenci", L, aId > 0, BZMOFF);
+            var importStat = new ImportStatKontrahentow("KH", "Kontrahenci", L, aId > 0, BZMOFF);
             if (FKDB.GetDataTable(KontrahenciSQL(aId), out var t) > 0)
             {
                 using (var tr = trans == null ? GDB.StartTransaction(false) : null)

@@ -192,7 +192,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
         /// Kontrahent: wg powiązania IMPEKSP, a bez niego szukany wg opcji (NIP i skrót, NIP, skrót, nazwa) albo dodawany
         /// (kod 2 - brak NIP bez opcji importu kontrahentów bez NIP, kod 3 - opcja "nie dodawaj nowych")
         /// </summary>
-        public int ImportujKontrahenta(IDbTransaction t, Dictionary<int, int> kontrahenciIdx, ImportStat4 s, int idKontrahentaFK, string skrotNazwy,
+        public int ImportujKontrahenta(IDbTransaction t, Dictionary<int, int> kontrahenciIdx, ImportStatKontrahentow s, int idKontrahentaFK, string skrotNazwy,
             string pelnaNazwa, string nip, string regon, string uwagi, int firma, int idCentrali, string adres, string miasto, string kodPocztowy,
             string adresDom, string adresMieszkanie, string wojewodztwo, string kraj, string typ, string telefon1, string telefon2, string fax,
             string email, string www, int grupaCenowa, decimal limitWartosc, int idFormyPlatnosci, int terminPlatnosci, string manager,
@@ -604,7 +604,7 @@ WHERE S.IDMAGAZYNU IN ({idMagazynowMilaFen})", out var dt, t);
         /// </summary>
         private static int Kod(int akcja, object s) => akcja == DODANO ? 0 : s switch
         {
-            ImportStat4 => akcja == ZAKTUALIZOWANO ? 1 : 4,
+            ImportStatKontrahentow => akcja == ZAKTUALIZOWANO ? 1 : 4,
             ImportStat2 or ImportStat3 or MagStat => akcja == ZAKTUALIZOWANO ? 2 : 1,
             _ => akcja,
         };

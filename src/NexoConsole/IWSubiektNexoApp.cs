@@ -221,7 +221,7 @@ namespace IWSubiektNexo
       return wynik;
     }
 
-    override public int OnImportujKontrahenta(IDbTransaction t, DataRow r, ImportStat4 s)
+    override public int OnImportujKontrahenta(IDbTransaction t, DataRow r, ImportStatKontrahentow s)
     {
       return this.DB.ImportujKontrahenta(t, this.KontrahenciIdx, s,
         r.Get<int>("ID"),

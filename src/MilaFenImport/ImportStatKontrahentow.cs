@@ -2,9 +2,9 @@ namespace MilaFenImport
 {
     using ZalleVia.Interfaces;
 
-    public class ImportStat4 : ImportStat
+    public class ImportStatKontrahentow : ImportStat
     {
-        public ImportStat4(string prefix, string name, ILogger L, bool silent = false, bool bzmoff = false) : base(prefix, name, L, silent, bzmoff)
+        public ImportStatKontrahentow(string prefix, string name, ILogger L, bool silent = false, bool bzmoff = false) : base(prefix, name, L, silent, bzmoff)
         {
         }
 
