@@ -462,7 +462,7 @@ namespace IWRaks
                 );
         }
 
-        public override void OnImportujDokumentMagazynowy(IDbTransaction t, DataRow r, ImportStat3 s = null)
+        public override void OnImportujDokumentMagazynowy(IDbTransaction t, DataRow r, ImportStatDokumentowMagazynowych s = null)
         {
             var lIdKontrahentaSprzedawcy = "";
             var lKontrId = -1;

@@ -95,7 +95,7 @@ namespace MilaFenImport
 
         public abstract void OnImportujFakturyWplata(IDbTransaction t, DataRow r, ImportStat2 s);
 
-        public abstract void OnImportujDokumentMagazynowy(IDbTransaction t, DataRow r, ImportStat3 s);
+        public abstract void OnImportujDokumentMagazynowy(IDbTransaction t, DataRow r, ImportStatDokumentowMagazynowych s);
 
         public abstract void OnImportujDokumentyMagazynowePozycja(IDbTransaction t, DataRow r, ImportStat2 s);
 
@@ -795,7 +795,7 @@ namespace MilaFenImport
                 return;
             }
 
-            var importStat = new ImportStat3("MH", "Dokumenty magazynowe", L, false, BZMOFF);
+            var importStat = new ImportStatDokumentowMagazynowych("MH", "Dokumenty magazynowe", L, false, BZMOFF);
             if (FKDB.GetDataTable(DokumentyMagazynoweSQL, out var t, FKDB.P("IMPORTOD", konfimport.ImportOd())) > 0)
             {
                 using (var tr = GDB.StartTransaction(false))

@@ -395,7 +395,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
             s.Add(Kod(akcja, s), id, idFakturyFK, numerDokumentu);
         }
 
-        public void ImportujDokumentMagazynowy(IDbTransaction t, Dictionary<string, int> magHeadIdx, ImportStat3 s, int idDokumentuFK,
+        public void ImportujDokumentMagazynowy(IDbTransaction t, Dictionary<string, int> magHeadIdx, ImportStatDokumentowMagazynowych s, int idDokumentuFK,
             string idDokumentuFKStr, string idKontrahentaFK, int idKontrahenta, string numerStr, int idMagazynu, int idMagazynuDocelowego, int idTypu,
             string idFakturyFK, int idFaktury, int numer, DateTime data, decimal netto, decimal vat, string uwagi, string sufix, string numerFaktury)
         {
@@ -605,7 +605,7 @@ WHERE S.IDMAGAZYNU IN ({idMagazynowMilaFen})", out var dt, t);
         private static int Kod(int akcja, object s) => akcja == DODANO ? 0 : s switch
         {
             ImportStatKontrahentow => akcja == ZAKTUALIZOWANO ? 1 : 4,
-            ImportStat2 or ImportStat3 or MagStat => akcja == ZAKTUALIZOWANO ? 2 : 1,
+            ImportStat2 or ImportStatDokumentowMagazynowych or MagStat => akcja == ZAKTUALIZOWANO ? 2 : 1,
             _ => akcja,
         };
 

@@ -395,7 +395,7 @@ namespace IWSubiektNexo
         sumaWplat);
     }
 
-    override public void OnImportujDokumentMagazynowy(IDbTransaction t, DataRow r, ImportStat3 s)
+    override public void OnImportujDokumentMagazynowy(IDbTransaction t, DataRow r, ImportStatDokumentowMagazynowych s)
     {
       string idKontrahentaFK = "";
       int idKontrahenta = -1;

@@ -2,9 +2,9 @@ namespace MilaFenImport
 {
     using ZalleVia.Interfaces;
 
-    public class ImportStat3 : ImportStat
+    public class ImportStatDokumentowMagazynowych : ImportStat
     {
-        public ImportStat3(string prefix, string name, ILogger L, bool silent = false, bool bzmoff = false) : base(prefix, name, L, silent, bzmoff)
+        public ImportStatDokumentowMagazynowych(string prefix, string name, ILogger L, bool silent = false, bool bzmoff = false) : base(prefix, name, L, silent, bzmoff)
         {
         }
 
