@@ -8,6 +8,7 @@ using ZalleVia;
 using static ZalleVia.Consts;
 using ZalleVia.DB;
 using ZalleVia.Interfaces;
+using ZalleVia.Entities;
 using static ZalleVia.Utils;
 
 using MilaFenImport;
@@ -384,7 +385,7 @@ namespace IWRaks
                    );
             }
             else
-                s.Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMER"), 4);
+                s.Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMER"), Module.Fakhead);
         }
 
         public override void OnImportujFakturyPozycja(IDbTransaction t, DataRow r, ImportStat2 s = null)

@@ -107,7 +107,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
             decimal? cenaZakupu, string pkwiu, decimal? ilosc, decimal masa, string grupa, string podgrupa, string vat, string jm, decimal stanMin,
             string modyfikator, decimal rabat, int idRodzaj)
         {
-            var id = IdMilaFen(t, 42, "TOWARY", idTowaruFK);
+            var id = IdMilaFen(t, Module.Towar, "TOWARY", idTowaruFK);
             var nowy = id <= 0;
             var opcje = SQL.konfimport.Opcjeaktualizacji;
             bool Akt(int bit) => nowy || SQL.opcjegimp.TowaryWszystkieDane || opcje.GetBit(bit);
@@ -158,9 +158,9 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
 
             var akcja = Zapisz(t, "TOWARY", ref id, k);
             if (akcja == DODANO)
-                Powiaz(t, 42, id, idTowaruFK, skrotNazwy);
+                Powiaz(t, Module.Towar, id, idTowaruFK, skrotNazwy);
             towaryIdx[idTowaruFK] = id;
-            s.Add(Kod(akcja, s), id, idTowaruFK, skrotNazwy, 42);
+            s.Add(Kod(akcja, s), id, idTowaruFK, skrotNazwy, Module.Towar);
             return id;
         }
 
@@ -176,7 +176,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
             if (opisRtf != null && (SQL.konfimport.Opcjeaktualizacji.GetBit(OpcjeGimp.OpcjeaktualizacjiBity.cImpAktTowarOpisRTF) || row.Get<byte[]>("OPIS").IsEmpty()))
                 k["OPIS"] = opisRtf;
             var akcja = Zapisz(t, "TOWARY", ref idTowaru, k);
-            s.Add(Kod(akcja, s), idTowaru, idTowaruFK, skrotNazwy, 42);
+            s.Add(Kod(akcja, s), idTowaru, idTowaruFK, skrotNazwy, Module.Towar);
         }
 
         public int ImportujStanMagazynowy(IDbTransaction t, MagStat s, int idTowaruFK, string skrotNazwy, string magazyn, decimal ilosc, decimal stanMin,
@@ -201,7 +201,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
             var o = SQL.opcjegimp;
             var skrot = skrotNazwy.Left(30);
             var prostyNip = new string((nip ?? "").Where(char.IsLetterOrDigit).ToArray());
-            var id = IdMilaFen(t, 25, "KONTRAHENT", idKontrahentaFK);
+            var id = IdMilaFen(t, Module.Kontrahent, "KONTRAHENT", idKontrahentaFK);
             var powiaz = id <= 0;
             foreach (var (opcja, warunek) in new[] { (o.SzukacNipSkrot, "PROSTYNIP = @NIP AND SKROTNAZWY = @SKROT"), (o.SzukacNip, "PROSTYNIP = @NIP"),
                 (o.SzukacSkrot, "SKROTNAZWY = @SKROT"), (o.SzukacNazwa, "PELNANAZWA = @NAZWA") })
@@ -211,7 +211,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
             var nowy = id <= 0;
             if (nowy && (o.NieDodajNowego == 1 || (prostyNip == "" && !o.ImpKontrahenciBezNip)))
             {
-                s.Add(o.NieDodajNowego == 1 ? 3 : 2, -1, idKontrahentaFK, skrot, 25);
+                s.Add(o.NieDodajNowego == 1 ? 3 : 2, -1, idKontrahentaFK, skrot, Module.Kontrahent);
                 return -1;
             }
 
@@ -271,9 +271,9 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
 
             var akcja = Zapisz(t, "KONTRAHENT", ref id, k);
             if (powiaz)
-                Powiaz(t, 25, id, idKontrahentaFK, skrot);
+                Powiaz(t, Module.Kontrahent, id, idKontrahentaFK, skrot);
             kontrahenciIdx[idKontrahentaFK] = id;
-            s.Add(Kod(akcja, s), id, idKontrahentaFK, skrot, 25);
+            s.Add(Kod(akcja, s), id, idKontrahentaFK, skrot, Module.Kontrahent);
             return id;
         }
 
@@ -286,7 +286,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
             string odbiorcaKodPocztowy, string odbiorcaMiasto, int idMagazynu, decimal wartoscOpakWyd, decimal wartoscOpakZwr, int idKorygowanej,
             string numerKorygowanej, string numerKsef)
         {
-            var id = IdMilaFen(t, 4, "FAKHEAD", idFakturyFK);
+            var id = IdMilaFen(t, Module.Fakhead, "FAKHEAD", idFakturyFK);
             var akcja = Zapisz(t, "FAKHEAD", ref id, new()
             {
                 ["NUMER"] = numer,
@@ -330,9 +330,9 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
                 ["NUMERKSEF"] = numerKsef,
             });
             if (akcja == DODANO)
-                Powiaz(t, 4, id, idFakturyFK, numerStr);
+                Powiaz(t, Module.Fakhead, id, idFakturyFK, numerStr);
             fakHeadIdx[idFakturyFK] = id;
-            s.Add(Kod(akcja, s), id, idFakturyFK, numerStr, 4);
+            s.Add(Kod(akcja, s), id, idFakturyFK, numerStr, Module.Fakhead);
         }
 
         /// <summary>
@@ -371,10 +371,10 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
         public void ImportujWplateFaktury(IDbTransaction t, ImportStat2 s, int idFakturyFK, string idWplatyFK, string numerDokumentu, int idFaktury,
             DateTime dataFaktury, decimal kwota, int idFormyPlatnosci, string opis, int idTypu, DateTime dataWplaty, decimal? sumaWplat)
         {
-            var idHead = idFaktury > 0 ? idFaktury : IdMilaFen(t, 4, "FAKHEAD", idFakturyFK);
+            var idHead = idFaktury > 0 ? idFaktury : IdMilaFen(t, Module.Fakhead, "FAKHEAD", idFakturyFK);
             if (idHead <= 0)
             {
-                s.Add(6, -1, idFakturyFK, numerDokumentu, 4);
+                s.Add(6, -1, idFakturyFK, numerDokumentu, Module.Fakhead);
                 return;
             }
             if (idFaktury <= 0 && sumaWplat.HasValue)
@@ -400,7 +400,7 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
             string idFakturyFK, int idFaktury, int numer, DateTime data, decimal netto, decimal vat, string uwagi, string sufix, string numerFaktury)
         {
             if (idFaktury <= 0 && !string.IsNullOrEmpty(idFakturyFK))
-                idFaktury = IdMilaFen(t, 4, "FAKHEAD", idFakturyFK);
+                idFaktury = IdMilaFen(t, Module.Fakhead, "FAKHEAD", idFakturyFK);
             var id = IdMilaFen(t, 79, "MAGHEAD", idDokumentuFKStr);
             var akcja = Zapisz(t, "MAGHEAD", ref id, new()
             {
@@ -451,10 +451,10 @@ AND NOT EXISTS (SELECT 1 FROM KONTRAHENT K WHERE K.ID = F.IDKONTRAHENTA AND K.US
 
         #region Archiwizacja i usuwanie wierszy usuniętych w FK
 
-        public void ArchiwizujUsunieteTowary(IDbTransaction t, HashSet<int> idTowarowFK, ArcStat s) => Archiwizuj(t, 42, "TOWARY", idTowarowFK, s);
+        public void ArchiwizujUsunieteTowary(IDbTransaction t, HashSet<int> idTowarowFK, ArcStat s) => Archiwizuj(t, Module.Towar, "TOWARY", idTowarowFK, s);
 
         public void ArchiwizujUsunietychKontrahentow(IDbTransaction t, HashSet<int> idKontrahentowFK, ArcStat s) =>
-            Archiwizuj(t, 25, "KONTRAHENT", idKontrahentowFK, s);
+            Archiwizuj(t, Module.Kontrahent, "KONTRAHENT", idKontrahentowFK, s);
 
         /// <summary>
         /// Usuwa stany towarów w importowanych magazynach, których nie ma już w FK (poza podanymi identyfikatorami stanów)
@@ -484,18 +484,18 @@ WHERE S.IDMAGAZYNU IN ({idMagazynowMilaFen})", out var dt, t);
             using var t = StartTransaction(false);
             GetHashSet<int>(SQL.FakturyUsunietychKontrahentow, out var faktury, t, P("IDKONFIMPORT", SQL.konfimport.Id));
             foreach (var id in faktury)
-                UsunDokument(t, 4, "FAKHEAD", id);
+                UsunDokument(t, Module.Fakhead, "FAKHEAD", id);
             t.Commit();
             return faktury.Count;
         }
 
         public void UsunUsunieteFaktury(IDbTransaction t, HashSet<int> idFakturFK, DelStat s)
         {
-            foreach (var (id, idOut) in Powiazane(t, 4, "FAKHEAD"))
+            foreach (var (id, idOut) in Powiazane(t, Module.Fakhead, "FAKHEAD"))
             {
                 var usun = !idFakturFK.Contains(idOut.ToIntDef(int.MinValue));
                 if (usun)
-                    UsunDokument(t, 4, "FAKHEAD", id);
+                    UsunDokument(t, Module.Fakhead, "FAKHEAD", id);
                 s.Add(usun, idOut, id);
             }
         }

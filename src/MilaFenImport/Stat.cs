@@ -1,4 +1,5 @@
 using ZalleVia.Interfaces;
+using ZalleVia.Entities;
 using System;
 
 namespace MilaFenImport
@@ -65,9 +66,9 @@ namespace MilaFenImport
 
             switch (oAkcja)
             {
-                case 0: L?.Debug($" {prefix};DOD{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru};{(oIdTowaru > 0 ? $@"milafen://{42}/{oIdTowaru}" : "")}"); dod++; break;
-                case 2: L?.Debug($" {prefix};AKT{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru};{(oIdTowaru > 0 ? $@"milafen://{42}/{oIdTowaru}" : "")}"); akt++; break;
-                case 1: if (!bzmoff) L?.Debug($" {prefix};BZM{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru};{(oIdTowaru > 0 ? $@"milafen://{42}/{oIdTowaru}" : "")}"); bzm++; break;
+                case 0: L?.Debug($" {prefix};DOD{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru};{(oIdTowaru > 0 ? $@"milafen://{Module.Towar}/{oIdTowaru}" : "")}"); dod++; break;
+                case 2: L?.Debug($" {prefix};AKT{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru};{(oIdTowaru > 0 ? $@"milafen://{Module.Towar}/{oIdTowaru}" : "")}"); akt++; break;
+                case 1: if (!bzmoff) L?.Debug($" {prefix};BZM{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru};{(oIdTowaru > 0 ? $@"milafen://{Module.Towar}/{oIdTowaru}" : "")}"); bzm++; break;
                 case 3: L?.Debug($" {prefix};DEL{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru};"); del++; break;
                 default: L?.Debug($" {prefix};ERR{oAkcja};{fkId};{fkName};{fkMag};{fkIlosc};{oIdTowaru}"); err++; break;
             }

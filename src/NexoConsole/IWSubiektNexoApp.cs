@@ -3,6 +3,7 @@ using System.Data;
 
 using ZalleVia;
 using ZalleVia.DB;
+using ZalleVia.Entities;
 using static ZalleVia.Utils;
 
 using MilaFenImport;
@@ -330,7 +331,7 @@ namespace IWSubiektNexo
         return;
       }
 
-      s.Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMERSTR"), 4);
+      s.Add(6, -1, r.Field<int>("ID"), r.Get<string>("NUMERSTR"), Module.Fakhead);
     }
 
     override public void OnImportujFakturyPozycja(IDbTransaction t, DataRow r, ImportStat2 s)
