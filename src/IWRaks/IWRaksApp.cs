@@ -203,7 +203,7 @@ namespace IWRaks
                 StawkiVATIdx[r.Field<int>("STAWKAVAT")],
                 r.Get<string>("JM"),
                 r.Field<decimal>("STANMIN"),
-                (opcjegimp.OpisTowaruDo != 0) ? "" : (r.Field<byte[]>("TEKST")?.GetString() ?? ""),
+                (opcjegimp.OpisTowaruDo != OpcjeGimp.OpisTowaruDoEnum.cModyfikatora) ? "" : (r.Field<byte[]>("TEKST")?.GetString() ?? ""),
                 r.Field<decimal>("RABAT1"),
                 r.Field<int>("IDRODZAJ")
                 );
@@ -211,13 +211,13 @@ namespace IWRaks
 
         public override void ImportujZdjeciaIOpisyTowarow()
         {
-            if (!opcjegimp.ImpZdjecTowarow && (!opcjegimp.ImpOpisowTowarow || opcjegimp.OpisTowaruDo == 0)) return;
-            if (konfimport.Opcjeaktualizacji.GetBit(16))
+            if (!opcjegimp.ImpZdjecTowarow && (!opcjegimp.ImpOpisowTowarow || opcjegimp.OpisTowaruDo == OpcjeGimp.OpisTowaruDoEnum.cModyfikatora)) return;
+            if (konfimport.Opcjeaktualizacji.GetBit(OpcjeGimp.OpcjeaktualizacjiBity.cImpAktTowaryWszystkieDane))
             {
                 if (opcjegimp.ImpZdjecTowarow)
-                    konfimport.Opcjeaktualizacji = konfimport.Opcjeaktualizacji.SetBit(7);
+                    konfimport.Opcjeaktualizacji = konfimport.Opcjeaktualizacji.SetBit(OpcjeGimp.OpcjeaktualizacjiBity.cImpAktTowarZdjecie);
                 if (opcjegimp.ImpOpisowTowarow)
-                    konfimport.Opcjeaktualizacji = konfimport.Opcjeaktualizacji.SetBit(8);
+                    konfimport.Opcjeaktualizacji = konfimport.Opcjeaktualizacji.SetBit(OpcjeGimp.OpcjeaktualizacjiBity.cImpAktTowarOpisRTF);
             }
             base.ImportujZdjeciaIOpisyTowarow();
         }
