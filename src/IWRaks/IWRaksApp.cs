@@ -326,12 +326,12 @@ namespace IWRaks
             if (lPlatnikId > 0)
             {
                 var lWplaty = WplatyIdx?.Get<int, decimal>(r.Get<int>("ID"));
-                var lWplata = r.Get<decimal>("PLN_WARTOSC_NETTO");
+                var lNetto = r.Get<decimal>("PLN_WARTOSC_NETTO");
                 var lRabat = 0m;
                 if ((lSM == 2) && (r.Get<int>("RODZAJ_RABATU") > 0)) //musi być dzielenie na normalną i na rabatową
                 {
-                    lRabat = lWplata - r.Get<decimal>("WARTOSCNETTOPODS");
-                    lWplata = r.Get<decimal>("WARTOSCNETTOPODS");
+                    lRabat = lNetto - r.Get<decimal>("WARTOSCNETTOPODS");
+                    lNetto = r.Get<decimal>("WARTOSCNETTOPODS");
                 }
                 DB.ImportujFakture(
                    t,
@@ -361,10 +361,10 @@ namespace IWRaks
                    r.Get<string>("PANSTWO_PLATNIKA"),
                    r.Get<string>("NAZWA_SPOSOBU_PLATNOSCI"),
                    r.Get<string>("SYGNATURA"),
-                   lWplata,
+                   lNetto,
                    r.Get<decimal>("PLN_KWOTA_VAT"),
                    lWplaty,
-                   r.Get<decimal>("PLN_WARTOSC_NETTO") - lWplata - lRabat,
+                   r.Get<decimal>("PLN_WARTOSC_NETTO") - lNetto - lRabat,
                    r.Get<DateTime>("DATA_WYSTAWIENIA"),
                    r.Get<DateTime>("DATA_SPRZEDAZY"),
                    r.Get<DateTime>("DATA_PLATNOSCI"),
@@ -441,10 +441,10 @@ namespace IWRaks
                     break;
             }
 
-            decimal? lRabat = 0;
+            decimal? lSumaWplat = 0;
 
             if (lHeadId <= 0)
-                lRabat = WplatyIdx?.Get<int, decimal>(r.Get<int>("IDFAKTURY"));
+                lSumaWplat = WplatyIdx?.Get<int, decimal>(r.Get<int>("IDFAKTURY"));
 
             DB.ImportujWplateFaktury(
                 t,
@@ -459,7 +459,7 @@ namespace IWRaks
                 r.Get<string>("DESCRIPTION"),
                 lSM,
                 r.Get<DateTime>("OPERATION_DATE"),
-                lRabat
+                lSumaWplat
                 );
         }
 
